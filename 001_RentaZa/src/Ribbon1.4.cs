@@ -1,0 +1,90 @@
+using Microsoft.Office.Core;
+
+using System.Windows.Forms;
+using System.Security.Cryptography;
+
+namespace RentaZa
+{
+    public partial class Ribbon1
+    {
+        #region Заступы
+
+        private bool ScaleTextRange2Runs(Microsoft.Office.Core.TextRange2 textRange, int step)
+        {
+
+            int dynamicRunCount = 0;
+            try
+            {
+                dynamicRunCount = SafeToInt(((dynamic)textRange).Runs != null ? ((dynamic)textRange).Runs.Count : 0);
+            }
+            catch
+            {
+                dynamicRunCount = 0;
+            }
+
+            // Zero also covers a failed or null Runs lookup.
+            if (dynamicRunCount <= 0)
+            {
+                return false;
+            }
+
+            bool multiRun = false;
+
+            // Office text indexes start at 1; Runs[i, 1] reads the single run i.
+            for (int runIndex = 1; runIndex <= dynamicRunCount; runIndex++)
+            {
+                Microsoft.Office.Core.TextRange2 runRange = null;
+                try
+                {
+                    runRange = (Microsoft.Office.Core.TextRange2)((dynamic)textRange).Runs[runIndex, 1];
+                }
+                catch
+                {
+                    runRange = null;
+                }
+
+                if (runRange != null)
+                {
+                    multiRun = true;
+
+                    if (!TryScaleDynamicFont(GetDynamicFont(runRange), step))
+                    {
+                        // When a run cannot be resized as a whole, each of its characters is
+                        // resized separately.
+                        ScaleTextRange2Characters(runRange, step);
+                    }
+                }
+            }
+
+            // True once any run was read, even if its resize failed; false only when no run could
+            // be read.
+            return multiRun;
+        }
+
+        private void ScaleTextRange2Characters(Microsoft.Office.Core.TextRange2 textRange, int step)
+        {
+            int dynamicTextLength = SafeToInt(GetDynamicTextRangeLength(textRange));
+
+            for (int characterIndex = 1; characterIndex <= dynamicTextLength; characterIndex++)
+            {
+                object dynamicCharacters = null;
+                try
+                {
+                    dynamicCharacters = ((dynamic)textRange).Characters[characterIndex, 1];
+                }
+                catch
+                {
+                    dynamicCharacters = null;
+                }
+
+                if (dynamicCharacters != null)
+                {
+                    // A character whose font fails to resize is skipped.
+                    TryScaleDynamicFont(GetDynamicFont(dynamicCharacters), step);
+                }
+            }
+        }
+
+        #endregion
+    }
+}

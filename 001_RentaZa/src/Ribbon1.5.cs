@@ -1,0 +1,64 @@
+using Microsoft.Office.Core;
+using Microsoft.Office.Tools.Ribbon;
+using Microsoft.Win32;
+using CalraTor.OfficeAddins.Core;
+using CalraTor.OfficeAddins.Core.Auth;
+using CalraTor.OfficeAddins.Core.Integration;
+using CalraTor.OfficeAddins.Core.Integration.Excel;
+using CalraTor.OfficeAddins.Core.Logging;
+using CalraTor.OfficeAddins.Core.Models;
+using CalraTor.OfficeAddins.Core.TestHarness;
+using CalraTor.OfficeAddins.Core.Ui;
+using CalraTor.OfficeAddins.Core.Ungrouping;
+using CalraTor.OfficeAddins.Core.UserIdentity;
+using System.Windows.Forms;
+using XA = CalraTor.OfficeAddins.Core.Excel.ExcelAutomation;
+using SE = CalraTor.OfficeAddins.Core.Shared.ShellExecution;
+using ES = CalraTor.OfficeAddins.Core.Excel.ExcelStyles;
+using XU = CalraTor.OfficeAddins.Core.Excel.ExcelUngroup;
+using XM = CalraTor.OfficeAddins.Core.Excel.ExcelMacros;
+using RibbonBase = CalraTor.OfficeAddins.Core.RibbonBase;
+
+namespace RentaZa
+{
+    /// <summary>
+    /// Excel COM variant -- Ribbon entry point.
+    /// </summary>
+    public partial class Ribbon1
+    {
+        // --- Chart font scaling ---
+
+        private void ScaleDynamicChartFonts(dynamic chart, int step)
+        {
+            if (chart == null) return;
+            // Reading Legend or ChartTitle throws when the chart has none; that part is then
+            // skipped.
+            try { ScaleDynamicTextContainer(chart.Legend, step); } catch { }
+            try { ScaleDynamicTextContainer(chart.ChartTitle, step); } catch { }
+            // Excel axis types 1, 2 and 3 are category, value and series; groups 1 and 2 are
+            // primary and secondary. A secondary series axis does not exist, so it is never
+            // requested.
+            ScaleAxisFonts(chart, 1, 1, step);
+            ScaleAxisFonts(chart, 2, 1, step);
+            ScaleAxisFonts(chart, 3, 1, step);
+            ScaleAxisFonts(chart, 1, 2, step);
+            ScaleAxisFonts(chart, 2, 2, step);
+            ScaleSeriesFonts(chart, step);
+        }
+
+        private void ScaleAxisFonts(dynamic chart, int axisType, int axisGroup, int step)
+        {
+            dynamic axis = null;
+            // Axes throws for an axis the chart lacks, such as a series axis outside 3D charts, so
+            // it counts as absent.
+            try { axis = chart.Axes(axisType, axisGroup); }
+            catch { axis = null; }
+            if (axis == null) return;
+
+            // Each part has its own try, so a missing axis title does not stop tick labels from
+            // scaling.
+            try { ScaleDynamicTextContainer(axis.AxisTitle, step); } catch { }
+            try { ScaleDynamicTextContainer(axis.TickLabels, step); } catch { }
+        }
+    }
+}

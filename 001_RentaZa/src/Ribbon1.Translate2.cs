@@ -1,0 +1,448 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Globalization;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using OIExcel = Microsoft.Office.Interop.Excel;
+
+namespace RentaZa
+{
+    public partial class Ribbon1
+    {
+        /// <summary>
+        /// Shows a modal scope picker and returns the chosen scope, or null when the user cancels
+        /// or closes the dialog.
+        /// </summary>
+        private System.Nullable<Translate2PromptChoice> Translate2PromptScope()
+        {
+            using (Form form = new Form())
+            using (Label label = new Label())
+            using (FlowLayoutPanel panel = new FlowLayoutPanel())
+            using (Button selectedButton = new Button())
+            using (Button cellButton = new Button())
+            using (Button sheetButton = new Button())
+            using (Button documentButton = new Button())
+            using (Button cellTextButton = new Button())
+            using (Button cancelButton = new Button())
+            {
+                form.Text = "Power Translate";
+                form.StartPosition = FormStartPosition.CenterScreen;
+                form.FormBorderStyle = FormBorderStyle.FixedDialog;
+                form.MinimizeBox = false;
+                form.MaximizeBox = false;
+                form.ShowInTaskbar = false;
+                // This width only applies while the controls are built; it is replaced further
+                // down by a width measured from the label and buttons.
+                form.ClientSize = new Size(Translate2ShowDeveloperScopeOptions ? 980 : 620, 105);
+                form.ControlBox = true;
+                UiAssets.ApplyTo(form);
+
+                label.Dock = DockStyle.Top;
+                label.Height = 42;
+                label.Padding = new Padding(12, 12, 12, 0);
+                label.Text = "Choose scope for Translate:";
+                label.TextAlign = ContentAlignment.MiddleLeft;
+
+                panel.Dock = DockStyle.Fill;
+                panel.Padding = new Padding(12, 8, 12, 12);
+                panel.FlowDirection = FlowDirection.LeftToRight;
+                panel.WrapContents = false;
+                panel.AutoScroll = false;
+
+                EventHandler choiceHandler = (s, _) =>
+                {
+                    Button clicked = s as Button;
+                    if (clicked == null) return;
+                    // The clicked button's Tag carries its choice, so one handler serves every
+                    // scope button and the result is read back from form.Tag.
+                    form.Tag = clicked.Tag;
+                    form.DialogResult = DialogResult.OK;
+                    form.Close();
+                };
+
+                selectedButton.Text = "Selection";
+                selectedButton.AutoSize = true;
+                selectedButton.Tag = Translate2PromptChoice.CellOrSelectedText;
+                selectedButton.Click += choiceHandler;
+
+                cellButton.Text = "Cell";
+                cellButton.AutoSize = true;
+                cellButton.Tag = Translate2PromptChoice.Cell;
+                cellButton.Click += choiceHandler;
+
+                sheetButton.Text = "Sheet";
+                sheetButton.AutoSize = true;
+                sheetButton.Tag = Translate2PromptChoice.Sheet;
+                sheetButton.Click += choiceHandler;
+
+                documentButton.Text = "Document";
+                documentButton.AutoSize = true;
+                documentButton.Tag = Translate2PromptChoice.Document;
+                documentButton.Click += choiceHandler;
+
+                cellTextButton.Text = "Selected Text Inside Cell";
+                cellTextButton.AutoSize = true;
+                cellTextButton.Tag = Translate2PromptChoice.SelectedTextInsideCell;
+                cellTextButton.Click += choiceHandler;
+
+                cancelButton.Text = "Cancel";
+                cancelButton.AutoSize = true;
+                cancelButton.Click += (s, _) =>
+                {
+                    form.DialogResult = DialogResult.Cancel;
+                    form.Close();
+                };
+
+                panel.Controls.Add(selectedButton);
+                panel.Controls.Add(sheetButton);
+                panel.Controls.Add(documentButton);
+                // The Cell and Selected Text Inside Cell buttons are added only when the developer
+                // scope flag is set. Otherwise only Selection, Sheet and Document are offered.
+                if (Translate2ShowDeveloperScopeOptions)
+                {
+                    panel.Controls.Add(cellButton);
+                    panel.Controls.Add(cellTextButton);
+                }
+                panel.Controls.Add(cancelButton);
+
+                // Docking runs in reverse order of adding, so the label, added last, takes the top
+                // strip first and the panel fills what is left below it.
+                form.Controls.Add(panel);
+                form.Controls.Add(label);
+
+                int rawWidth = panel.Padding.Left + panel.Padding.Right;
+                foreach (Control c in panel.Controls)
+                {
+                    if (c == null || !c.Visible) continue;
+                    Size preferred = c.GetPreferredSize(Size.Empty);
+                    rawWidth += preferred.Width + c.Margin.Left + c.Margin.Right;
+                }
+
+                Size labelMeasure = TextRenderer.MeasureText(label.Text ?? string.Empty, label.Font);
+                int minInnerWidth = labelMeasure.Width + label.Padding.Left + label.Padding.Right + 20;
+                // The client width is the wider of the button row and the label text, plus a fixed
+                // 132 pixel allowance. The height stays at 105.
+                int requiredClientWidth = Math.Max(rawWidth, minInnerWidth) + 132;
+                form.ClientSize = new Size(requiredClientWidth, form.ClientSize.Height);
+
+                DialogResult result = form.ShowDialog();
+                // Cancel, the close box and any Tag that is not a Translate2PromptChoice all give
+                // null, so callers must treat null as "do nothing".
+                if (result != DialogResult.OK || !(form.Tag is Translate2PromptChoice)) return null;
+                return (Translate2PromptChoice)form.Tag;
+            }
+        }
+
+        /// <summary>
+        /// Entry point for Translate. It collects units for the scope, stops early when there are
+        /// none, and otherwise runs the progress dialog. Any exception ends up in one message box.
+        /// </summary>
+        private void RunTranslation2(TranslateScope scope)
+        {
+            try
+            {
+                Translate2Log("Run", "scope=" + scope.ToString());
+                OIExcel.Application app = HostContext.Application;
+                if (app == null)
+                {
+                    MessageBox.Show("Excel application is not available.", "CalraTor", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    return;
+                }
+                List<Translate2CellUnit> units = Translate2CollectUnits(app, scope);
+                Translate2Log("Collect", "scope=" + scope.ToString() + ", totalUnits=" + units.Count.ToString(CultureInfo.InvariantCulture));
+                for (int i = 0; i < units.Count; i++)
+                {
+                    Translate2CellUnit u = units[i];
+                    if (u == null) continue;
+                    Translate2LogVerbose("Collect.Unit", "line=" + u.LineNumber.ToString(CultureInfo.InvariantCulture) + ", target=" + Translate2DescribeUnitTarget(u) + ", hasInlineVariation=" + u.HasInlineFormattingVariation.ToString(CultureInfo.InvariantCulture) + ", sourceVisibleLen=" + (u.SourceVisibleText ?? string.Empty).Length.ToString(CultureInfo.InvariantCulture) + ", sourceVisible=" + Translate2TruncateForPayload(u.SourceVisibleText) + ", sourceTokens=" + Translate2TruncateForPayload(u.SourceTextWithSemanticTokens));
+                }
+                // When nothing is collected, the progress dialog and the service client are never
+                // created.
+                if (units.Count == 0)
+                {
+                    MessageBox.Show("No text cells or supported object text were detected for Translate.", "CalraTor", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                    return;
+                }
+
+                string targetLanguage = OpenAISettingsStorage.GetTargetLanguage();
+                // Domain and tone are always sent empty, and the source language is always "auto",
+                // so the service must detect it.
+                string domain = string.Empty;
+                string tone = string.Empty;
+                int batchSize = OpenAISettingsStorage.GetBatchSize();
+                string sourceLanguage = "auto";
+                CalraTorV2Client services = new CalraTorV2Client();
+                RunTranslation2WithProgressDialog(services, units, sourceLanguage, targetLanguage, domain, tone, batchSize);
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(ex.Message, "CalraTor Translate Failed", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            }
+        }
+
+        /// <summary>
+        /// Runs the whole translate pass inside a modal progress dialog. Nothing is written unless
+        /// every unique string comes back translated. Closing the dialog, by any route, requests
+        /// cancellation.
+        /// </summary>
+        private void RunTranslation2WithProgressDialog(CalraTorV2Client client, List<Translate2CellUnit> units, string sourceLanguage, string targetLanguage, string domain, string tone, int batchSize)
+        {
+            using (Form progress = new Form())
+            using (Panel topPanel = new Panel())
+            using (PictureBox logo = new PictureBox())
+            using (Label label = new Label())
+            using (Panel bottomPanel = new Panel())
+            using (Label status = new Label())
+            using (SheenProgressBar bar = new SheenProgressBar())
+            using (Button cancel = new Button())
+            using (CancellationTokenSource cts = new CancellationTokenSource())
+            {
+                progress.Text = "CalraTor Translate";
+                progress.StartPosition = FormStartPosition.CenterScreen;
+                progress.Width = 560;
+                progress.Height = 220;
+                progress.MinimizeBox = false;
+                progress.MaximizeBox = false;
+                progress.ShowInTaskbar = false;
+                progress.FormBorderStyle = FormBorderStyle.FixedDialog;
+                progress.ControlBox = true;
+                UiAssets.ApplyTo(progress);
+                // Closing by the close box or by the final Close both cancel the token. Work still
+                // checking the token therefore stops instead of continuing after the dialog is
+                // gone.
+                progress.FormClosing += delegate (object sender, FormClosingEventArgs e)
+                {
+                    if (!cts.IsCancellationRequested) cts.Cancel();
+                };
+                progress.FormClosed += (s, e) => { UnregisterSheen(bar); };
+
+                topPanel.Dock = DockStyle.Top;
+                topPanel.Height = 62;
+                topPanel.Padding = new Padding(12, 12, 12, 0);
+                logo.Image = UiAssets.Logo;
+                logo.SizeMode = PictureBoxSizeMode.Zoom;
+                logo.Width = 38;
+                logo.Height = 38;
+                logo.Left = topPanel.Padding.Left;
+                logo.Top = 10;
+                label.Text = "CalraTor Translator (Translate)";
+                label.AutoSize = true;
+                label.Font = new Font(progress.Font.FontFamily, 12, FontStyle.Bold);
+                label.Left = logo.Right + 10;
+                label.Top = 16;
+                topPanel.Controls.Add(logo);
+                topPanel.Controls.Add(label);
+
+                bottomPanel.Dock = DockStyle.Fill;
+                bottomPanel.Padding = new Padding(12, 6, 12, 10);
+                status.Dock = DockStyle.Top;
+                status.Height = 36;
+                status.TextAlign = ContentAlignment.MiddleLeft;
+                status.Text = "Preparing translation...";
+
+                bar.Dock = DockStyle.Top;
+                bar.Minimum = 0;
+                // The bar range is three steps per unit, with a floor of 1 so the range never
+                // collapses to 0..0.
+                bar.Maximum = Math.Max(1, units.Count * 3);
+                bar.Value = 0;
+                bottomPanel.Controls.Add(bar);
+                bottomPanel.Controls.Add(status);
+
+                cancel.Text = "Cancel";
+                cancel.Dock = DockStyle.Bottom;
+                cancel.Height = 36;
+                cancel.Click += delegate (object sender, EventArgs e)
+                {
+                    if (!cts.IsCancellationRequested) cts.Cancel();
+                };
+
+                progress.Controls.Add(bottomPanel);
+                progress.Controls.Add(cancel);
+                progress.Controls.Add(topPanel);
+
+                // The work runs in Shown so the dialog is already visible. It runs on the UI
+                // thread, so the loops pump messages with DoEvents to keep the Cancel button and
+                // the status text responsive.
+                progress.Shown += delegate (object sender, EventArgs e)
+                {
+                    try
+                    {
+                        // Ordinal comparison merges only exactly identical strings, so each
+                        // distinct text is sent once however many cells share it. Blank or
+                        // whitespace-only texts are never sent.
+                        HashSet<string> uniqueSet = new HashSet<string>(StringComparer.Ordinal);
+                        for (int i = 0; i < units.Count; i++)
+                        {
+                            if (units[i] == null) continue;
+                            string text = Translate2BuildTranslationSource(units[i].SourceTextWithSemanticTokens ?? units[i].SourceText ?? string.Empty);
+                            if (!string.IsNullOrWhiteSpace(text)) uniqueSet.Add(text);
+                            bar.Value = Math.Min(bar.Maximum, i + 1);
+                            status.Text = "Preparing chunks for cell " + (i + 1).ToString() + " of " + units.Count + "...";
+                            Thread.Sleep(1);
+                            Application.DoEvents();
+                        }
+                        Translate2Log("CollectStatus", "Prepared text payload for " + uniqueSet.Count + " unique strings.");
+
+                        // This list fixes the order. Translation i belongs to uniqueStrings[i],
+                        // and the map below relies on that pairing.
+                        List<string> uniqueStrings = new List<string>(uniqueSet);
+                        status.Text = "Requesting translations...";
+                        string fill = uniqueStrings.Count + " of " + uniqueStrings.Count + " string(s)";
+                        bar.SetState(SheenState.Loading, 1.0f, fill);
+                        int current = 1;
+                        int throttleDelayMs = Translate2GetCloudThrottleDelayMs(uniqueStrings.Count);
+                        int requestTimeoutMs = Translate2GetCloudRequestTimeoutMs();
+                        int batchMaxAttempts = Translate2GetCloudBatchMaxAttempts();
+                        int batches = Translate2GetEffectiveBatchCount(uniqueStrings.Count, batchSize);
+                        Translate2Log("CloudTiming", "strings=" + uniqueStrings.Count.ToString(CultureInfo.InvariantCulture) + ", page=" + batchSize.ToString(CultureInfo.InvariantCulture) + ", pages=" + batches.ToString(CultureInfo.InvariantCulture) + ", squeeze=fixed-" + Translate2CloudSqueezeBatchSize.ToString(CultureInfo.InvariantCulture) + ", squeezedPayloads=" + Translate2EffectiveBatchSizeForLog(uniqueStrings.Count, batchSize) + ", throttleMs=" + throttleDelayMs.ToString(CultureInfo.InvariantCulture) + ", requestTimeoutMs=" + requestTimeoutMs.ToString(CultureInfo.InvariantCulture) + ", maxAttempts=" + batchMaxAttempts.ToString(CultureInfo.InvariantCulture) + ", route=v4-cloud");
+                        status.Text = "Requesting translations through " + CalraTorScriptConfig.PowerTranslateBatchModePath + "...";
+                        try
+                        {
+                            var cloudCheckoutRequest = Translate2BuildCloudRequest(uniqueStrings);
+                            // The async call runs on the thread pool and the UI thread blocks on
+                            // GetResult until it finishes. The callback ignores updates once
+                            // cancellation is requested.
+                            Translate2CloudOutcome outcome = Task.Run(async () =>
+                                await TranslateUniqueStringsWithProgressAsync(client, uniqueStrings, sourceLanguage, targetLanguage, domain, tone, batchSize, cloudCheckoutRequest, cts, (done, total) =>
+                        {
+                            if (cts.IsCancellationRequested) return;
+                            if (current < 0) current = 0;
+                            if (total < 1) total = 1;
+                            int displayedBatches = Translate2GetEffectiveBatchCount(total, batchSize);
+                            // The page is the 1-based index of the done count in squeeze-sized
+                            // groups, capped at the page count. For example, if the squeeze size
+                            // were 10, done=25 would give ((25-1)/10)+1 = page 3.
+                            int displayedBatch = done <= 0
+                                ? 1
+                                : Math.Min(displayedBatches, Math.Max(1, ((done - 1) / Math.Max(1, Translate2CloudSqueezeBatchSize)) + 1));
+                            status.Text = "Requested " + done + " of " + total + " unique string(s) through " + CalraTorScriptConfig.PowerTranslateBatchModePath + ". Page " + displayedBatch + " of " + displayedBatches + ".";
+                        }), cts.Token).GetAwaiter().GetResult();
+
+                            // Cancellation is checked before the results, so a cancelled run
+                            // writes nothing even if translations did arrive.
+                            if (outcome.UserCancelled || cts.IsCancellationRequested)
+                            {
+                                status.Text = "Translation cancelled.";
+                                Translate2Log("TranslateSummary", "Translation cancelled. Nothing was written.");
+                            }
+                            else if (outcome.Translations == null || outcome.Translations.Count < uniqueStrings.Count)
+                            {
+                                MessageBox.Show("Translation did not complete. Nothing was written.", "CalraTor Translate Failed", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                                status.Text = "Translation failed.";
+                                Translate2Log("TranslateSummary", "Translation did not complete. Nothing was written.");
+                            }
+                            else
+                            {
+                                // This map turns the positional results back into source-text to
+                                // translation pairs. Null translations become empty strings.
+                                Dictionary<string, string> map = new Dictionary<string, string>(StringComparer.Ordinal);
+                                for (int i = 0; i < uniqueStrings.Count; i++)
+                                {
+                                    map[uniqueStrings[i] ?? string.Empty] = outcome.Translations[i] ?? string.Empty;
+                                }
+
+                                int changed = 0;
+                                int unchanged = 0;
+                                for (int i = 0; i < units.Count; i++)
+                                {
+                                    // Cancelling during this loop stops further writes, but cells
+                                    // already written keep their translations.
+                                    if (cts.IsCancellationRequested) break;
+                                    Translate2CellUnit unit = units[i];
+                                    // Apply progress continues from where string preparation left
+                                    // off. For example, 40 unique strings and unit i=4 set the bar
+                                    // to 45, capped at the maximum.
+                                    bar.Value = Math.Min(bar.Maximum, uniqueStrings.Count + i + 1);
+                                    status.Text = "Applying translated cell " + (i + 1).ToString() + " of " + units.Count + "...";
+                                    Thread.Sleep(1);
+                                    Application.DoEvents();
+                                    if (unit == null) continue;
+                                    // The lookup key has to be built exactly as it was at
+                                    // collection time, or the map misses and the loop throws.
+                                    string sourceTagged = Translate2BuildTranslationSource(unit.SourceTextWithSemanticTokens ?? unit.SourceText ?? string.Empty);
+                                    string translated;
+                                    if (!map.TryGetValue(sourceTagged, out translated))
+                                    {
+                                        // The throw skips the remaining units and lands in the
+                                        // catch below. Units applied before it stay written.
+                                        throw new InvalidOperationException("Translation result was not found for line " + unit.LineNumber.ToString(CultureInfo.InvariantCulture) + ".");
+                                    }
+
+                                    string sourceVisible = unit.SourceVisibleText ?? string.Empty;
+                                    string translatedVisible = Translate2StripTranslationMarkupOuterboxMarks(translated ?? string.Empty);
+                                    // Change detection compares visible text with the markup marks
+                                    // stripped. Equal text counts as already in the target
+                                    // language and is not written.
+                                    bool changedNow = !string.Equals(sourceVisible, translatedVisible, StringComparison.Ordinal);
+                                    // For units with inline formatting and no column formula, the
+                                    // live cell is used. If its rich text looks usable, the
+                                    // formatting is remembered and the comparison uses the cell's
+                                    // current visible text. A unit without a cell is forced to a
+                                    // no-op.
+                                    if (unit.HasInlineFormattingVariation && string.IsNullOrWhiteSpace(unit.ColumnFormula))
+                                    {
+                                        if (unit.Cell != null)
+                                        {
+                                            string recoveredFormatting = unit.Cell.Text2;
+                                            if (Translate2InlineFormattingLooksUsable(ref recoveredFormatting))
+                                            {
+                                                Translate2RememberLiveCellFormatting(unit.Cell);
+                                                unit.HasInlineFormattingVariation = true;
+                                                changedNow = !string.Equals(Translate2GetLiveVisibleCellText(unit.Cell), translatedVisible, StringComparison.Ordinal);
+                                            }
+                                        }
+                                        else
+                                        {
+                                            changedNow = false;
+                                            translatedVisible = sourceVisible ?? string.Empty;
+                                        }
+                                    }
+                                    if (changedNow)
+                                    {
+                                        changed++;
+                                        Translate2ApplyTranslationProtectingFormatting(unit, translatedVisible);
+                                    }
+                                    else
+                                    {
+                                        unchanged++;
+                                        Translate2Log("ApplyNoop", "line=" + unit.LineNumber.ToString(CultureInfo.InvariantCulture) + ", row=" + unit.StartOffset.ToString(CultureInfo.InvariantCulture) + ", len=" + unit.Length.ToString(CultureInfo.InvariantCulture) + ", textUnchanged=True, target=" + Translate2DescribeUnitTarget(unit) + ", reason=target text already matches translation");
+                                    }
+                                }
+
+                                Translate2Log("TranslateSummary", "Completed successfully. cellsTranslated=" + changed.ToString(CultureInfo.InvariantCulture) + ", alreadyInTargetLanguage=" + unchanged.ToString(CultureInfo.InvariantCulture) + ", cellsInspected=" + units.Count.ToString(CultureInfo.InvariantCulture));
+                                // The pane gets the translations, units and unique strings
+                                // together, so it can match each unit to its result by index.
+                                Translate2ShowFlaggedOutcomePane(new List<string>(outcome.Translations), units, uniqueStrings);
+                            }
+                        }
+                        catch (Exception ex)
+                        {
+                            // The message shows the inner exception when there is one, because the
+                            // outer message alone may not identify the cause.
+                            string extra = ex.InnerException != null ? " Inner: " + ex.InnerException.Message : string.Empty;
+                            Translate2Log("TranslateHostFailure", "Translation host/file-processing failure: " + ex.Message + extra + System.Environment.NewLine + ex.StackTrace);
+                            MessageBox.Show("Translation failed while preparing, sending, assembling, or applying the workbook text payload.\r\n\r\n" + ex.Message + extra + "\r\n\r\nCheck the Power Translate log for the exact failure point.", "CalraTor Translate Failed", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                            status.Text = "Translate Failed";
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        MessageBox.Show(ex.Message, "CalraTor Translate Failed", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    }
+                    finally
+                    {
+                        // This close runs on every path (success, failure or cancel), so
+                        // ShowDialog always returns. It also fires FormClosing, which cancels the
+                        // token.
+                        progress.Close();
+                    }
+                };
+
+                progress.ShowDialog();
+            }
+        }
+    }
+}

@@ -1,0 +1,19 @@
+using Extensibility;
+using System.Collections.Concurrent;
+
+namespace TeldaVex
+{
+    internal sealed partial class CalraTorTranslate2Pipeline
+    {
+        /// <summary>
+        /// Checks the range itself, then walks up to six Parent levels; a failing or null Parent
+        /// ends the walk. Returns null when no level exposes a non-null Hyperlinks.
+        /// </summary>
+        private object FindHyperlinksCollection(object range) { if (range == null) { return null; } object collection; if (TryGetHyperlinksCollection(range, out collection)) { return collection; } object value = range; for (int i = 0; i < 6; i++) { object obj = null; try { obj = ((dynamic)value).Parent; } catch { obj = null; } if (obj == null) { break; } object parentCollection; if (TryGetHyperlinksCollection(obj, out parentCollection)) { return parentCollection; } value = obj; } return null; }
+        /// <summary>
+        /// Late-bound lookup: any exception, such as a missing member, counts as no collection, so
+        /// callers never see a throw.
+        /// </summary>
+        private bool TryGetHyperlinksCollection(object target, out object collection) { collection = null; if (target == null) { return false; } try { collection = ((dynamic)target).Hyperlinks; return collection != null; } catch { collection = null; return false; } }
+    }
+}
