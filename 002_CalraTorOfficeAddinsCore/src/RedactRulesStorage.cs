@@ -3,13 +3,13 @@ using System.Security.Cryptography;
 using System.Text;
 using Microsoft.Win32;
 
-namespace RentaZa
+namespace CalraTor.OfficeAddins.Core
 {
     /// <summary>
     /// Persists one RedactSettings per Windows user as a single DPAPI-protected binary value under
     /// HKCU; the plaintext inside is the line-based format that SerializeStoragePayload writes.
     /// </summary>
-    internal static class RedactRulesStorage
+    public static class RedactRulesStorage
     {
         private const string RootKey = @"Software\CalraTor\Redact";
         private const string BlobValueName = "RulesEncV1";
@@ -38,7 +38,7 @@ namespace RentaZa
         /// An absent or empty blob is not an error: it returns true with default settings. On any
         /// failure outSettings still holds defaults.
         /// </summary>
-        internal static bool TryLoad(out RedactSettings outSettings, out string outErrorMessage)
+        public static bool TryLoad(out RedactSettings outSettings, out string outErrorMessage)
         {
             outSettings = new RedactSettings();
             outErrorMessage = string.Empty;
@@ -125,7 +125,7 @@ namespace RentaZa
             }
         }
 
-        internal static bool TryReset(out string outErrorMessage)
+        public static bool TryReset(out string outErrorMessage)
         {
             outErrorMessage = string.Empty;
 

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 
-namespace RentaZa
+namespace CalraTor.OfficeAddins.Core
 {
     /// <summary>
     /// Reads and writes the user-facing export file: one AUTO_REDACT_EMAIL line, then
