@@ -2,6 +2,7 @@ using System;
 using System.Drawing;
 using System.IO;
 using System.Text;
+using System.Threading;
 using System.Windows.Forms;
 
 namespace CalraTor.OfficeAddins.Core
@@ -17,6 +18,9 @@ namespace CalraTor.OfficeAddins.Core
 
         private readonly TableLayoutPanel _rows = new TableLayoutPanel();
         private readonly TextBox _serviceAddress = new TextBox { Name = "ServiceAddress" };
+        private readonly TextBox _account = new TextBox { Name = "Account" };
+        private readonly TextBox _password = new TextBox { Name = "Password", UseSystemPasswordChar = true };
+        private readonly Label _signInState = new Label { Name = "SignInState", AutoSize = true };
         private readonly TextBox _model = new TextBox { Name = "Model" };
         private readonly ComboBox _targetLanguage = CreateLanguageList();
         private readonly NumericUpDown _batchSize = new NumericUpDown { Name = "BatchSize", Minimum = 1, Maximum = 1000 };
@@ -45,6 +49,13 @@ namespace CalraTor.OfficeAddins.Core
 
             AddSection("Translation service");
             AddRow("Service address:", _serviceAddress);
+            AddRow("Account:", _account);
+            AddRow("Password:", _password);
+            FlowLayoutPanel signInButtons = new FlowLayoutPanel { AutoSize = true };
+            signInButtons.Controls.Add(CreateButton("Sign in", SignInButton_Click));
+            signInButtons.Controls.Add(CreateButton("Sign out", SignOutButton_Click));
+            signInButtons.Controls.Add(_signInState);
+            AddRow(null, signInButtons);
 
             AddSection("Translation");
             AddRow("Model:", _model);
@@ -85,7 +96,8 @@ namespace CalraTor.OfficeAddins.Core
         }
 
         /// <summary>
-        /// Save stores every value shown; Cancel or closing the window keeps the stored ones.
+        /// Save stores every value shown; Cancel or closing the window keeps the stored ones. Sign in
+        /// and Sign out take effect at once.
         /// </summary>
         public static void ShowEditor()
         {
@@ -214,6 +226,7 @@ namespace CalraTor.OfficeAddins.Core
         private void LoadSettings()
         {
             _serviceAddress.Text = OpenAISettingsStorage.GetServiceAddress();
+            ShowSignInState();
             _model.Text = OpenAISettingsStorage.GetModel();
             SelectLanguage(_targetLanguage, OpenAISettingsStorage.GetTargetLanguage());
             _batchSize.Value = Math.Max(_batchSize.Minimum, Math.Min(_batchSize.Maximum, OpenAISettingsStorage.GetBatchSize()));
@@ -230,6 +243,53 @@ namespace CalraTor.OfficeAddins.Core
             }
 
             ShowRedactSettings(redactSettings);
+        }
+
+        /// <summary>
+        /// Asks the service when a token is kept, so a session it no longer knows shows as signed
+        /// out (the editor opens for that too); a check that fails shows its reason.
+        /// </summary>
+        private void ShowSignInState()
+        {
+            try
+            {
+                OpenAIClient.SessionStatus status = OpenAIClient.GetSessionStatusAsync(CancellationToken.None).GetAwaiter().GetResult();
+                _signInState.Text = status.State == OpenAIClient.SessionState.SignedIn ? "Signed in." : "Not signed in.";
+            }
+            catch (Exception ex)
+            {
+                _signInState.Text = ex.Message;
+            }
+        }
+
+        /// <summary>
+        /// Signs in at the address in the field, which is stored first: the session belongs to that
+        /// service. The client's awaits do not need this thread, so blocking on them is safe.
+        /// </summary>
+        private void SignInButton_Click(object sender, EventArgs e)
+        {
+            OpenAISettingsStorage.SetServiceAddress(_serviceAddress.Text.Trim());
+            Cursor = Cursors.WaitCursor;
+            try
+            {
+                OpenAIClient.SignInAsync(_account.Text.Trim(), _password.Text, CancellationToken.None).GetAwaiter().GetResult();
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(this, ex.Message, "Sign in", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            }
+            finally
+            {
+                Cursor = Cursors.Default;
+            }
+
+            ShowSignInState();
+        }
+
+        private void SignOutButton_Click(object sender, EventArgs e)
+        {
+            OpenAISettingsStorage.SetSessionToken(null);
+            ShowSignInState();
         }
 
         private void ShowRedactSettings(RedactSettings settings)
