@@ -1,0 +1,32 @@
+// Stand-in for Microsoft Office itself: the document kinds OfficeHost opens. Each host stand-in registers its own
+// kind here, one line, with the JSON load and save of its in-memory application.
+using System;
+using System.Collections.Generic;
+
+namespace OfficeHost
+{
+    /// <summary>Load reads a document file into a new in-memory application; Save writes that application's document back to the file.</summary>
+    public sealed class DocumentKind
+    {
+        public DocumentKind(Func<string, object> load, Action<object, string> save)
+        {
+            Load = load;
+            Save = save;
+        }
+
+        public Func<string, object> Load { get; }
+
+        public Action<object, string> Save { get; }
+    }
+
+    public static class Documents
+    {
+        /// <summary>
+        /// Kind (as written on the command line) to its load and save, e.g.
+        /// <c>{ "excel", new DocumentKind(path => ..., (application, path) => ...) },</c>
+        /// </summary>
+        public static readonly Dictionary<string, DocumentKind> Kinds = new Dictionary<string, DocumentKind>(StringComparer.OrdinalIgnoreCase)
+        {
+        };
+    }
+}
