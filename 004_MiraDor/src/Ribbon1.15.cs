@@ -963,7 +963,7 @@ namespace MiraDor
             }
 
             const string startPrefix = "[[LINK:";
-            if (!source.StartsWith(startPrefix, index, StringComparison.Ordinal))
+            if (string.Compare(source, index, startPrefix, 0, startPrefix.Length, StringComparison.Ordinal) != 0)
             {
                 return false;
             }
@@ -994,7 +994,7 @@ namespace MiraDor
                 return false;
             }
 
-            if (!source.StartsWith(endMarker, index, StringComparison.Ordinal))
+            if (string.Compare(source, index, endMarker, 0, endMarker.Length, StringComparison.Ordinal) != 0)
             {
                 return false;
             }
@@ -1024,12 +1024,12 @@ namespace MiraDor
             }
 
             string prefix;
-            if (source.StartsWith("[[SUP:", index, StringComparison.Ordinal))
+            if (string.Compare(source, index, "[[SUP:", 0, 6, StringComparison.Ordinal) == 0)
             {
                 isSuperscript = true;
                 prefix = "[[SUP:";
             }
-            else if (source.StartsWith("[[SUB:", index, StringComparison.Ordinal))
+            else if (string.Compare(source, index, "[[SUB:", 0, 6, StringComparison.Ordinal) == 0)
             {
                 isSuperscript = false;
                 prefix = "[[SUB:";

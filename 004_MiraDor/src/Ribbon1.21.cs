@@ -371,12 +371,6 @@ namespace MiraDor
             RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
         private static readonly object Translate2LogSync = new object();
-        private static readonly object Translate2TargetLanguagePromptSync = new object();
-        /// <summary>
-        /// Document keys compare case-insensitively, so paths that differ only in case count as one
-        /// document.
-        /// </summary>
-        private static readonly HashSet<string> Translate2TargetLanguagePromptedDocuments = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         private static readonly ComFileLogger Translate2UiLogger = new ComFileLogger("DOCX");
 
         private sealed class IndexedBatchResult
@@ -389,54 +383,6 @@ namespace MiraDor
 
             internal int Index { get; }
             internal BatchResult Result { get; }
-        }
-
-        private sealed class BatchResult
-        {
-            /// <summary>
-            /// Updates is never null. The success path replaces null with an empty map, and skipped
-            /// or failed results keep the empty map from this constructor.
-            /// </summary>
-            private BatchResult()
-            {
-                Updates = new Dictionary<int, string>();
-            }
-
-            internal bool Success { get; private set; }
-            internal bool BestEffort { get; private set; }
-            internal bool Skipped { get; private set; }
-            internal string ErrorMessage { get; private set; }
-            internal Dictionary<int, string> Updates { get; private set; }
-
-            internal static BatchResult SuccessResult(Dictionary<int, string> updates, bool bestEffort)
-            {
-                return new BatchResult
-                {
-                    Success = true,
-                    BestEffort = bestEffort,
-                    Updates = updates ?? new Dictionary<int, string>()
-                };
-            }
-
-            internal static BatchResult SkippedResult()
-            {
-                return new BatchResult
-                {
-                    Skipped = true
-                };
-            }
-
-            /// <summary>
-            /// A failure result has Success and Skipped both false. Callers tell it apart by those
-            /// flags, not by ErrorMessage.
-            /// </summary>
-            internal static BatchResult FailureResult(string error)
-            {
-                return new BatchResult
-                {
-                    ErrorMessage = error
-                };
-            }
         }
 
         private sealed class Translate2CollectionResult

@@ -22,11 +22,11 @@ namespace MiraDor
             ProgressBar bar,
             Label status,
             List<string> batches,
-            ApiiClient client,
+            OpenAIClient client,
             string runtimePromptSuffix,
             string directionHeader,
             RedactSettings redactSettings,
-            ExtractResult result,
+            TextCollectionResult result,
             CancellationTokenSource cts)
         {
             try
@@ -64,7 +64,7 @@ namespace MiraDor
                         await semaphore.WaitAsync(cts.Token).ConfigureAwait(false);
                         try
                         {
-                            BatchResult batchResult = await TranslateBatchWithRetryAsync(
+                            BatchResult batchResult = await BatchTranslation.TranslateBatchWithRetryAsync(
                                 client,
                                 batchText,
                                 runtimePromptSuffix,

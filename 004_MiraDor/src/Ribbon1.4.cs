@@ -7,7 +7,6 @@ using System.Windows.Forms;
 using Microsoft.Office.Core;
 using Microsoft.Office.Interop.Word;
 using CalraTor.OfficeAddins.Core;
-using MiraDor.Properties;
 using Win32 = Microsoft.Win32;
 using SearchOption = System.IO.SearchOption;
 

@@ -27,11 +27,6 @@ namespace MiraDor
         private const int Translate2SourceRunPreviewLimit = 10;
         private const int Translate2SourceBackgroundSampleLimit = 16;
 
-        private static readonly double[] StandardFontSizes =
-        {
-            1, 2, 3, 4, 5, 6, 7, 8, 9, 10, 11, 12, 14, 16, 18, 20, 22, 24, 26, 28, 36, 48, 72, MaxStandardFontSize
-        };
-
         private static readonly object Translate2TargetLanguagePromptSync = new object();
         /// <summary>
         /// The set of confirmed documents is static and only ever grows, so the language prompt
@@ -41,7 +36,6 @@ namespace MiraDor
         /// </summary>
         private static readonly HashSet<string> Translate2TargetLanguagePromptedDocuments =
             new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        private static readonly ComFileLogger Translate2UiLogger = new ComFileLogger("ThisAddIn", "PowerBun");
 
         private static Office.TextRange2 GetTextRange2(object textFrame2)
         {
@@ -115,15 +109,16 @@ namespace MiraDor
             {
                 dynamic font = fontObject;
                 // The size is read through dynamic dispatch so that Word and Office font objects
-                // can share this path. A mixed selection can report no single usable size; that
-                // case, along with zero and negative sizes, is rejected and nothing is written.
+                // can share this path. Mixed Office text reports no single usable size (Word's mixed
+                // 9999999 is kept out by the Word walker, ScaleWordRangeFonts); that case, along with
+                // zero and negative sizes, is rejected and nothing is written.
                 if (!TryReadFontSize(font.Size, out double currentFontSize) || currentFontSize <= 0)
                 {
                     return false;
                 }
 
                 var scaledSize = GetScaledFontSize(currentFontSize, step);
-                // A size that cannot change (for example 1 pt going down) still counts as handled,
+                // A size that cannot change (for example 4 pt going down) still counts as handled,
                 // so the caller does not treat it as a failure. Skipping the write also avoids a
                 // needless change to the document.
                 if (Math.Abs(scaledSize - currentFontSize) < FontSizeTolerance)
@@ -210,7 +205,7 @@ namespace MiraDor
                 return currentFontSize;
             }
 
-            // At exactly 96 a downward step must use the table so that it reaches 72. An upward
+            // At exactly 96 a downward step must use the table so that it reaches 88. An upward
             // step must use the multiplier, because 96 is the last table entry and the table would
             // leave it unchanged.
             if (currentFontSize > MaxStandardFontSize ||
@@ -236,7 +231,7 @@ namespace MiraDor
                 .OrderBy(size => Math.Abs(size - currentFontSize))
                 .First();
             var currentIndex = Array.IndexOf(StandardFontSizes, currentStandardSize);
-            // The target index is clamped to the table bounds, so a step at 1 pt or at 96 pt going
+            // The target index is clamped to the table bounds, so a step at 4 pt or at 96 pt going
             // down stays in range.
             var targetIndex = Math.Max(0, Math.Min(StandardFontSizes.Length - 1, currentIndex + step));
 

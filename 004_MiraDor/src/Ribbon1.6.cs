@@ -7,6 +7,7 @@ using System.Globalization;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using CalraTor.OfficeAddins.Core;
 using Word = Microsoft.Office.Interop.Word;
 
 #endregion

@@ -27,6 +27,7 @@ namespace OfficeHost
         /// </summary>
         public static readonly Dictionary<string, DocumentKind> Kinds = new Dictionary<string, DocumentKind>(StringComparer.OrdinalIgnoreCase)
         {
+            { "word", new DocumentKind(StandIn.Word.WordJson.Load, StandIn.Word.WordJson.Save) },
         };
     }
 }

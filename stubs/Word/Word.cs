@@ -1,3 +1,5 @@
+// Stand-in for Microsoft Word's interop assembly: the Word types the add-in embedded as interop types, here
+// declared once (without TypeIdentifier) so the add-in and the host share them. Interop.cs declares the rest.
 namespace Microsoft.Office.Interop.Word
 {
     using System;
@@ -10,7 +12,7 @@ namespace Microsoft.Office.Interop.Word
     /// Shading percentages are stored in tenths of a percent: 0x7d is 125, i.e. 12.5%, and
     /// wdTextureSolid 0x3e8 is 1000, i.e. 100%. Negative values are line patterns, not densities.
     /// </summary>
-    [Guid("0213F5F4-E991-3060-A73F-79E85BA560C1"), TypeIdentifier("00020905-0000-0000-c000-000000000046", "Microsoft.Office.Interop.Word.WdTextureIndex")]
+    [Guid("0213F5F4-E991-3060-A73F-79E85BA560C1")]
     public enum WdTextureIndex
     {
         wdTexture10Percent = 100,
@@ -68,7 +70,7 @@ namespace Microsoft.Office.Interop.Word
         wdTextureVertical = -8
     }
 
-    [Guid("475FDD97-B63F-3209-8EB6-7250FE13BCDF"), TypeIdentifier("00020905-0000-0000-c000-000000000046", "Microsoft.Office.Interop.Word.WdSelectionType")]
+    [Guid("475FDD97-B63F-3209-8EB6-7250FE13BCDF")]
     public enum WdSelectionType
     {
         /// <summary>
@@ -90,7 +92,7 @@ namespace Microsoft.Office.Interop.Word
     /// An embedded interop type: the Guid and TypeIdentifier must match Word's, or casts from
     /// Word's COM objects to it fail.
     /// </summary>
-    [ComImport, Guid("0002095C-0000-0000-C000-000000000046"), TypeIdentifier]
+    [ComImport, Guid("0002095C-0000-0000-C000-000000000046")]
     public interface Words : IEnumerable
     {
         [DispId(2)]
