@@ -7,6 +7,7 @@ using System.Net;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
+using CalraTor.OfficeAddins.Core;
 
 namespace TeldaVex
 {

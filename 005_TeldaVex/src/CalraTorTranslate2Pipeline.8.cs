@@ -20,7 +20,7 @@ namespace TeldaVex
             {
                 // PowerPoint's Characters is 1-based while StartIndex is 0-based, so one is added;
                 // a span at index 0 of length 3 selects characters 1 through 3.
-                dynamic range = unit.Range.Characters(span.StartIndex + 1, span.Length);
+                dynamic range = unit.Range.get_Characters(span.StartIndex + 1, span.Length);
                 if (range == null)
                     return;
 

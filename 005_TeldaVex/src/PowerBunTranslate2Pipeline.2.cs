@@ -4,13 +4,12 @@ using System.Collections.Concurrent;
 using System.Globalization;
 using System.Linq;
 using Microsoft.Office.Interop.PowerPoint;
-using PowerBunOfficeAddins;
-using PowerBunOfficeAddins.Core.I18n;
+using CalraTor.OfficeAddins.Core;
 using PPTextFrame = Microsoft.Office.Interop.PowerPoint.TextFrame;
 
 namespace TeldaVex
 {
-    internal sealed partial class PowerBunTranslate2Pipeline
+    internal sealed partial class CalraTorTranslate2Pipeline
     {
         private int AppendChartSeriesDataLabelUnits(object series, IList<Translate2Unit> units, int lineNumber, string path)
         {
@@ -151,10 +150,10 @@ namespace TeldaVex
             {
             }
         }
-        internal PowerBunTranslate2Pipeline(Application application)
+        internal CalraTorTranslate2Pipeline(Application application)
         {
             _application = application;
-            _client = new PowerBunV2Client();
+            _client = new CalraTorV2Client();
             // Trace settings are read once here, so later changes apply only to a new pipeline.
             _selectionTraceEnabled = OpenAISettingsStorage.GetTranslate2SelectionTraceEnabled();
             _selectionTracePopupEnabled = OpenAISettingsStorage.GetTranslate2SelectionTracePopupEnabled();

@@ -8,7 +8,7 @@ using Microsoft.Office.Core;
 
 namespace TeldaVex
 {
-    internal sealed partial class PowerBunTranslate2Pipeline
+    internal sealed partial class CalraTorTranslate2Pipeline
     {
         private string ReadFontHighlightColorHex(dynamic font)
         {

@@ -8,7 +8,7 @@ using ComTypes = System.Runtime.InteropServices.ComTypes;
 
 namespace TeldaVex
 {
-    internal sealed partial class PowerBunTranslate2Pipeline
+    internal sealed partial class CalraTorTranslate2Pipeline
     {
         /// <summary>
         /// Restores one span's link on translated text. Each path that does not apply it adds
@@ -32,7 +32,7 @@ namespace TeldaVex
                     {
                         // Characters takes a 1-based start, so a zero-based StartIndex of 4 with
                         // Length 3 targets characters 5 to 7.
-                        targetRange = unit.SelectionTextRange.Characters(span.StartIndex + 1, span.Length);
+                        targetRange = unit.SelectionTextRange.get_Characters(span.StartIndex + 1, span.Length);
                     }
                     catch
                     {

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 namespace TeldaVex
 {
-    internal sealed partial class PowerBunTranslate2Pipeline
+    internal sealed partial class CalraTorTranslate2Pipeline
     {
         private int AppendChartTitleUnit(dynamic chart, IList<Translate2Unit> units, int lineNumber, string path)
         {

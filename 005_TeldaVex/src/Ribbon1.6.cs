@@ -6,7 +6,6 @@ using System.Linq;
 using System.Windows.Forms;
 using Extensibility;
 using System.Runtime.InteropServices.WindowsRuntime;
-using System.Windows.Forms;
 using Microsoft.Office.Core;
 using Microsoft.Office.Interop.PowerPoint;
 using OfficeCustomUI = Microsoft.Office.Core;

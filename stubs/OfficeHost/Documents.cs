@@ -27,6 +27,7 @@ namespace OfficeHost
         /// </summary>
         public static readonly Dictionary<string, DocumentKind> Kinds = new Dictionary<string, DocumentKind>(StringComparer.OrdinalIgnoreCase)
         {
+            { "powerpoint", new DocumentKind(StandIn.PowerPoint.PresentationFile.Load, (application, path) => StandIn.PowerPoint.PresentationFile.Save((StandIn.PowerPoint.PowerPointApplication)application, path)) },
         };
     }
 }
