@@ -44,7 +44,9 @@ namespace TeldaVex
                     Microsoft.Office.Core.TextRange2 paragraphRange = null;
                     try
                     {
-                        paragraphRange = textRange.get_Paragraphs(paragraphIndex, 1);
+                        // The paragraph mark stays outside the unit: pass 3 replaces the range's
+                        // text, which would otherwise join this paragraph to the next.
+                        paragraphRange = ExcludeParagraphMark(textRange.get_Paragraphs(paragraphIndex, 1));
                     }
                     catch
                     {

@@ -51,6 +51,12 @@ namespace TeldaVex
             }
         }
 
+        private static TextRange2 ExcludeParagraphMark(TextRange2 paragraph)
+        {
+            string text = ReadRangeTextSafe(paragraph);
+            return text.Length > 1 && text.EndsWith("\r", StringComparison.Ordinal) ? paragraph.get_Characters(1, text.Length - 1) : paragraph;
+        }
+
         /// <summary>
         /// Line and paragraph breaks become spaces: a pass 1 line must stay on one line, and the
         /// text is not trimmed, so the runs of a paragraph still join with their spaces.
