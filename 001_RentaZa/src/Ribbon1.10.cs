@@ -268,6 +268,39 @@ namespace RentaZa
         }
 
         /// <summary>
+        /// Collects the units of one scope, numbered from 1 without gaps or repeats because the
+        /// pipeline keys units by line number. Selection takes the selected objects when objects
+        /// are selected, else the selected cells or the active cell; Sheet takes the active
+        /// sheet's cells and objects; Document those of every worksheet.
+        /// </summary>
+        private List<Translate2CellUnit> Translate2CollectUnits(ExcelPrimaryInterop.Application application, TranslateScope scope)
+        {
+            List<Translate2CellUnit> units = new List<Translate2CellUnit>();
+            int lineNumber = 1;
+            if (scope == TranslateScope.Selection)
+            {
+                bool objectSelectionDetected;
+                if (!Translate2TryCollectSelectionObjectUnits(application, units, ref lineNumber, out objectSelectionDetected) && !objectSelectionDetected)
+                {
+                    Translate2CollectRangeCells(Translate2TryGetSelectionRange(application) ?? Translate2TryGetActiveCell(application), units, lineNumber);
+                }
+
+                return units;
+            }
+
+            IEnumerable<ExcelPrimaryInterop.Worksheet> worksheets = scope == TranslateScope.Sheet
+                ? new[] { Translate2TryGetActiveWorksheet(application) }
+                : application.ActiveWorkbook.Worksheets.OfType<ExcelPrimaryInterop.Worksheet>();
+            foreach (ExcelPrimaryInterop.Worksheet worksheet in worksheets)
+            {
+                lineNumber = Translate2CollectWorksheetCells(worksheet, units, lineNumber);
+                lineNumber = Translate2CollectWorksheetObjects(worksheet, units, lineNumber);
+            }
+
+            return units;
+        }
+
+        /// <summary>
         /// The lineNumber argument is the next number to assign. It is returned unchanged when
         /// there is no worksheet or when UsedRange cannot be read.
         /// </summary>

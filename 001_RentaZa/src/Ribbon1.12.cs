@@ -10,7 +10,6 @@ using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using System.Xml.XPath;
 using MessageBox = System.Windows.Forms.MessageBox;
-using VBIDE = Microsoft.Vbe.Interop;
 
 namespace RentaZa
 {

@@ -6,12 +6,10 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO.Compression;
 using System.Net.Http;
-using System.Net.Http.Handlers;
 using System.Net.NetworkInformation;
 using System.Security.Cryptography;
 using System.Text;
 using System.Windows.Forms;
-using Outlook = Microsoft.Office.Interop.Outlook;
 
 namespace RentaZa {
     public partial class Ribbon1 {

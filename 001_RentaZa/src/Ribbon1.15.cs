@@ -295,23 +295,66 @@ namespace RentaZa
 
             string decoratedText = builder.ToString();
             string hyperlinkUrl;
-            string candidateUrl;
-            if (Translate2TryGetWholeCellHyperlinkUrl(cell, out hyperlinkUrl, out candidateUrl))
+            string downgradeReason;
+            if (Translate2TryGetWholeCellHyperlinkUrl(cell, out hyperlinkUrl, out downgradeReason))
             {
                 // The link wraps the already-decorated text, so script tokens end up nested inside
                 // it. The URL sits between the prefix and the first "]]".
                 decoratedText = Translate2SemanticLinkPrefix + hyperlinkUrl + "]]" +
                                 decoratedText + Translate2SemanticLinkSuffix;
             }
-            else if (!string.IsNullOrWhiteSpace(candidateUrl))
+            else if (!string.IsNullOrWhiteSpace(downgradeReason))
             {
-                // A URL that does not cover the whole cell is not tokenized. It is only logged, so
-                // the link is lost from the translated text.
+                // A link that cannot be carried as one whole-cell link is not tokenized. It is
+                // only logged, so the link is lost from the translated text.
                 Translate2Log("Pass1",
-                    "hyperlink-downgrade " + Translate2DescribeCell(cell) + " " + candidateUrl);
+                    "hyperlink-downgrade " + Translate2DescribeCell(cell) + " " + downgradeReason);
             }
 
             return decoratedText;
+        }
+
+        /// <summary>
+        /// True when the cell carries exactly one hyperlink (Excel anchors a hyperlink to whole
+        /// cells). The url is Address plus "#" and SubAddress, or "#" and SubAddress alone, the
+        /// form Pass 3 splits again when it restores the link. Otherwise false, with the reason
+        /// for the log in downgradeReason, which stays null when the cell has no link.
+        /// </summary>
+        private static bool Translate2TryGetWholeCellHyperlinkUrl(
+            Microsoft.Office.Interop.Excel.Range cell,
+            out string url,
+            out string downgradeReason)
+        {
+            url = null;
+            downgradeReason = null;
+            try
+            {
+                Microsoft.Office.Interop.Excel.Hyperlinks hyperlinks = cell == null ? null : cell.Hyperlinks;
+                int count = hyperlinks == null ? 0 : hyperlinks.Count;
+                if (count != 1)
+                {
+                    downgradeReason = count > 1 ? "hyperlinks=" + count.ToString(CultureInfo.InvariantCulture) : null;
+                    return false;
+                }
+
+                Microsoft.Office.Interop.Excel.Hyperlink hyperlink = hyperlinks[1];
+                string address = hyperlink.Address ?? string.Empty;
+                string subAddress = hyperlink.SubAddress ?? string.Empty;
+                string target = subAddress.Length == 0 ? address : address + "#" + subAddress;
+                if (target.Length == 0)
+                {
+                    downgradeReason = "hyperlink-without-target";
+                    return false;
+                }
+
+                url = target;
+                return true;
+            }
+            catch (Exception ex)
+            {
+                downgradeReason = "hyperlink-read-failed " + ex.Message;
+                return false;
+            }
         }
 
         private static bool Translate2HasInlineFormattingVariation(

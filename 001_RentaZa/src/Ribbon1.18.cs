@@ -8,7 +8,6 @@ using System.Windows.Automation;
 using Excel = Microsoft.Office.Interop.Excel;
 using Microsoft.Office.Interop.Excel;
 using MSForms = System.Windows.Forms;
-using RentaZa.Properties;
 using System.CodeDom.Compiler;
 using System.Security.Cryptography;
 using CalraTor.OfficeAddins.Core;

@@ -9,7 +9,6 @@ using Microsoft.Win32;
 using WinForms = System.Windows.Forms;
 using Excel = Microsoft.Office.Interop.Excel;
 using Microsoft.Office.Interop.Excel;
-using Microsoft.Vbe.Interop;
 using Office = Microsoft.Office.Core;
 using Microsoft.Office.Core;
 
@@ -186,6 +185,35 @@ namespace RentaZa
         /// </summary>
         private static readonly HashSet<string> Translate2TargetLanguagePromptedWorkbooks = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         private static readonly ComFileLogger Translate2UiLogger = new ComFileLogger("XLSX");
+
+        private enum TranslateScope
+        {
+            Selection,
+            Sheet,
+            Document
+        }
+
+        private enum GlobalFontScaleScope
+        {
+            Sheet,
+            Document
+        }
+
+        private enum Translate2PromptChoice
+        {
+            CellOrSelectedText,
+            Cell,
+            Sheet,
+            Document,
+            SelectedTextInsideCell
+        }
+
+        private enum Translate2SemanticCharType
+        {
+            None,
+            Superscript,
+            Subscript
+        }
 
         private sealed class Translate2CellUnit
         {

@@ -10,6 +10,7 @@ using System.Windows.Automation;
 using System.Windows.Forms;
 using Microsoft.Office.Core;
 using CalraTor.OfficeAddins.Core;
+using Microsoft.Office.Tools.Ribbon;
 
 namespace RentaZa
 {
@@ -763,6 +764,120 @@ namespace RentaZa
 
                     ScaleCellFonts(cell, step);
                 }
+            }
+        }
+
+        /// <summary>
+        /// Scales the cell's font in one go. When its characters differ in size the font as a
+        /// whole has no size, so each character of the cell's text is scaled on its own.
+        /// </summary>
+        private void ScaleCellFonts(Microsoft.Office.Interop.Excel.Range cell, int step)
+        {
+            if (TryScaleDynamicFont(GetDynamicFont(cell), step))
+            {
+                return;
+            }
+
+            string text = Convert.ToString(cell.Value2, CultureInfo.InvariantCulture) ?? string.Empty;
+            for (int characterIndex = 1; characterIndex <= text.Length; characterIndex++)
+            {
+                try
+                {
+                    TryScaleDynamicFont(cell.Characters[characterIndex, 1].Font, step);
+                }
+                catch
+                {
+                }
+            }
+        }
+
+        /// <summary>
+        /// Scales the text of every shape on the sheet: text boxes, SmartArt, charts and the
+        /// shapes inside groups. A sheet whose Shapes cannot be read has nothing to scale.
+        /// </summary>
+        private void ScaleWorksheetObjectFonts(Microsoft.Office.Interop.Excel.Worksheet worksheet, int step)
+        {
+            Microsoft.Office.Interop.Excel.Shapes shapes;
+            try
+            {
+                shapes = worksheet.Shapes;
+            }
+            catch
+            {
+                return;
+            }
+
+            for (int i = 1; i <= SafeToInt(shapes.Count); i++)
+            {
+                ScaleShapeFonts(shapes.Item(i), step, "Sheet." + worksheet.Name + ".Shape[" + i.ToString(CultureInfo.InvariantCulture) + "]");
+            }
+        }
+
+        /// <summary>
+        /// Each kind of content has its own try, so a shape without a text frame still has its
+        /// SmartArt, chart or group items scaled.
+        /// </summary>
+        private void ScaleShapeFonts(Microsoft.Office.Interop.Excel.Shape shape, int step, string path)
+        {
+            if (shape == null)
+            {
+                return;
+            }
+
+            try
+            {
+                if (shape.TextFrame2 != null && shape.TextFrame2.TextRange != null)
+                {
+                    ScaleTextRange2Fonts(shape.TextFrame2.TextRange, step);
+                }
+            }
+            catch
+            {
+            }
+
+            try
+            {
+                if (shape.HasSmartArt == MsoTriState.msoTrue && shape.SmartArt != null)
+                {
+                    foreach (SmartArtNode node in shape.SmartArt.AllNodes)
+                    {
+                        if (node != null && node.TextFrame2 != null && node.TextFrame2.TextRange != null)
+                        {
+                            ScaleTextRange2Fonts(node.TextFrame2.TextRange, step);
+                        }
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                Translate2UiLogger.Warning("SmartArt scaling skipped (" + (path ?? "Shape") + "): " + ex.Message);
+            }
+
+            try
+            {
+                if (shape.HasChart == MsoTriState.msoTrue && shape.Chart != null)
+                {
+                    ScaleDynamicChartFonts(shape.Chart, step);
+                }
+            }
+            catch (Exception ex)
+            {
+                Translate2UiLogger.Warning("Chart scaling skipped (" + (path ?? "Shape") + "): " + ex.Message);
+            }
+
+            try
+            {
+                if (shape.Type == MsoShapeType.msoGroup && shape.GroupItems != null)
+                {
+                    for (int i = 1; i <= SafeToInt(shape.GroupItems.Count); i++)
+                    {
+                        ScaleShapeFonts(shape.GroupItems.Item(i), step, (path ?? "Shape") + ".Group[" + i.ToString(CultureInfo.InvariantCulture) + "]");
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                Translate2UiLogger.Warning("Grouped shape scaling skipped (" + (path ?? "Shape") + "): " + ex.Message);
             }
         }
     }

@@ -9,6 +9,78 @@ namespace RentaZa
     {
         #region Заступы
 
+        private void ScaleTextRange2Fonts(TextRange2 textRange, int step)
+        {
+            if (textRange == null)
+            {
+                return;
+            }
+
+            if (TryScaleDynamicFont(GetDynamicFont(textRange), step))
+            {
+                return;
+            }
+
+            if (ScaleTextRange2Paragraphs(textRange, step))
+            {
+                return;
+            }
+
+            if (ScaleTextRange2Runs(textRange, step))
+            {
+                return;
+            }
+
+            ScaleTextRange2Characters(textRange, step);
+        }
+
+        private bool ScaleTextRange2Paragraphs(TextRange2 textRange, int step)
+        {
+            int paragraphCount;
+            try
+            {
+                dynamic dynamicRange = textRange;
+                paragraphCount = SafeToInt(dynamicRange.Paragraphs != null ? dynamicRange.Paragraphs.Count : 0);
+            }
+            catch
+            {
+                paragraphCount = 0;
+            }
+
+            if (paragraphCount <= 0)
+            {
+                return false;
+            }
+
+            bool scaledAnyParagraph = false;
+            for (int i = 1; i <= paragraphCount; i++)
+            {
+                TextRange2 paragraph = null;
+                try
+                {
+                    dynamic dynamicRange = textRange;
+                    paragraph = (TextRange2)dynamicRange.Paragraphs[i, 1];
+                }
+                catch
+                {
+                    paragraph = null;
+                }
+
+                if (paragraph == null)
+                {
+                    continue;
+                }
+
+                scaledAnyParagraph = true;
+                if (!TryScaleDynamicFont(GetDynamicFont(paragraph), step) && !ScaleTextRange2Runs(paragraph, step))
+                {
+                    ScaleTextRange2Characters(paragraph, step);
+                }
+            }
+
+            return scaledAnyParagraph;
+        }
+
         private bool ScaleTextRange2Runs(Microsoft.Office.Core.TextRange2 textRange, int step)
         {
 

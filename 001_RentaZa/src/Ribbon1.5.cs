@@ -2,22 +2,7 @@ using Microsoft.Office.Core;
 using Microsoft.Office.Tools.Ribbon;
 using Microsoft.Win32;
 using CalraTor.OfficeAddins.Core;
-using CalraTor.OfficeAddins.Core.Auth;
-using CalraTor.OfficeAddins.Core.Integration;
-using CalraTor.OfficeAddins.Core.Integration.Excel;
-using CalraTor.OfficeAddins.Core.Logging;
-using CalraTor.OfficeAddins.Core.Models;
-using CalraTor.OfficeAddins.Core.TestHarness;
-using CalraTor.OfficeAddins.Core.Ui;
-using CalraTor.OfficeAddins.Core.Ungrouping;
-using CalraTor.OfficeAddins.Core.UserIdentity;
 using System.Windows.Forms;
-using XA = CalraTor.OfficeAddins.Core.Excel.ExcelAutomation;
-using SE = CalraTor.OfficeAddins.Core.Shared.ShellExecution;
-using ES = CalraTor.OfficeAddins.Core.Excel.ExcelStyles;
-using XU = CalraTor.OfficeAddins.Core.Excel.ExcelUngroup;
-using XM = CalraTor.OfficeAddins.Core.Excel.ExcelMacros;
-using RibbonBase = CalraTor.OfficeAddins.Core.RibbonBase;
 
 namespace RentaZa
 {

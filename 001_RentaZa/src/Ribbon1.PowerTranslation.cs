@@ -6,6 +6,7 @@ namespace RentaZa
     using System.Text;
     using System.Windows.Automation;
     using System.Windows.Automation.Text;
+    using CalraTor.OfficeAddins.Core;
 
     public partial class Ribbon1
     {

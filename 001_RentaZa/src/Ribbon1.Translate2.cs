@@ -6,6 +6,8 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using OIExcel = Microsoft.Office.Interop.Excel;
+using CalraTor.OfficeAddins.Core;
+using static CalraTor.OfficeAddins.Core.SheenProgressBar;
 
 namespace RentaZa
 {
@@ -184,7 +186,7 @@ namespace RentaZa
 
         /// <summary>
         /// Runs the whole translate pass inside a modal progress dialog. Nothing is written unless
-        /// every unique string comes back translated. Closing the dialog, by any route, requests
+        /// every line comes back translated. Closing the dialog, by any route, requests
         /// cancellation.
         /// </summary>
         private void RunTranslation2WithProgressDialog(CalraTorV2Client client, List<Translate2CellUnit> units, string sourceLanguage, string targetLanguage, string domain, string tone, int batchSize)
@@ -263,160 +265,30 @@ namespace RentaZa
                 progress.Controls.Add(cancel);
                 progress.Controls.Add(topPanel);
 
-                // The work runs in Shown so the dialog is already visible. It runs on the UI
-                // thread, so the loops pump messages with DoEvents to keep the Cancel button and
-                // the status text responsive.
-                progress.Shown += delegate (object sender, EventArgs e)
+                // The work runs in Shown so the dialog is already visible. The pipeline resumes on
+                // this UI thread after each service call, so its progress reports and the Pass 3
+                // writes into the workbook happen here while Cancel stays responsive.
+                progress.Shown += async delegate (object sender, EventArgs e)
                 {
                     try
                     {
-                        // Ordinal comparison merges only exactly identical strings, so each
-                        // distinct text is sent once however many cells share it. Blank or
-                        // whitespace-only texts are never sent.
-                        HashSet<string> uniqueSet = new HashSet<string>(StringComparer.Ordinal);
-                        for (int i = 0; i < units.Count; i++)
+                        IProgress<Translate2ProgressUpdate> reporter = new Progress<Translate2ProgressUpdate>(update =>
                         {
-                            if (units[i] == null) continue;
-                            string text = Translate2BuildTranslationSource(units[i].SourceTextWithSemanticTokens ?? units[i].SourceText ?? string.Empty);
-                            if (!string.IsNullOrWhiteSpace(text)) uniqueSet.Add(text);
-                            bar.Value = Math.Min(bar.Maximum, i + 1);
-                            status.Text = "Preparing chunks for cell " + (i + 1).ToString() + " of " + units.Count + "...";
-                            Thread.Sleep(1);
-                            Application.DoEvents();
-                        }
-                        Translate2Log("CollectStatus", "Prepared text payload for " + uniqueSet.Count + " unique strings.");
-
-                        // This list fixes the order. Translation i belongs to uniqueStrings[i],
-                        // and the map below relies on that pairing.
-                        List<string> uniqueStrings = new List<string>(uniqueSet);
-                        status.Text = "Requesting translations...";
-                        string fill = uniqueStrings.Count + " of " + uniqueStrings.Count + " string(s)";
-                        bar.SetState(SheenState.Loading, 1.0f, fill);
-                        int current = 1;
-                        int throttleDelayMs = Translate2GetCloudThrottleDelayMs(uniqueStrings.Count);
-                        int requestTimeoutMs = Translate2GetCloudRequestTimeoutMs();
-                        int batchMaxAttempts = Translate2GetCloudBatchMaxAttempts();
-                        int batches = Translate2GetEffectiveBatchCount(uniqueStrings.Count, batchSize);
-                        Translate2Log("CloudTiming", "strings=" + uniqueStrings.Count.ToString(CultureInfo.InvariantCulture) + ", page=" + batchSize.ToString(CultureInfo.InvariantCulture) + ", pages=" + batches.ToString(CultureInfo.InvariantCulture) + ", squeeze=fixed-" + Translate2CloudSqueezeBatchSize.ToString(CultureInfo.InvariantCulture) + ", squeezedPayloads=" + Translate2EffectiveBatchSizeForLog(uniqueStrings.Count, batchSize) + ", throttleMs=" + throttleDelayMs.ToString(CultureInfo.InvariantCulture) + ", requestTimeoutMs=" + requestTimeoutMs.ToString(CultureInfo.InvariantCulture) + ", maxAttempts=" + batchMaxAttempts.ToString(CultureInfo.InvariantCulture) + ", route=v4-cloud");
-                        status.Text = "Requesting translations through " + CalraTorScriptConfig.PowerTranslateBatchModePath + "...";
+                            // A report posted while the dialog was closing finds the bar gone.
+                            if (bar.IsDisposed) return;
+                            bar.Maximum = Math.Max(1, update.TotalSteps);
+                            bar.Value = Math.Min(bar.Maximum, Math.Max(0, update.CompletedSteps));
+                            status.Text = update.StatusText;
+                        });
                         try
                         {
-                            var cloudCheckoutRequest = Translate2BuildCloudRequest(uniqueStrings);
-                            // The async call runs on the thread pool and the UI thread blocks on
-                            // GetResult until it finishes. The callback ignores updates once
-                            // cancellation is requested.
-                            Translate2CloudOutcome outcome = Task.Run(async () =>
-                                await TranslateUniqueStringsWithProgressAsync(client, uniqueStrings, sourceLanguage, targetLanguage, domain, tone, batchSize, cloudCheckoutRequest, cts, (done, total) =>
+                            await ExecuteTranslate2PipelineAsync(client, units, sourceLanguage, targetLanguage, domain, tone, batchSize, reporter, cts.Token).ConfigureAwait(true);
+                            Translate2Log("TranslateSummary", "Completed successfully. cellsInspected=" + units.Count.ToString(CultureInfo.InvariantCulture));
+                        }
+                        catch (OperationCanceledException)
                         {
-                            if (cts.IsCancellationRequested) return;
-                            if (current < 0) current = 0;
-                            if (total < 1) total = 1;
-                            int displayedBatches = Translate2GetEffectiveBatchCount(total, batchSize);
-                            // The page is the 1-based index of the done count in squeeze-sized
-                            // groups, capped at the page count. For example, if the squeeze size
-                            // were 10, done=25 would give ((25-1)/10)+1 = page 3.
-                            int displayedBatch = done <= 0
-                                ? 1
-                                : Math.Min(displayedBatches, Math.Max(1, ((done - 1) / Math.Max(1, Translate2CloudSqueezeBatchSize)) + 1));
-                            status.Text = "Requested " + done + " of " + total + " unique string(s) through " + CalraTorScriptConfig.PowerTranslateBatchModePath + ". Page " + displayedBatch + " of " + displayedBatches + ".";
-                        }), cts.Token).GetAwaiter().GetResult();
-
-                            // Cancellation is checked before the results, so a cancelled run
-                            // writes nothing even if translations did arrive.
-                            if (outcome.UserCancelled || cts.IsCancellationRequested)
-                            {
-                                status.Text = "Translation cancelled.";
-                                Translate2Log("TranslateSummary", "Translation cancelled. Nothing was written.");
-                            }
-                            else if (outcome.Translations == null || outcome.Translations.Count < uniqueStrings.Count)
-                            {
-                                MessageBox.Show("Translation did not complete. Nothing was written.", "CalraTor Translate Failed", MessageBoxButtons.OK, MessageBoxIcon.Error);
-                                status.Text = "Translation failed.";
-                                Translate2Log("TranslateSummary", "Translation did not complete. Nothing was written.");
-                            }
-                            else
-                            {
-                                // This map turns the positional results back into source-text to
-                                // translation pairs. Null translations become empty strings.
-                                Dictionary<string, string> map = new Dictionary<string, string>(StringComparer.Ordinal);
-                                for (int i = 0; i < uniqueStrings.Count; i++)
-                                {
-                                    map[uniqueStrings[i] ?? string.Empty] = outcome.Translations[i] ?? string.Empty;
-                                }
-
-                                int changed = 0;
-                                int unchanged = 0;
-                                for (int i = 0; i < units.Count; i++)
-                                {
-                                    // Cancelling during this loop stops further writes, but cells
-                                    // already written keep their translations.
-                                    if (cts.IsCancellationRequested) break;
-                                    Translate2CellUnit unit = units[i];
-                                    // Apply progress continues from where string preparation left
-                                    // off. For example, 40 unique strings and unit i=4 set the bar
-                                    // to 45, capped at the maximum.
-                                    bar.Value = Math.Min(bar.Maximum, uniqueStrings.Count + i + 1);
-                                    status.Text = "Applying translated cell " + (i + 1).ToString() + " of " + units.Count + "...";
-                                    Thread.Sleep(1);
-                                    Application.DoEvents();
-                                    if (unit == null) continue;
-                                    // The lookup key has to be built exactly as it was at
-                                    // collection time, or the map misses and the loop throws.
-                                    string sourceTagged = Translate2BuildTranslationSource(unit.SourceTextWithSemanticTokens ?? unit.SourceText ?? string.Empty);
-                                    string translated;
-                                    if (!map.TryGetValue(sourceTagged, out translated))
-                                    {
-                                        // The throw skips the remaining units and lands in the
-                                        // catch below. Units applied before it stay written.
-                                        throw new InvalidOperationException("Translation result was not found for line " + unit.LineNumber.ToString(CultureInfo.InvariantCulture) + ".");
-                                    }
-
-                                    string sourceVisible = unit.SourceVisibleText ?? string.Empty;
-                                    string translatedVisible = Translate2StripTranslationMarkupOuterboxMarks(translated ?? string.Empty);
-                                    // Change detection compares visible text with the markup marks
-                                    // stripped. Equal text counts as already in the target
-                                    // language and is not written.
-                                    bool changedNow = !string.Equals(sourceVisible, translatedVisible, StringComparison.Ordinal);
-                                    // For units with inline formatting and no column formula, the
-                                    // live cell is used. If its rich text looks usable, the
-                                    // formatting is remembered and the comparison uses the cell's
-                                    // current visible text. A unit without a cell is forced to a
-                                    // no-op.
-                                    if (unit.HasInlineFormattingVariation && string.IsNullOrWhiteSpace(unit.ColumnFormula))
-                                    {
-                                        if (unit.Cell != null)
-                                        {
-                                            string recoveredFormatting = unit.Cell.Text2;
-                                            if (Translate2InlineFormattingLooksUsable(ref recoveredFormatting))
-                                            {
-                                                Translate2RememberLiveCellFormatting(unit.Cell);
-                                                unit.HasInlineFormattingVariation = true;
-                                                changedNow = !string.Equals(Translate2GetLiveVisibleCellText(unit.Cell), translatedVisible, StringComparison.Ordinal);
-                                            }
-                                        }
-                                        else
-                                        {
-                                            changedNow = false;
-                                            translatedVisible = sourceVisible ?? string.Empty;
-                                        }
-                                    }
-                                    if (changedNow)
-                                    {
-                                        changed++;
-                                        Translate2ApplyTranslationProtectingFormatting(unit, translatedVisible);
-                                    }
-                                    else
-                                    {
-                                        unchanged++;
-                                        Translate2Log("ApplyNoop", "line=" + unit.LineNumber.ToString(CultureInfo.InvariantCulture) + ", row=" + unit.StartOffset.ToString(CultureInfo.InvariantCulture) + ", len=" + unit.Length.ToString(CultureInfo.InvariantCulture) + ", textUnchanged=True, target=" + Translate2DescribeUnitTarget(unit) + ", reason=target text already matches translation");
-                                    }
-                                }
-
-                                Translate2Log("TranslateSummary", "Completed successfully. cellsTranslated=" + changed.ToString(CultureInfo.InvariantCulture) + ", alreadyInTargetLanguage=" + unchanged.ToString(CultureInfo.InvariantCulture) + ", cellsInspected=" + units.Count.ToString(CultureInfo.InvariantCulture));
-                                // The pane gets the translations, units and unique strings
-                                // together, so it can match each unit to its result by index.
-                                Translate2ShowFlaggedOutcomePane(new List<string>(outcome.Translations), units, uniqueStrings);
-                            }
+                            status.Text = "Translation cancelled.";
+                            Translate2Log("TranslateSummary", "Translation cancelled.");
                         }
                         catch (Exception ex)
                         {

@@ -17,37 +17,6 @@ namespace RentaZa
             Hyperlink
         }
 
-        private sealed class Translate2SemanticOp
-        {
-            public Translate2SemanticOpKind Kind;
-            public int StartIndex;
-            public int Length;
-            public string Url;
-
-            public Translate2SemanticOp Clone()
-            {
-                return new Translate2SemanticOp
-                {
-                    Kind = Kind,
-                    StartIndex = StartIndex,
-                    Length = Length,
-                    Url = Url
-                };
-            }
-        }
-
-        private sealed class Translate2OpenLink
-        {
-            public string Url;
-            public int StartIndex;
-        }
-
-        private sealed class Translate2SemanticParseResult
-        {
-            public string VisiblePlainText;
-            public List<Translate2SemanticOp> SemanticOps;
-            public int[] TokenizedIndexToFinalIndex;
-        }
 
         /// <summary>
         /// Parses the semantic markers into plain visible text plus superscript, subscript and

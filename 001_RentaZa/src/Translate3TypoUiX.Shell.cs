@@ -298,7 +298,7 @@ namespace RentaZa
                 {
                     // A paragraph that cannot be fetched is skipped. Its index still counts, so
                     // later paragraph paths stay aligned.
-                    paragraph = textRange[i, 1];
+                    paragraph = textRange.get_Paragraphs(i, 1);
                 }
                 catch
                 {

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Text;
 using Microsoft.Office.Core;
 using Microsoft.Office.Interop.Excel;
+using CalraTor.OfficeAddins.Core;
 using Shape = Microsoft.Office.Interop.Excel.Shape;
 
 namespace RentaZa
@@ -92,6 +93,32 @@ namespace RentaZa
         internal TextCollectionResult CollectSelection(Range selectionRange)
         {
             return CollectSelection(selectionRange, false);
+        }
+
+        internal TextCollectionResult CollectSelection(Range selectionRange, bool preserveBreakTokens)
+        {
+            if (selectionRange == null)
+            {
+                return new TextCollectionResult
+                {
+                    Output = "No cells are selected.",
+                    Lines = new List<TextLine>()
+                };
+            }
+
+            var buffer = new StringBuilder();
+            var lines = new List<TextLine>();
+            CollectRangeCells(selectionRange, buffer, lines, 1, preserveBreakTokens);
+            if (buffer.Length == 0)
+            {
+                buffer.Append("(no text found)");
+            }
+
+            return new TextCollectionResult
+            {
+                Output = buffer.ToString(),
+                Lines = lines
+            };
         }
 
         private int CollectWorksheetInternal(Worksheet worksheet, StringBuilder buffer, ICollection<TextLine> lines, int lineNumber, bool preserveBreakTokens)
@@ -459,14 +486,14 @@ namespace RentaZa
         {
             // The -1, -1 arguments request the full set, whose Count bounds the loop. Each item is
             // then taken by index with a length of 1, so every paragraph becomes its own line.
-            var paragraphs = textRange?[-1, -1];
+            var paragraphs = textRange?.get_Paragraphs(-1, -1);
             var paragraphCount = ToInt(paragraphs?.Count);
             for (var index = 1; index <= paragraphCount; index++)
             {
                 TextRange2 paragraph;
                 try
                 {
-                    paragraph = textRange[index, 1];
+                    paragraph = textRange.get_Paragraphs(index, 1);
                 }
                 catch
                 {

@@ -27,6 +27,7 @@ namespace OfficeHost
         /// </summary>
         public static readonly Dictionary<string, DocumentKind> Kinds = new Dictionary<string, DocumentKind>(StringComparer.OrdinalIgnoreCase)
         {
+            { "excel", new DocumentKind(StandIn.Excel.WorkbookFile.Load, (application, path) => StandIn.Excel.WorkbookFile.Save((StandIn.Excel.ExcelApplication)application, path)) },
         };
     }
 }
