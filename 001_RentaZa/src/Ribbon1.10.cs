@@ -57,7 +57,7 @@ namespace RentaZa
                 Translate2LineBatch batch = batches[batchIndex];
                 progress.Report(new Translate2ProgressUpdate("Translating content... Batch " + (batchIndex + 1).ToString(CultureInfo.InvariantCulture) + " of " + batches.Count.ToString(CultureInfo.InvariantCulture), completedSteps, totalSteps));
                 Translate2LogVerbose("Pass1.Request", "runId=" + runId + ", batchIndex=" + (batchIndex + 1).ToString(CultureInfo.InvariantCulture) + ", lineNumbers=" + string.Join(",", batch.LineNumbers.Select(n => n.ToString(CultureInfo.InvariantCulture))) + ", lineBlock=" + Translate2TruncateForPayload(batch.LineBlock));
-                string rawResult = await client.TranslatePass1Async(sourceLanguage, targetLanguage, batch.LineBlock, domain, tone, translationJobId, cancellationToken).ConfigureAwait(false);
+                string rawResult = await client.TranslatePass1Async(sourceLanguage, targetLanguage, batch.LineBlock, domain, tone, translationJobId, cancellationToken).ConfigureAwait(true);
                 Translate2LogVerbose("Pass1.Response", "runId=" + runId + ", batchIndex=" + (batchIndex + 1).ToString(CultureInfo.InvariantCulture) + ", rawLineBlock=" + Translate2TruncateForPayload(rawResult));
                 Dictionary<int, string> parsed = Translate2ParseBracketedLineBlock(rawResult);
                 diagnostics.Pass1ReturnedLines += parsed.Count;
@@ -161,10 +161,10 @@ namespace RentaZa
                     cancellationToken.ThrowIfCancellationRequested();
                     // WhenAny returns the first finished task without observing its exception. The
                     // await below rethrows any failure from that call and ends the run.
-                    Task<Translate2Pass2CallResult> completedTask = await Task.WhenAny(inFlight).ConfigureAwait(false);
+                    Task<Translate2Pass2CallResult> completedTask = await Task.WhenAny(inFlight).ConfigureAwait(true);
                     inFlight.Remove(completedTask);
 
-                    Translate2Pass2CallResult result = await completedTask.ConfigureAwait(false);
+                    Translate2Pass2CallResult result = await completedTask.ConfigureAwait(true);
                     diagnostics.Pass2LatencyTotalMs += result.LatencyMs;
                     Translate2CellUnit unit = result.WorkItem.Unit;
                     Translate2LogVerbose("Pass2.Response", "runId=" + runId + ", line=" + unit.LineNumber.ToString(CultureInfo.InvariantCulture) + ", target=" + Translate2DescribeUnitTarget(unit) + ", latencyMs=" + result.LatencyMs.ToString(CultureInfo.InvariantCulture) + ", formattedHtml=" + Translate2TruncateForPayload(result.FormattedTranslatedHtml));

@@ -21,10 +21,24 @@ namespace CalraTor.OfficeAddins.Tests.Support
         }
 
         /// <summary>
+        /// As Run, but the forms that closesItself picks (a progress window) take no answer; such a
+        /// form fails the test only if it is still open at the time limit.
+        /// </summary>
+        public static void Run(Func<Form, bool> closesItself, Action action, params Action<Form>[] answers)
+        {
+            Run(DefaultTimeLimit, closesItself, action, answers);
+        }
+
+        public static void Run(TimeSpan timeLimit, Action action, params Action<Form>[] answers)
+        {
+            Run(timeLimit, form => false, action, answers);
+        }
+
+        /// <summary>
         /// Fails when a form appears with no answer left, when an answer throws, when forms are still
         /// open at the time limit, or when fewer forms appeared than answers were given.
         /// </summary>
-        public static void Run(TimeSpan timeLimit, Action action, params Action<Form>[] answers)
+        private static void Run(TimeSpan timeLimit, Func<Form, bool> closesItself, Action action, params Action<Form>[] answers)
         {
             var before = new HashSet<Form>(Application.OpenForms.Cast<Form>());
             var seen = new HashSet<Form>(before);
@@ -53,7 +67,7 @@ namespace CalraTor.OfficeAddins.Tests.Support
                             continue;
                         }
 
-                        if (!seen.Add(form))
+                        if (closesItself(form) || !seen.Add(form))
                         {
                             continue;
                         }
