@@ -7,6 +7,7 @@ using System.Net;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
+using CalraTor.OfficeAddins.Core;
 
 namespace TeldaVex
 {
@@ -43,7 +44,9 @@ namespace TeldaVex
                     Microsoft.Office.Core.TextRange2 paragraphRange = null;
                     try
                     {
-                        paragraphRange = textRange.get_Paragraphs(paragraphIndex, 1);
+                        // The paragraph mark stays outside the unit: pass 3 replaces the range's
+                        // text, which would otherwise join this paragraph to the next.
+                        paragraphRange = ExcludeParagraphMark(textRange.get_Paragraphs(paragraphIndex, 1));
                     }
                     catch
                     {
