@@ -27,7 +27,9 @@ namespace OfficeHost
         /// </summary>
         public static readonly Dictionary<string, DocumentKind> Kinds = new Dictionary<string, DocumentKind>(StringComparer.OrdinalIgnoreCase)
         {
+            { "excel", new DocumentKind(StandIn.Excel.WorkbookFile.Load, (application, path) => StandIn.Excel.WorkbookFile.Save((StandIn.Excel.ExcelApplication)application, path)) },
             { "word", new DocumentKind(StandIn.Word.WordJson.Load, StandIn.Word.WordJson.Save) },
+            { "powerpoint", new DocumentKind(StandIn.PowerPoint.PresentationFile.Load, (application, path) => StandIn.PowerPoint.PresentationFile.Save((StandIn.PowerPoint.PowerPointApplication)application, path)) },
         };
     }
 }
