@@ -143,7 +143,10 @@ namespace StandIn.Word
                 story.Append(Text(run), last);
             }
 
-            // The paragraph mark looks like the paragraph's last character.
+            // The paragraph mark looks like the paragraph's last character, but is never part of a hyperlink.
+            last = last.Clone();
+            last.Link = null;
+            last.LinkSubAddress = null;
             story.Append(end, last);
             foreach (IDictionary<string, object> shape in List(paragraph, "shapes"))
             {
