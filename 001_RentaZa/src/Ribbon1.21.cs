@@ -127,44 +127,6 @@ namespace RentaZa
             internal BatchResult Result { get; }
         }
 
-        private sealed class BatchResult
-        {
-            /// <summary>
-            /// Updates starts as an empty dictionary so skipped and failed results can be read
-            /// without a null check.
-            /// </summary>
-            private BatchResult() { Updates = new Dictionary<int, string>(); }
-            internal bool Success { get; private set; }
-            internal bool BestEffort { get; private set; }
-            internal bool Skipped { get; private set; }
-            internal string ErrorMessage { get; private set; }
-            internal Dictionary<int, string> Updates { get; private set; }
-
-            internal static BatchResult SuccessResult(Dictionary<int, string> updates, bool bestEffort)
-            {
-                return new BatchResult
-                {
-                    Success = true,
-                    BestEffort = bestEffort,
-                    Updates = updates ?? new Dictionary<int, string>()
-                };
-            }
-
-            internal static BatchResult SkippedResult()
-            {
-                return new BatchResult { Skipped = true };
-            }
-
-            /// <summary>
-            /// A failure leaves Success, BestEffort and Skipped all false; only ErrorMessage tells
-            /// it apart from a default result.
-            /// </summary>
-            internal static BatchResult FailureResult(string error)
-            {
-                return new BatchResult { ErrorMessage = error };
-            }
-        }
-
         /// <summary>
         /// Font sizes in points, in ascending order, including the half size 10.5.
         /// </summary>

@@ -92,7 +92,8 @@ namespace TranslationService
 
         /// <summary>
         /// Pass 2: each character of the locked text takes the tags of the source character at the
-        /// same relative position (tokens move whole), so the reply's visible text is the locked text.
+        /// same relative position of the visible text (tokens move whole), so the reply's visible
+        /// text is the locked text.
         /// </summary>
         public static string FormatPass2(string lockedText, string sourceHtml)
         {
@@ -118,7 +119,7 @@ namespace TranslationService
                 else
                 {
                     runs.Add(new List<string>(open));
-                    for (int i = WebUtility.HtmlDecode(value).Length; i > 0; i--)
+                    for (int i = TokenRegex.Replace(WebUtility.HtmlDecode(value), string.Empty).Length; i > 0; i--)
                     {
                         runOfChar.Add(runs.Count - 1);
                     }
@@ -126,12 +127,17 @@ namespace TranslationService
             }
 
             lockedText = lockedText ?? string.Empty;
+            // Positions are measured on the visible text on both sides, so a long link token
+            // does not push the source's tags off the words they belong to.
+            int visibleLength = TokenRegex.Replace(lockedText, string.Empty).Length;
+            int visibleAt = 0;
             var html = new StringBuilder();
             int currentRun = -1;
             var text = new StringBuilder();
             foreach (Match atom in Regex.Matches(lockedText, TokenRegex + @"|[\uD800-\uDBFF][\uDC00-\uDFFF]|[\s\S]"))
             {
-                int run = runOfChar.Count == 0 ? -1 : runOfChar[(int)Math.Min(runOfChar.Count - 1, (long)atom.Index * runOfChar.Count / lockedText.Length)];
+                int run = runOfChar.Count == 0 ? -1 : runOfChar[(int)Math.Min(runOfChar.Count - 1, (long)visibleAt * runOfChar.Count / Math.Max(1, visibleLength))];
+                visibleAt += TokenRegex.IsMatch(atom.Value) ? 0 : atom.Length;
                 if (run != currentRun)
                 {
                     AppendRun(html, currentRun < 0 ? null : runs[currentRun], text.ToString());

@@ -2,11 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
-using System.Text;
-using System.Threading.Tasks;
-using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using CalraTor.OfficeAddins.Core;
 using CalraTor.OfficeAddins.Tests.Support;
@@ -72,7 +67,7 @@ namespace CalraTor.OfficeAddins.Tests.Excel
             var second = Cell("A2", Span("world", 11));
             var workbook = new WorkbookDocument { Name = "Missing line.xlsx", Sheets = { Sheet("One", first, second) }, Selection = "A1:A2" };
 
-            using (var service = new FakeService(path => path == "/v2/translate/pass1" ? new { lineBlock = "[Line-1]: 안녕하세요" } : null))
+            using (var service = new FakeTranslationService((request, body) => request == "POST /v2/translate/pass1" ? new { lineBlock = "[Line-1]: 안녕하세요" } : null))
             using (var excel = Open(workbook))
             {
                 DialogDriver.Run(
@@ -94,9 +89,9 @@ namespace CalraTor.OfficeAddins.Tests.Excel
             mixed.Font = new CharacterFormat { Size = 11 };
             var workbook = new WorkbookDocument { Name = "Pass 2.xlsx", Sheets = { Sheet("One", mixed) } };
 
-            using (var service = new FakeService(path =>
-                path == "/v2/translate/pass1" ? new { lineBlock = "[Line-1]: 큰 책" } :
-                path == "/v2/format/pass2" ? new { html = "<b>큰</b> 책들" } : null))
+            using (var service = new FakeTranslationService((request, body) =>
+                request == "POST /v2/translate/pass1" ? new { lineBlock = "[Line-1]: 큰 책" } :
+                request == "POST /v2/format/pass2" ? new { html = "<b>큰</b> 책들" } : null))
             using (var excel = Open(workbook))
             {
                 DialogDriver.Run(
@@ -118,7 +113,7 @@ namespace CalraTor.OfficeAddins.Tests.Excel
             var cell = Cell("A1", Span("hello", 11));
             var workbook = new WorkbookDocument { Name = "Signed out.xlsx", Sheets = { Sheet("One", cell) } };
 
-            using (var service = new FakeService(path => path == "/v1/session" ? new { state = "NeedsLogin" } : null))
+            using (var service = new FakeTranslationService((request, body) => request == "GET /v1/session" ? new { state = "NeedsLogin" } : null))
             using (var excel = Open(workbook))
             {
                 DialogDriver.Run(
@@ -129,7 +124,7 @@ namespace CalraTor.OfficeAddins.Tests.Excel
                         DialogDriver.Click(settings, "Cancel");
                     });
 
-                Assert.DoesNotContain(service.Paths, path => path.StartsWith("/v2/", StringComparison.Ordinal));
+                Assert.DoesNotContain(service.Requests, request => request.Contains(" /v2/"));
             }
 
             Assert.Equal("hello", Text(cell.Text));
@@ -138,65 +133,6 @@ namespace CalraTor.OfficeAddins.Tests.Excel
         private static bool IsProgress(Form form)
         {
             return form.Text == "CalraTor Translate";
-        }
-
-        /// <summary>
-        /// A translation service that misbehaves on purpose, on a free loopback port, with the settings pointed at
-        /// it and a session token kept: each request gets answer(path) as JSON; unanswered, the session reads
-        /// signed in and anything else is not found. Dispose stops it and puts the settings back.
-        /// </summary>
-        private sealed class FakeService : IDisposable
-        {
-            private readonly HttpListener _listener = new HttpListener();
-            private readonly RegistrySnapshot _settings = new RegistrySnapshot(SettingsKey);
-
-            internal FakeService(Func<string, object> answer)
-            {
-                var probe = new TcpListener(IPAddress.Loopback, 0);
-                probe.Start();
-                var address = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
-                probe.Stop();
-                _listener.Prefixes.Add(address);
-                _listener.Start();
-                Task.Run(() =>
-                {
-                    while (true)
-                    {
-                        HttpListenerContext context;
-                        try
-                        {
-                            context = _listener.GetContext();
-                        }
-                        catch (Exception)
-                        {
-                            return;
-                        }
-
-                        var path = context.Request.Url.AbsolutePath;
-                        lock (Paths)
-                        {
-                            Paths.Add(path);
-                        }
-
-                        var reply = answer(path) ?? (path == "/v1/session" ? new { state = "SignedIn" } : null);
-                        context.Response.StatusCode = reply == null ? 404 : 200;
-                        var bytes = Encoding.UTF8.GetBytes(new JavaScriptSerializer().Serialize(reply ?? new { error = "not found" }));
-                        context.Response.ContentType = "application/json";
-                        context.Response.OutputStream.Write(bytes, 0, bytes.Length);
-                        context.Response.Close();
-                    }
-                });
-                OpenAISettingsStorage.SetServiceAddress(address);
-                OpenAISettingsStorage.SetSessionToken("fake-session");
-            }
-
-            internal List<string> Paths { get; } = new List<string>();
-
-            public void Dispose()
-            {
-                _listener.Close();
-                _settings.Dispose();
-            }
         }
     }
 }

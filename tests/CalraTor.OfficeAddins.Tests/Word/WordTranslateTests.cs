@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using CalraTor.OfficeAddins.Core;
-using CalraTor.OfficeAddins.Tests.PowerPoint;
 using CalraTor.OfficeAddins.Tests.Support;
 using OfficeHost;
 using StandIn.Word;

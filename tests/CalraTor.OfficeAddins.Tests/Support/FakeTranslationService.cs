@@ -8,14 +8,14 @@ using System.Text;
 using System.Threading;
 using System.Web.Script.Serialization;
 using CalraTor.OfficeAddins.Core;
-using CalraTor.OfficeAddins.Tests.Support;
 
-namespace CalraTor.OfficeAddins.Tests.PowerPoint
+namespace CalraTor.OfficeAddins.Tests.Support
 {
     /// <summary>
     /// A translation service on a free loopback port that answers each request ("POST /v2/translate/pass1" and its
-    /// JSON body) as the test says, for replies the stand-in never gives. The settings point at it with a session
-    /// token; Dispose stops it and puts the settings back.
+    /// JSON body) as the test says, for replies the stand-in never gives; unanswered, the session reads signed in and
+    /// anything else is not found. The settings point at it with a session token; Dispose stops it and puts the
+    /// settings back.
     /// </summary>
     internal sealed class FakeTranslationService : IDisposable
     {
@@ -80,7 +80,10 @@ namespace CalraTor.OfficeAddins.Tests.PowerPoint
                     Thread.Sleep(300);
                 }
 
-                var reply = Encoding.UTF8.GetBytes(serializer.Serialize(_answer(request, body.Length == 0 ? null : serializer.Deserialize<Dictionary<string, object>>(body))));
+                var answer = _answer(request, body.Length == 0 ? null : serializer.Deserialize<Dictionary<string, object>>(body))
+                    ?? (request == "GET /v1/session" ? new Dictionary<string, object> { { "state", "SignedIn" } } : null);
+                context.Response.StatusCode = answer == null ? 404 : 200;
+                var reply = Encoding.UTF8.GetBytes(serializer.Serialize(answer ?? new Dictionary<string, object> { { "error", "not found" } }));
                 context.Response.ContentType = "application/json";
                 context.Response.OutputStream.Write(reply, 0, reply.Length);
                 context.Response.Close();
