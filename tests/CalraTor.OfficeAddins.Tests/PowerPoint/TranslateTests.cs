@@ -35,10 +35,10 @@ namespace CalraTor.OfficeAddins.Tests.PowerPoint
             using (var connection = Connect(presentation))
             {
                 DialogDriver.Run(
+                    IsProgress,
                     () => connection.Click(PowerTranslate),
                     Language("Korean"),
-                    scope => DialogDriver.Click(scope, "Slide"),
-                    progress => { });
+                    scope => DialogDriver.Click(scope, "Slide"));
             }
 
             Assert.Equal("매출 보고서", Text(title));
@@ -64,10 +64,10 @@ namespace CalraTor.OfficeAddins.Tests.PowerPoint
             using (var connection = Connect(presentation))
             {
                 DialogDriver.Run(
+                    IsProgress,
                     () => connection.Click(PowerTranslate),
                     Language("English"),
                     scope => DialogDriver.Click(scope, "Presentation"),
-                    progress => { },
                     error =>
                     {
                         Assert.Equal("CalraTor Translate Failed", error.Text);
@@ -91,10 +91,10 @@ namespace CalraTor.OfficeAddins.Tests.PowerPoint
             using (var connection = Connect(presentation))
             {
                 DialogDriver.Run(
+                    IsProgress,
                     () => connection.Click(PowerTranslate),
                     Language("English"),
-                    scope => DialogDriver.Click(scope, "Presentation"),
-                    progress => { });
+                    scope => DialogDriver.Click(scope, "Presentation"));
             }
 
             Assert.Equal("PLAIN BOLD", Text(box));
@@ -150,6 +150,12 @@ namespace CalraTor.OfficeAddins.Tests.PowerPoint
             }
 
             Assert.Equal("Alpha", Text(box));
+        }
+
+        /// <summary>The progress window closes itself, often before the dialog driver looks.</summary>
+        private static bool IsProgress(Control control)
+        {
+            return control is ProgressBar || control.Controls.Cast<Control>().Any(IsProgress);
         }
 
         private static System.Action<Form> Language(string language)
