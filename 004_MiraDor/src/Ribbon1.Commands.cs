@@ -109,7 +109,7 @@ namespace MiraDor
 
                 // A null scope means the dialog was cancelled or closed, so nothing is changed or
                 // logged.
-                var scope = PromptGlobalFontScaleScope();
+                var scope = ScopePrompt.Show<GlobalFontScaleScope>("PowerBun Font Scaler", "Choose scope for font scaling:");
                 if (scope == null)
                 {
                     return;
@@ -137,62 +137,6 @@ namespace MiraDor
             {
                 Translate2UiLogger.Error("Global font scaling failed.", ex);
                 MessageBox.Show(ex.Message, "PowerBun Font Scaling Failed", MessageBoxButtons.OK, MessageBoxIcon.Error);
-            }
-        }
-
-        /// <summary>
-        /// Modal scope picker. Returns Selection or Document from the clicked button's Tag, or null
-        /// on Cancel or when the dialog is closed another way.
-        /// </summary>
-        private GlobalFontScaleScope? PromptGlobalFontScaleScope()
-        {
-            using (var form = new Form())
-            using (var prompt = new Label())
-            using (var buttons = new FlowLayoutPanel())
-            {
-                form.Text = "PowerBun Font Scaler";
-                form.StartPosition = FormStartPosition.CenterScreen;
-                form.FormBorderStyle = FormBorderStyle.FixedDialog;
-                form.MinimizeBox = false;
-                form.MaximizeBox = false;
-                form.ShowInTaskbar = false;
-                form.ClientSize = new System.Drawing.Size(360, 105);
-                UiAssets.ApplyTo(form);
-
-                prompt.Dock = DockStyle.Top;
-                prompt.Height = 42;
-                prompt.Padding = new Padding(12, 12, 12, 0);
-                prompt.Text = "Choose scope for font scaling:";
-                prompt.TextAlign = System.Drawing.ContentAlignment.MiddleLeft;
-
-                buttons.Dock = DockStyle.Fill;
-                buttons.WrapContents = false;
-                buttons.Padding = new Padding(12, 6, 12, 12);
-
-                // The chosen scope travels back through form.Tag; Cancel carries none.
-                foreach (var choice in new object[] { GlobalFontScaleScope.Selection, GlobalFontScaleScope.Document, null })
-                {
-                    var button = new Button { Text = choice?.ToString() ?? "Cancel", AutoSize = true, Tag = choice };
-                    button.Click += (s, _) =>
-                    {
-                        form.Tag = ((Button)s).Tag;
-                        form.DialogResult = form.Tag == null ? DialogResult.Cancel : DialogResult.OK;
-                        form.Close();
-                    };
-                    buttons.Controls.Add(button);
-                }
-
-                // Buttons are added before the prompt so that, with docking, the Top-docked label
-                // takes its strip first and the Fill panel gets the remainder.
-                form.Controls.Add(buttons);
-                form.Controls.Add(prompt);
-
-                if (form.ShowDialog() != DialogResult.OK || !(form.Tag is GlobalFontScaleScope))
-                {
-                    return null;
-                }
-
-                return (GlobalFontScaleScope)form.Tag;
             }
         }
 

@@ -54,7 +54,7 @@ namespace TeldaVex
                     return;
                 }
 
-                var scope = PromptScope<Translate2Scope>("Power Translate", "Choose what to translate:");
+                var scope = ScopePrompt.Show<Translate2Scope>("Power Translate", "Choose what to translate:");
                 Translate2UiLogger.Info("Translate2 scope choice=" + (scope == null ? "none" : scope.Value.ToString()));
                 if (scope == null)
                 {
