@@ -377,9 +377,10 @@ namespace RentaZa
 
                 // When styling differs across the characters of a cell, these properties come back
                 // as null or xlMixed. Any one of the five attributes is enough to flag the cell.
+                // Underline is mixed only when null: its single style has xlMixed's value, 2.
                 return Translate2IsXlMixed(font.Bold) ||
                        Translate2IsXlMixed(font.Italic) ||
-                       Translate2IsXlMixed(font.Underline) ||
+                       font.Underline == null || font.Underline is DBNull ||
                        Translate2IsXlMixed(font.Color) ||
                        Translate2IsXlMixed(font.Size);
             }

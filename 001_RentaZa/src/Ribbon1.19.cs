@@ -131,8 +131,8 @@ public partial class Ribbon1
                             try
                             {
                                 // This is the fallback when the Underline property is rejected.
-                                // The value is written as shown.
-                                font2.UnderlineStyle = 1;
+                                // 2 is msoUnderlineSingleLine; 1 would underline the words only.
+                                font2.UnderlineStyle = 2;
                             }
                             catch (Exception ex)
                             {

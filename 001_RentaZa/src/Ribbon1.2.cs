@@ -243,9 +243,10 @@ namespace RentaZa
         }
 
         /// <summary>
-        /// Сразу Ctrl+Enter (без ожидания после replace). Такт 1: вернуть фокус Excel и
-        /// отправить Ctrl+Enter; такт 2: переселект активной ячейки. Таймеры 1 мс;
-        /// ожидание не дольше 300 мс.
+        /// Сразу Enter (без ожидания после replace). Такт 1: вернуть фокус Excel и
+        /// отправить Enter; такт 2: переселект активной ячейки. Таймеры 1 мс;
+        /// ожидание не дольше 300 мс. Enter commits the active cell only; Ctrl+Enter would fill
+        /// every selected cell with the edited text.
         /// </summary>
         private static bool TryCommitEditStayAndReselectDeferred(global::Microsoft.Office.Interop.Excel.Application application)
         {
@@ -276,11 +277,11 @@ namespace RentaZa
 
                     try
                     {
-                        // Вернуть фокус Excel, затем отправить Ctrl+Enter через SendKeys.
+                        // Вернуть фокус Excel, затем отправить Enter через SendKeys.
                         ForceExcelFocus(IntPtr.Zero, app);
                         // SendWait blocks until the keystroke has been processed, so the commit is
                         // done before stage 2 schedules the reselect.
-                        System.Windows.Forms.SendKeys.SendWait("^{ENTER}");
+                        System.Windows.Forms.SendKeys.SendWait("{ENTER}");
                     }
                     catch
                     {

@@ -199,6 +199,12 @@ namespace RentaZa
                 var singleValue = NormalizeCellSelectionText(Convert.ToString(valueArray), preserveBreakTokens);
                 if (singleValue.Length > 0)
                 {
+                    // A formula cell is left out, as in the loop below.
+                    if (IsFormulaCell(usedRange))
+                    {
+                        return lineNumber;
+                    }
+
                     var rangeTarget = usedRange;
                     lineNumber = AppendMappedLine(buffer, lines, lineNumber, singleValue, delegate (string translated)
                     {
@@ -246,6 +252,12 @@ namespace RentaZa
                     {
                         continue;
                     }
+
+                    if (IsFormulaCell(target))
+                    {
+                        continue;
+                    }
+
                     lineNumber = AppendMappedLine(buffer, lines, lineNumber, normalized, delegate (string translated)
                     {
                         // The target is declared inside the loop body, so each delegate keeps its
@@ -836,6 +848,23 @@ namespace RentaZa
             catch
             {
                 return 0;
+            }
+        }
+
+        /// <summary>
+        /// Cells that hold formulas are skipped, so writing a translation back never replaces a
+        /// formula with its displayed result. If HasFormula cannot be read, the cell is treated as
+        /// plain text.
+        /// </summary>
+        private static bool IsFormulaCell(Range cell)
+        {
+            try
+            {
+                return cell != null && ToBool(cell.HasFormula);
+            }
+            catch
+            {
+                return false;
             }
         }
 

@@ -26,9 +26,10 @@ namespace CalraTor.OfficeAddins.Tests.Excel
             linked.Hyperlinks.Add(new CellHyperlink { Address = "https://example.com/report" });
             var formula = new ExcelCell { Address = "A4", Formula = "=\"total \"&B4", Value = "total 5" };
             var box = new SheetShape { Text = new List<TextSpan> { Span("the new plan", 18, f => f.Italic = true) } };
+            var underlined = new SheetShape { Text = new List<TextSpan> { Span("new", 18, f => f.UnderlineStyle = 2), Span(" plan", 18) } };
             var chart = new ChartData { Title = new List<TextSpan> { Span("sales chart", 14) } };
             var sheet = Sheet("Report", mixed, footnote, linked, formula);
-            sheet.Shapes = new List<SheetShape> { box, new SheetShape { Chart = chart } };
+            sheet.Shapes = new List<SheetShape> { box, underlined, new SheetShape { Chart = chart } };
             var workbook = new WorkbookDocument { Name = "Job.xlsx", Sheets = { sheet } };
 
             using (new RegistrySnapshot(SettingsKey))
@@ -57,6 +58,9 @@ namespace CalraTor.OfficeAddins.Tests.Excel
             Assert.Equal("total 5", formula.Value);
             Assert.Equal("그 새로운 계획", Text(box.Text));
             Assert.True(Assert.Single(box.Text).Format.Italic);
+            // A single underline (2), not words only (1).
+            Assert.Equal(new[] { "새로운", " 계획" }, underlined.Text.Select(span => span.Text));
+            Assert.Equal(new[] { 2, 0 }, underlined.Text.Select(span => span.Format.UnderlineStyle));
             Assert.Equal("매출 차트", Text(chart.Title));
         }
 
