@@ -403,8 +403,9 @@ namespace MiraDor
             }
 
             string decodedVisible = DecodeTranslate2InlineSelectionText(tokenized);
-            // The visibility check runs on the decoded tokenized text, but the value returned is
-            // the separately built visible text.
+            // The out arguments above are in the callee's other order: tokenized receives the
+            // visible text and visibleText the tokenized one. So the check runs on the visible
+            // text, and the value returned keeps its SUP, SUB and LINK tokens.
             if (string.IsNullOrWhiteSpace(decodedVisible))
             {
                 return string.Empty;

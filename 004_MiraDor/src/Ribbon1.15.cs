@@ -548,7 +548,9 @@ namespace MiraDor
                     isSuperscript: false,
                     downgradeCount: ref downgradeCount);
             }
-            foreach (Translate2SemanticHyperlinkSpan span in semanticParsed.HyperlinkSpans)
+            // Links are added last first: each hyperlink field inserts its code characters, which
+            // would move every later offset.
+            foreach (Translate2SemanticHyperlinkSpan span in semanticParsed.HyperlinkSpans.OrderByDescending(s => s?.StartIndex ?? 0))
             {
                 if (span == null || span.Length <= 0 || string.IsNullOrWhiteSpace(span.Url))
                 {
@@ -574,9 +576,9 @@ namespace MiraDor
                 {
                     Microsoft.Office.Interop.Word.Range range = paragraphRange.Duplicate;
                     range.SetRange(contentStart + localStart, contentStart + localEnd);
-                    // Prefers the active document, and uses the range's own document when no
-                    // application is passed.
-                    Microsoft.Office.Interop.Word.Document document = (application != null ? application.ActiveDocument : null) ?? paragraphRange.Document;
+                    // The range's own document takes the link, whichever document is active now;
+                    // the active one is used only when the range has none.
+                    Microsoft.Office.Interop.Word.Document document = paragraphRange.Document ?? (application != null ? application.ActiveDocument : null);
                     if (document == null)
                     {
                         downgradeCount++;

@@ -512,9 +512,10 @@ namespace MiraDor
             }
 
             var htmlStart = Translate2MapPlainIndexToHtmlIndex(html, plainStart);
-            // The end index maps to the first raw character after the range. Tags between the
-            // range and the next text therefore fall inside the injected span.
-            var htmlEnd = Translate2MapPlainIndexToHtmlIndex(html, plainStart + length);
+            // The end is taken just after the range's last character, so tags between the range
+            // and the next text stay outside the injected span and the markup stays nested.
+            var htmlLast = Translate2MapPlainIndexToHtmlIndex(html, plainStart + length - 1);
+            var htmlEnd = htmlLast < 0 ? -1 : htmlLast + 1;
             if (htmlStart < 0 || htmlEnd < htmlStart)
             {
                 return string.Empty;

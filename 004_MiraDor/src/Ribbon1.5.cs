@@ -433,14 +433,17 @@ namespace MiraDor
                     progress.FormBorderStyle = FormBorderStyle.FixedDialog;
                     progress.ControlBox = true;
                     UiAssets.ApplyTo(progress);
-                    // Closing the window with the title bar close button (DialogResult still None)
-                    // cancels the pipeline. When the pipeline closes the window itself it has
-                    // already set a DialogResult, so no cancel is issued for that close.
-                    progress.FormClosing += (_, __) =>
+                    // Closing the window with the title bar close button cancels the pipeline, and the
+                    // window stays open until the pipeline has stopped and closes it itself. A modal
+                    // close has already set DialogResult to Cancel, so only pipelineRunning tells
+                    // the user's close from the pipeline's.
+                    var pipelineRunning = true;
+                    progress.FormClosing += (_, e) =>
                     {
-                        if (!cts.IsCancellationRequested && progress.DialogResult == DialogResult.None)
+                        if (pipelineRunning)
                         {
                             cts.Cancel();
+                            e.Cancel = true;
                         }
                     };
                     progress.FormClosed += (_, __) =>
@@ -514,12 +517,14 @@ namespace MiraDor
                             var progressReporter = new Translate2ProgressUpdater(status, bar, collection.Units.Count);
                             await RunTranslate2PipelineAsync(application, client, collection, settings, diagnostics, progressReporter, cts.Token).ConfigureAwait(true);
                             diagnostics.LogSummary();
+                            pipelineRunning = false;
                             progress.DialogResult = DialogResult.OK;
                             progress.Close();
                         }
                         catch (OperationCanceledException)
                         {
                             LogTranslate2("Operation canceled by user.");
+                            pipelineRunning = false;
                             progress.DialogResult = DialogResult.Cancel;
                             progress.Close();
                         }
@@ -527,6 +532,7 @@ namespace MiraDor
                         {
                             // The window is closed before the error box is shown, so the message
                             // is not left sitting behind a dialog that is still open.
+                            pipelineRunning = false;
                             progress.DialogResult = DialogResult.Abort;
                             progress.Close();
                             Translate2UiLogger.Error("Translate2 async pipeline failed.", ex);

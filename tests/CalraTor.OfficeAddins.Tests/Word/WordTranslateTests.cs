@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Windows.Forms;
 using CalraTor.OfficeAddins.Core;
 using CalraTor.OfficeAddins.Tests.Support;
@@ -144,6 +145,59 @@ namespace CalraTor.OfficeAddins.Tests.Word
                 Interop.Range content = application.ActiveDocument.Content;
                 Assert.Equal("Bonjour monde\r", content.Text);
                 Assert.Equal(0, Part(content, "Bonjour monde").Font.Bold);
+            }
+        }
+
+        [Fact]
+        public void AHighlightThatPass2SpreadsIsPutBackOnItsSourceWordAndTheFormattingAfterItIsKept()
+        {
+            const string spread = "<span style=\"background-color:#FFFF00\">Acme</span><b><span style=\"background-color:#FFFF00\"> ist toll</span></b>";
+            using (new FakeTranslationService((request, body) => Answer(request, "[Line-1]: Acme ist toll", spread)))
+            {
+                WordApplication application = WordJson.FromJson(@"{""body"":[{""runs"":[{""text"":""Acme"",""highlight"":7},{""text"":"" is great"",""bold"":true}]}]}", "/docs/Highlight.docx");
+                AddinRunner runner = new AddinRunner("word");
+                runner.Connect(application);
+                DialogDriver.Run(IsProgress, () => runner.Click(PowerTranslate), language => DialogDriver.Click(language, "OK"));
+                runner.Disconnect();
+
+                Interop.Range content = application.ActiveDocument.Content;
+                Assert.Equal("Acme ist toll\r", content.Text);
+                Assert.Equal(new[] { 0, -1 }, new[] { Part(content, "Acme").Font.Bold, Part(content, " ist toll").Font.Bold });
+                Assert.Equal(Interop.WdColorIndex.wdYellow, Part(content, "Acme").HighlightColorIndex);
+                Assert.Equal(Interop.WdColorIndex.wdAuto, Part(content, " ist toll").HighlightColorIndex);
+            }
+        }
+
+        [Fact]
+        public void ClosingTheProgressWindowCancelsTheRunAndTheWindowStaysUntilItHasStopped()
+        {
+            using (ManualResetEventSlim release = new ManualResetEventSlim())
+            using (new FakeTranslationService((request, body) =>
+            {
+                // Pass 1 answers only once the window was closed.
+                if (request.EndsWith("/pass1", StringComparison.Ordinal))
+                {
+                    release.Wait(10000);
+                }
+
+                return Answer(request, "[Line-1]: Bonjour", null);
+            }))
+            {
+                WordApplication application = WordJson.FromJson(@"{""body"":[{""runs"":[{""text"":""Hello""}]}]}", "/docs/Close.docx");
+                AddinRunner runner = new AddinRunner("word");
+                runner.Connect(application);
+                DialogDriver.Run(
+                    () => runner.Click(PowerTranslate),
+                    language => DialogDriver.Click(language, "OK"),
+                    progress =>
+                    {
+                        progress.Close();
+                        Assert.True(progress.Visible);
+                        release.Set();
+                    });
+                runner.Disconnect();
+
+                Assert.Equal("Hello\r", application.ActiveDocument.Content.Text);
             }
         }
 
