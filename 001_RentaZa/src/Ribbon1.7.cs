@@ -213,6 +213,13 @@ namespace RentaZa
             // first or last standard size.
             int updatedIndex = Math.Max(0, Math.Min(StandardFontSizes.Length - 1, currentIndex + step));
 
+            // A size just above a list entry steps down to that entry first: 12.4 snaps to 12, and
+            // step -1 gives 12, not 11.
+            if (step < 0 && normalizedSize < currentFontSize - FontSizeTolerance)
+            {
+                updatedIndex = Math.Max(0, currentIndex + step + 1);
+            }
+
             // Snapping can land the index on a size that doesn't move in the requested direction,
             // so it advances one more slot. This guarantees a visible change unless the list end
             // is reached.

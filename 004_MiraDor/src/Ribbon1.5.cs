@@ -237,9 +237,14 @@ namespace MiraDor
 
             // The snapped entry may sit on the far side of the current size, so the index move may
             // not change the size at all. For example, 13.9 snaps to 14, and step +1 picks 16,
-            // which is correct. But 12.4 snaps to 12, and step -1 would pick 11. The checks here
-            // make sure the result moves strictly in the requested direction when the table allows
-            // it.
+            // which is correct. But 12.4 snaps to 12, and step -1 would pick 11, skipping 12, so a
+            // size just above an entry steps down to that entry first. The checks after that make
+            // sure the result moves strictly in the requested direction when the table allows it.
+            if (step < 0 && currentStandardSize < currentFontSize - FontSizeTolerance)
+            {
+                targetIndex = Math.Max(0, currentIndex + step + 1);
+            }
+
             if (step > 0 && StandardFontSizes[targetIndex] <= currentFontSize)
             {
                 targetIndex = Math.Min(StandardFontSizes.Length - 1, targetIndex + 1);

@@ -93,8 +93,9 @@ namespace TeldaVex
                         TrySetDynamicProperty(spanFont, "Italic", Core.MsoTriState.msoTrue, "italic", diagnostics, unit);
                     }
 
+                    // UnderlineStyle 2 is msoUnderlineSingleLine; 1 would underline the words only.
                     if (span.Underline &&
-                        !TrySetDynamicProperty(spanFont, "UnderlineStyle", 1, "underline", diagnostics, unit))
+                        !TrySetDynamicProperty(spanFont, "UnderlineStyle", 2, "underline", diagnostics, unit))
                     {
                         TrySetDynamicProperty(spanFont, "Underline", Core.MsoTriState.msoTrue, "underline", diagnostics, unit);
                     }

@@ -19,7 +19,7 @@ namespace TeldaVex
             if (span == null || string.IsNullOrWhiteSpace(span.Url))
             {
                 diagnostics.SemanticApplyFailures++;
-                LogDebug("Pass 3 line " + unit.LineNumber + ": hyperlink skipped (empty URL).");
+                LogDebug("Pass 3 line " + unit?.LineNumber + ": hyperlink skipped (empty URL).");
                 return;
             }
 
@@ -53,12 +53,12 @@ namespace TeldaVex
                     return;
 
                 diagnostics.SemanticApplyFailures++;
-                LogDebug("Pass 3 line " + unit.LineNumber + ": hyperlink apply failed (ActionSettings unavailable).");
+                LogDebug("Pass 3 line " + unit?.LineNumber + ": hyperlink apply failed (ActionSettings unavailable).");
             }
             catch (Exception ex)
             {
                 diagnostics.SemanticApplyFailures++;
-                LogDebug("Pass 3 line " + unit.LineNumber + ": hyperlink apply failed - " + ex.Message);
+                LogDebug("Pass 3 line " + unit?.LineNumber + ": hyperlink apply failed - " + ex.Message);
             }
         }
     }

@@ -137,9 +137,12 @@ namespace TeldaVex
             if (step > 0 && StandardFontSizes[targetIndex] <= currentFontSize)
                 targetIndex = Math.Min(StandardFontSizes.Length - 1, targetIndex + 1);
 
-            // Off-ladder sizes can skip a rung. From 19, the nearest rung is 18, because OrderBy
-            // is stable and keeps the earlier of two equal distances. Step -1 then gives 16, while
-            // step +1 gives 20.
+            // Just above a rung, that rung is the first step down. From 19, the nearest rung is 18,
+            // because OrderBy is stable and keeps the earlier of two equal distances. Step -1 then
+            // gives 18, and step +1 gives 20.
+            if (step < 0 && nearestSize < currentFontSize - FontSizeTolerance)
+                targetIndex = Math.Max(0, currentIndex + step + 1);
+
             if (step < 0 && StandardFontSizes[targetIndex] >= currentFontSize)
                 targetIndex = Math.Max(0, targetIndex - 1);
 

@@ -202,13 +202,16 @@ namespace TeldaVex
                 progressForm.MaximizeBox = false;
                 progressForm.ShowInTaskbar = false;
                 UiAssets.ApplyTo(progressForm);
-                // The run closes the window with a DialogResult already set; any other close is
-                // the user's, and cancels.
-                progressForm.FormClosing += (_, __) =>
+                // A close while the run goes on is the user's (a modal close has already set
+                // DialogResult to Cancel): it cancels, and the window stays until the run has
+                // stopped and closes it.
+                var running = true;
+                progressForm.FormClosing += (_, e) =>
                 {
-                    if (progressForm.DialogResult == DialogResult.None)
+                    if (running)
                     {
                         cts.Cancel();
+                        e.Cancel = true;
                     }
                 };
 
@@ -240,15 +243,18 @@ namespace TeldaVex
                     try
                     {
                         await pipeline.RunAsync(units, progress, cts.Token);
+                        running = false;
                         progressForm.DialogResult = DialogResult.OK;
                     }
                     catch (OperationCanceledException)
                     {
                         Translate2UiLogger.Info("Translate2 canceled by user.");
+                        running = false;
                         progressForm.DialogResult = DialogResult.Cancel;
                     }
                     catch (Exception ex)
                     {
+                        running = false;
                         progressForm.DialogResult = DialogResult.Abort;
                         progressForm.Close();
                         Translate2UiLogger.Error("Translate2 pipeline failed.", ex);

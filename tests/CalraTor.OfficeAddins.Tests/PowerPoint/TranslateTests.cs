@@ -26,7 +26,8 @@ namespace CalraTor.OfficeAddins.Tests.PowerPoint
             var chart = new SlideShape { Chart = new ChartData { Title = new List<TextSpan> { Span("Sales", 14) } } };
             var notes = Box(Span("hello world", 12));
             var other = Box(Span("new plan", 20));
-            var shown = Slide(title, body, Table(new[] { cell }), chart);
+            var underlined = Box(Span("new", 18, f => f.UnderlineStyle = 2), Span(" plan", 18));
+            var shown = Slide(title, body, Table(new[] { cell }), chart, underlined);
             shown.Notes = new List<SlideShape> { notes };
             var presentation = new PresentationDocument { FullName = "/decks/job.pptx", Slides = { shown, Slide(other) } };
 
@@ -51,6 +52,9 @@ namespace CalraTor.OfficeAddins.Tests.PowerPoint
             Assert.Equal("매출", string.Concat(chart.Chart.Title.Select(span => span.Text)));
             Assert.Equal("안녕하세요 세계", Text(notes));
             Assert.Equal("new plan", Text(other));
+            // A single underline (2), not words only (1).
+            Assert.Equal(new[] { "새로운", " 계획" }, underlined.Text.Select(span => span.Text));
+            Assert.Equal(new[] { 2, 0 }, underlined.Text.Select(span => span.Format.UnderlineStyle));
         }
 
         [Fact]
@@ -102,37 +106,46 @@ namespace CalraTor.OfficeAddins.Tests.PowerPoint
         }
 
         [Fact]
-        public void CancelStopsTheRunBeforePass3()
+        public void CancelOrClosingTheWindowStopsTheRunBeforePass3()
         {
-            var box = Box(Span("Alpha", 18));
-            var presentation = new PresentationDocument { FullName = "/decks/cancel.pptx", Slides = { Slide(box) } };
-            using (var release = new ManualResetEventSlim())
+            // The close box's close is refused while the run goes on, so the window outlives it.
+            var stops = new Dictionary<string, System.Action<Form>>
             {
-                using (var service = new FakeTranslationService((request, body) =>
+                { "cancel", progress => DialogDriver.Click(progress, "Cancel") },
+                { "close", progress => { progress.Close(); Assert.True(progress.Visible); } }
+            };
+            foreach (var stop in stops)
+            {
+                var box = Box(Span("Alpha", 18));
+                var presentation = new PresentationDocument { FullName = "/decks/" + stop.Key + ".pptx", Slides = { Slide(box) } };
+                using (var release = new ManualResetEventSlim())
                 {
-                    // Pass 1 answers only once the run was canceled.
-                    if (request.EndsWith("/pass1"))
+                    using (var service = new FakeTranslationService((request, body) =>
                     {
-                        release.Wait(10000);
-                    }
-
-                    return Reply(request, "[Line-1]: ALPHA", null);
-                }))
-                using (var connection = Connect(presentation))
-                {
-                    DialogDriver.Run(
-                        () => connection.Click(PowerTranslate),
-                        Language("English"),
-                        scope => DialogDriver.Click(scope, "Presentation"),
-                        progress =>
+                        // Pass 1 answers only once the run was canceled.
+                        if (request.EndsWith("/pass1"))
                         {
-                            DialogDriver.Click(progress, "Cancel");
-                            release.Set();
-                        });
-                }
-            }
+                            release.Wait(10000);
+                        }
 
-            Assert.Equal("Alpha", Text(box));
+                        return Reply(request, "[Line-1]: ALPHA", null);
+                    }))
+                    using (var connection = Connect(presentation))
+                    {
+                        DialogDriver.Run(
+                            () => connection.Click(PowerTranslate),
+                            Language("English"),
+                            scope => DialogDriver.Click(scope, "Presentation"),
+                            progress =>
+                            {
+                                stop.Value(progress);
+                                release.Set();
+                            });
+                    }
+                }
+
+                Assert.Equal("Alpha", Text(box));
+            }
         }
 
         [Fact]
