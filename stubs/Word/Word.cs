@@ -98,6 +98,11 @@ namespace Microsoft.Office.Interop.Word
         [DispId(2)]
         int Count { [MethodImpl(MethodImplOptions.InternalCall), DispId(2)] get; }
         /// <summary>
+        /// First, Last, Application, Creator and Parent come between Count and Item in Word's
+        /// interface; the runtime leaves their five vtable slots to a method of this name.
+        /// </summary>
+        void _VtblGap1_5();
+        /// <summary>
         /// DispId 0 makes this the default member. Word collections index from 1 to Count, not from
         /// 0.
         /// </summary>

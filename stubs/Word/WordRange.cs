@@ -353,6 +353,11 @@ namespace StandIn.Word
 
         public Range this[int Index] => new WordRange(_range.Story, _words[Index - 1].Key, _words[Index - 1].Value);
 
+        /// <summary>Only holds the interface's vtable slots; nothing calls it.</summary>
+        void Words._VtblGap1_5()
+        {
+        }
+
         public IEnumerator GetEnumerator()
         {
             for (int i = 1; i <= Count; i++)
