@@ -199,7 +199,7 @@ namespace RentaZa
                 var singleValue = NormalizeCellSelectionText(Convert.ToString(valueArray), preserveBreakTokens);
                 if (singleValue.Length > 0)
                 {
-                    // A formula cell is left out, as in the loop below.
+                    // A formula cell is left out, as in the loop below and in CollectRangeCells.
                     if (IsFormulaCell(usedRange))
                     {
                         return lineNumber;
@@ -372,18 +372,9 @@ namespace RentaZa
                         continue;
                     }
 
-                    // Cells that hold formulas are skipped, so writing a translation back never
-                    // replaces a formula with its displayed result. If HasFormula cannot be read,
-                    // the cell is treated as plain text.
-                    try
+                    if (IsFormulaCell(target))
                     {
-                        if (target != null && ToBool(target.HasFormula))
-                        {
-                            continue;
-                        }
-                    }
-                    catch
-                    {
+                        continue;
                     }
 
                     var normalized = NormalizeCellSelectionText(Convert.ToString(value), preserveBreakTokens);
