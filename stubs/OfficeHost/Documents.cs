@@ -1,5 +1,5 @@
-// Stand-in for Microsoft Office itself: the document kinds OfficeHost opens. Each host stand-in registers its own
-// kind here, one line, with the JSON load and save of its in-memory application.
+// Stand-in for Microsoft Office itself: the document kinds OfficeHost opens, each with the JSON load and save of
+// its in-memory application.
 using System;
 using System.Collections.Generic;
 
@@ -21,10 +21,7 @@ namespace OfficeHost
 
     public static class Documents
     {
-        /// <summary>
-        /// Kind (as written on the command line) to its load and save, e.g.
-        /// <c>{ "excel", new DocumentKind(path => ..., (application, path) => ...) },</c>
-        /// </summary>
+        /// <summary>Kind (as written on the command line) to its load and save.</summary>
         public static readonly Dictionary<string, DocumentKind> Kinds = new Dictionary<string, DocumentKind>(StringComparer.OrdinalIgnoreCase)
         {
             { "excel", new DocumentKind(StandIn.Excel.WorkbookFile.Load, (application, path) => StandIn.Excel.WorkbookFile.Save((StandIn.Excel.ExcelApplication)application, path)) },
