@@ -151,7 +151,7 @@ namespace StandIn.Word
             }
         }
 
-        /// <summary>The (start, end) of each piece of the range, cut where split says a new piece begins.</summary>
+        /// <summary>The (start, end) of each piece of the range, each ending where pieceEnd says.</summary>
         internal List<KeyValuePair<int, int>> Pieces(Func<string, int, int> pieceEnd)
         {
             string text = Story.Text;
