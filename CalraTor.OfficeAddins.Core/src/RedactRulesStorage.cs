@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Security.Cryptography;
 using System.Text;
 using Microsoft.Win32;
@@ -263,7 +264,7 @@ namespace CalraTor.OfficeAddins.Core
             outSettings = settings;
             outErrorMessage = string.Empty;
 
-            System.Collections.Generic.List<string> lines = SplitNormalizedLines(payload ?? string.Empty);
+            List<string> lines = SplitNormalizedLines(payload ?? string.Empty);
             bool versionSeen = false;
             for (int i = 0; i < lines.Count; i++)
             {
@@ -488,11 +489,11 @@ namespace CalraTor.OfficeAddins.Core
             return sb.ToString();
         }
 
-        internal static System.Collections.Generic.List<string> SplitNormalizedLines(string text)
+        internal static List<string> SplitNormalizedLines(string text)
         {
             // CRLF is replaced before lone CR, so a CRLF pair yields one line break, not two.
             string normalized = (text ?? string.Empty).Replace("\r\n", "\n").Replace('\r', '\n');
-            System.Collections.Generic.List<string> lines = new System.Collections.Generic.List<string>();
+            List<string> lines = new List<string>();
             int start = 0;
 
             // The <= bound adds a final empty entry after a trailing newline, and returns one
