@@ -25,7 +25,7 @@ namespace MiraDor
         /// list. Returns the next free line number, which equals the input when nothing was added
         /// or on failure.
         /// </summary>
-        private static int CollectTranslate2ObjectUnitsFromInlineShapeChart(dynamic inlineShape, IList<Translate2ParagraphUnit> units, int nextLineNumber, string path)
+        private static int CollectTranslate2ObjectUnitsFromInlineShape(dynamic inlineShape, IList<Translate2ParagraphUnit> units, int nextLineNumber, string path)
         {
             if (inlineShape == null || units == null)
             {
@@ -122,17 +122,16 @@ namespace MiraDor
                         continue;
                     }
 
-                    // Captured into a per-iteration local so each getter and setter reads and
+                    // The range is declared inside the loop, so each getter and setter reads and
                     // writes its own node's range.
-                    Microsoft.Office.Core.TextRange2 localRange = range;
                     Func<string> getter = delegate
                     {
-                        return Convert.ToString(localRange.Text) ?? string.Empty;
+                        return Convert.ToString(range.Text) ?? string.Empty;
                     };
                     Action<string> setter = delegate(string translated)
                     {
                         // Null translations clear the node text rather than failing.
-                        localRange.Text = translated ?? string.Empty;
+                        range.Text = translated ?? string.Empty;
                     };
                     nextLineNumber = AppendTranslate2ObjectTextUnit(
                         units,

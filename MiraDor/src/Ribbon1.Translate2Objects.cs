@@ -233,7 +233,7 @@ namespace MiraDor
                 LogTranslate2("Shape text collection failed (" + path + "): " + ex.Message);
             }
 
-            return CollectTranslate2ObjectUnitsFromInlineShapeChart(shape, units, nextLineNumber, path);
+            return CollectTranslate2ObjectUnitsFromInlineShape(shape, units, nextLineNumber, path);
         }
     }
 }

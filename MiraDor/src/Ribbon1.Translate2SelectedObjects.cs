@@ -291,7 +291,7 @@ namespace MiraDor
                     shapeObj = null;
                 }
 
-                nextLineNumber = CollectTranslate2ObjectUnitsFromInlineShapeChart(
+                nextLineNumber = CollectTranslate2ObjectUnitsFromInlineShape(
                     shapeObj,
                     units,
                     nextLineNumber,
@@ -347,7 +347,7 @@ namespace MiraDor
                 // When pathPrefix is null, the path falls back to "Range.InlineShape". An index of
                 // 2 then gives "Range.InlineShape[2]". The invariant culture keeps the digits
                 // stable across locales.
-                nextLineNumber = CollectTranslate2ObjectUnitsFromInlineShapeChart(
+                nextLineNumber = CollectTranslate2ObjectUnitsFromInlineShape(
                     shapeObj,
                     units,
                     nextLineNumber,
