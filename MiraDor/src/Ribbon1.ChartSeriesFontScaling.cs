@@ -8,60 +8,60 @@ namespace MiraDor
     {
         private void ScaleDynamicSeriesFonts(dynamic chart, int step, string path)
         {
-            dynamic series;
+            dynamic seriesCollection;
             try
             {
-                series = chart.SeriesCollection();
+                seriesCollection = chart.SeriesCollection();
             }
             catch
             {
-                series = null;
+                seriesCollection = null;
             }
-            int count = FontScalerToInt(series == null ? 0 : series.Count);
+            int count = FontScalerToInt(seriesCollection == null ? 0 : seriesCollection.Count);
             for (int i = 1; i <= count; i++)
             {
-                dynamic ser;
+                dynamic series;
                 try
                 {
-                    ser = series.Item(i);
+                    series = seriesCollection.Item(i);
                 }
                 catch
                 {
-                    ser = null;
+                    series = null;
                 }
-                if (ser == null)
+                if (series == null)
                 {
                     continue;
                 }
-                dynamic pts;
+                dynamic points;
                 try
                 {
-                    if (!FontScalerToBool(ser.HasDataLabels))
+                    if (!FontScalerToBool(series.HasDataLabels))
                     {
                         continue;
                     }
-                    pts = ser.Points();
+                    points = series.Points();
                 }
                 catch
                 {
-                    pts = null;
+                    points = null;
                 }
-                int pCount = FontScalerToInt(pts == null ? 0 : pts.Count);
-                for (int p = 1; p <= pCount; p++)
+                int pointCount = FontScalerToInt(points == null ? 0 : points.Count);
+                for (int pointIndex = 1; pointIndex <= pointCount; pointIndex++)
                 {
-                    dynamic dLbl = null;
+                    dynamic dataLabel = null;
                     try
                     {
-                        dynamic pt = pts.Item(p);
-                        if (pt != null) { try { dLbl = pt.DataLabel; } catch { dLbl = pt.DataLabel(); } }
+                        dynamic point = points.Item(pointIndex);
+                        if (point != null) { try { dataLabel = point.DataLabel; } catch { dataLabel = point.DataLabel(); } }
                     }
                     catch
                     {
-                        dLbl = null;
+                        dataLabel = null;
                     }
-                    if (dLbl != null)
+                    if (dataLabel != null)
                     {
-                        ScaleDynamicTextContainer(dLbl, step);
+                        ScaleDynamicTextContainer(dataLabel, step);
                     }
                 }
             }

@@ -95,29 +95,29 @@ namespace MiraDor
             // is not seen.
             for (int index = 1; index <= sourceText.Length; index++)
             {
-                dynamic characterFont = null;
+                dynamic characterRange = null;
 
                 try
                 {
                     // Some late-bound objects expose Characters as a method and others as an
                     // indexed property, so the call form is tried first and the indexer only if it
                     // throws.
-                    characterFont = dynamicTarget.Characters(index, 1);
+                    characterRange = dynamicTarget.Characters(index, 1);
                 }
                 catch
                 {
                     try
                     {
-                        characterFont = dynamicTarget.Characters[index, 1];
+                        characterRange = dynamicTarget.Characters[index, 1];
                     }
                     catch
                     {
-                        characterFont = null;
+                        characterRange = null;
                     }
                 }
 
-                if (characterFont != null)
-                    TryScaleDynamicFont(GetDynamicFont(characterFont), step);
+                if (characterRange != null)
+                    TryScaleDynamicFont(GetDynamicFont(characterRange), step);
             }
         }
 

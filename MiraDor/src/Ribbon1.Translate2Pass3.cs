@@ -17,8 +17,8 @@ namespace MiraDor
         /// failures only raise FormattingDowngradeCount.
         /// </summary>
         private static Translate2Pass3Result ApplyTranslate2Pass3ToUnit(
-            Microsoft.Office.Interop.Word.Application application,
-            Ribbon1.Translate2ParagraphUnit unit,
+            Application application,
+            Translate2ParagraphUnit unit,
             Translate2Diagnostics diagnostics)
         {
             // Object-text units have no document range, so they go through their own apply
@@ -34,7 +34,7 @@ namespace MiraDor
             string source = unit.FinalTranslated ?? unit.LockedTranslatedText ?? string.Empty;
             if (unit.Kind == Translate2UnitKind.InlineSelection)
             {
-                source = Ribbon1.DecodeTranslate2InlineSelectionText(source);
+                source = DecodeTranslate2InlineSelectionText(source);
             }
             Translate2ParsedHtml parsedHtml;
 
@@ -71,7 +71,7 @@ namespace MiraDor
             Translate2SemanticParseResult semanticParsed = ParseTranslate2SemanticTokens(result.PlainTextWithSemanticTokens);
             result.SemanticVisibleText = semanticParsed.FinalVisibleText ?? string.Empty;
 
-            Microsoft.Office.Interop.Word.Range contentRange = TryGetTranslate2UnitContentRange(unit);
+            Range contentRange = TryGetTranslate2UnitContentRange(unit);
             if (contentRange == null)
             {
                 throw new InvalidOperationException(string.Format(
@@ -94,10 +94,10 @@ namespace MiraDor
                     unit.LineNumber), ex);
             }
             contentRange.Text = result.SemanticVisibleText;
-            if (unit.Kind == Ribbon1.Translate2UnitKind.InlineSelection ||
-                unit.Kind == Ribbon1.Translate2UnitKind.Paragraph)
+            if (unit.Kind == Translate2UnitKind.InlineSelection ||
+                unit.Kind == Translate2UnitKind.Paragraph)
             {
-                Microsoft.Office.Interop.Word.Range reboundRange =
+                Range reboundRange =
                     TryRebindTranslate2InlineSelectionRangeAfterReplace(
                         unit.ParagraphRange,
                         replaceStart,
@@ -111,7 +111,7 @@ namespace MiraDor
 
                 // Later formatting uses ParagraphRange, so it has to cover exactly the new text.
                 unit.ParagraphRange = reboundRange;
-                if (unit.Kind == Ribbon1.Translate2UnitKind.Paragraph)
+                if (unit.Kind == Translate2UnitKind.Paragraph)
                 {
                     // The rebound range holds only the new text and no paragraph mark, so trimming
                     // it again would cut off a real character.
@@ -123,7 +123,7 @@ namespace MiraDor
                     unit.Kind,
                     DescribeTranslate2RangeForLog(reboundRange)));
             }
-            Microsoft.Office.Interop.Word.Range postReplaceRange = TryGetTranslate2UnitContentRange(unit);
+            Range postReplaceRange = TryGetTranslate2UnitContentRange(unit);
             if (postReplaceRange == null)
             {
                 throw new InvalidOperationException(string.Format(
@@ -167,7 +167,7 @@ namespace MiraDor
                 unit.TrimTrailingParagraphMark);
             result.FormattingDowngradeCount = downgradeCount;
 
-            Microsoft.Office.Interop.Word.Range finalRange = TryGetTranslate2UnitContentRange(unit);
+            Range finalRange = TryGetTranslate2UnitContentRange(unit);
             string finalVisibleText = (finalRange == null ? null : finalRange.Text) ?? string.Empty;
             // Only a warning. The text is already written by this point.
             if (ContainsTranslate2SemanticTokenMarker(finalVisibleText)
@@ -187,7 +187,7 @@ namespace MiraDor
         /// the text is written, and parsed style spans are not used. A null unit returns an empty
         /// result.
         /// </summary>
-        private static Translate2Pass3Result ApplyTranslate2Pass3ToObjectTextUnit(Ribbon1.Translate2ParagraphUnit unit)
+        private static Translate2Pass3Result ApplyTranslate2Pass3ToObjectTextUnit(Translate2ParagraphUnit unit)
         {
             Translate2Pass3Result result = new Translate2Pass3Result();
             if (unit == null)
@@ -274,8 +274,8 @@ namespace MiraDor
         /// caller's range object is not changed. A negative length is treated as 0. Any COM failure
         /// returns null.
         /// </summary>
-        private static Microsoft.Office.Interop.Word.Range TryRebindTranslate2InlineSelectionRangeAfterReplace(
-            Microsoft.Office.Interop.Word.Range originalSelectionRange,
+        private static Range TryRebindTranslate2InlineSelectionRangeAfterReplace(
+            Range originalSelectionRange,
             int replaceStart,
             int replacementLength)
         {
@@ -286,7 +286,7 @@ namespace MiraDor
 
             try
             {
-                Microsoft.Office.Interop.Word.Range reboundRange = originalSelectionRange.Duplicate;
+                Range reboundRange = originalSelectionRange.Duplicate;
                 int safeLength = Math.Max(0, replacementLength);
                 reboundRange.SetRange(replaceStart, replaceStart + safeLength);
                 return reboundRange;
@@ -320,7 +320,7 @@ namespace MiraDor
         /// had at least one property set. Each failed property adds 1 to downgradeCount.
         /// </summary>
         private static int ApplyTranslate2StyleSpansToParagraph(
-            Microsoft.Office.Interop.Word.Range paragraphRange,
+            Range paragraphRange,
             IList<Translate2StyleSpan> styleSpans,
             ref int downgradeCount,
             bool trimTrailingParagraphMark)
@@ -330,7 +330,7 @@ namespace MiraDor
                 return 0;
             }
 
-            Microsoft.Office.Interop.Word.Range contentRange = TryGetTranslate2UnitContentRange(paragraphRange, trimTrailingParagraphMark);
+            Range contentRange = TryGetTranslate2UnitContentRange(paragraphRange, trimTrailingParagraphMark);
             if (contentRange == null)
             {
                 return 0;
@@ -372,7 +372,7 @@ namespace MiraDor
 
                 try
                 {
-                    Microsoft.Office.Interop.Word.Shading shading = contentRange.Font?.Shading;
+                    Shading shading = contentRange.Font?.Shading;
                     if (shading != null)
                     {
                         shading.Texture = WdTextureIndex.wdTextureNone;
@@ -410,7 +410,7 @@ namespace MiraDor
                     continue;
                 }
 
-                Microsoft.Office.Interop.Word.Range spanRange = null;
+                Range spanRange = null;
                 try
                 {
                     spanRange = paragraphRange.Duplicate;
@@ -507,8 +507,8 @@ namespace MiraDor
         /// content. Offsets outside the content are clamped or skipped the same way as style spans.
         /// </summary>
         private static void ApplyTranslate2SemanticFormattingToParagraph(
-            Microsoft.Office.Interop.Word.Application application,
-            Microsoft.Office.Interop.Word.Range paragraphRange,
+            Application application,
+            Range paragraphRange,
             Translate2SemanticParseResult semanticParsed,
             ref int downgradeCount,
             bool trimTrailingParagraphMark)
@@ -518,7 +518,7 @@ namespace MiraDor
                 return;
             }
 
-            Microsoft.Office.Interop.Word.Range contentRange = TryGetTranslate2UnitContentRange(paragraphRange, trimTrailingParagraphMark);
+            Range contentRange = TryGetTranslate2UnitContentRange(paragraphRange, trimTrailingParagraphMark);
             if (contentRange == null)
             {
                 return;
@@ -574,11 +574,11 @@ namespace MiraDor
 
                 try
                 {
-                    Microsoft.Office.Interop.Word.Range range = paragraphRange.Duplicate;
+                    Range range = paragraphRange.Duplicate;
                     range.SetRange(contentStart + localStart, contentStart + localEnd);
                     // The range's own document takes the link, whichever document is active now;
                     // the active one is used only when the range has none.
-                    Microsoft.Office.Interop.Word.Document document = paragraphRange.Document ?? (application != null ? application.ActiveDocument : null);
+                    Document document = paragraphRange.Document ?? (application != null ? application.ActiveDocument : null);
                     if (document == null)
                     {
                         downgradeCount++;
@@ -596,7 +596,7 @@ namespace MiraDor
         }
 
         private static void ApplyTranslate2SemanticFontFlag(
-            Microsoft.Office.Interop.Word.Range paragraphRange,
+            Range paragraphRange,
             int contentStart,
             int contentLength,
             Translate2SemanticTextSpan span,
@@ -627,7 +627,7 @@ namespace MiraDor
 
             try
             {
-                Microsoft.Office.Interop.Word.Range range = paragraphRange.Duplicate;
+                Range range = paragraphRange.Duplicate;
                 range.SetRange(contentStart + localStart, contentStart + localEnd);
                 // The opposite flag is cleared first, because superscript and subscript cannot
                 // both be on.
@@ -653,13 +653,13 @@ namespace MiraDor
         /// downgradeCount and returns false, so one failed property does not stop the rest.
         /// </summary>
         private static bool TryApplyWordFontAction(
-            Microsoft.Office.Interop.Word.Range range,
-            Action<Microsoft.Office.Interop.Word.Font> action,
+            Range range,
+            Action<Font> action,
             ref int downgradeCount)
         {
             try
             {
-                Microsoft.Office.Interop.Word.Font font = range != null ? range.Font : null;
+                Font font = range != null ? range.Font : null;
                 if (font == null)
                 {
                     downgradeCount++;

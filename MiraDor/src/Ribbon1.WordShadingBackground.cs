@@ -27,53 +27,53 @@ namespace MiraDor
                 pattern = 0;
             }
 
-            int cvPrimary = 0;
-            bool primaryOk = false;
+            int backgroundColor = 0;
+            bool backgroundColorOk = false;
             try
             {
-                primaryOk = TryConvertInt32(shading.BackgroundPatternColor, out cvPrimary) && cvPrimary != 9999999;
+                backgroundColorOk = TryConvertInt32(shading.BackgroundPatternColor, out backgroundColor) && backgroundColor != 9999999;
             }
             catch
             {
-                cvPrimary = 0;
+                backgroundColor = 0;
             }
 
-            int cvAlt = 0;
-            bool altOk = false;
+            int backgroundColorIndex = 0;
+            bool backgroundColorIndexOk = false;
             try
             {
-                // cvAlt, fgAlt and their flags are read but never used in choosing the result.
-                altOk = TryConvertInt32(shading.BackgroundPatternColorIndex, out cvAlt) && cvAlt != 9999999;
+                // The colour indexes and their flags are read but never used in choosing the result.
+                backgroundColorIndexOk = TryConvertInt32(shading.BackgroundPatternColorIndex, out backgroundColorIndex) && backgroundColorIndex != 9999999;
             }
             catch
             {
-                cvAlt = 0;
+                backgroundColorIndex = 0;
             }
 
-            int fgPrimary = 0;
-            bool fgOkPrimary = false;
+            int foregroundColor = 0;
+            bool foregroundColorOk = false;
             try
             {
-                fgOkPrimary = TryConvertInt32(shading.ForegroundPatternColor, out fgPrimary) && fgPrimary != 9999999;
+                foregroundColorOk = TryConvertInt32(shading.ForegroundPatternColor, out foregroundColor) && foregroundColor != 9999999;
             }
             catch
             {
-                fgPrimary = 0;
+                foregroundColor = 0;
             }
 
-            int fgAlt = 0;
-            bool fgOkAlt = false;
+            int foregroundColorIndex = 0;
+            bool foregroundColorIndexOk = false;
             try
             {
-                fgOkAlt = TryConvertInt32(shading.ForegroundPatternColorIndex, out fgAlt) && fgAlt != 9999999;
+                foregroundColorIndexOk = TryConvertInt32(shading.ForegroundPatternColorIndex, out foregroundColorIndex) && foregroundColorIndex != 9999999;
             }
             catch
             {
-                fgAlt = 0;
+                foregroundColorIndex = 0;
             }
 
-            bool useBackground = primaryOk && IsWordSpecifiedColor(cvPrimary);
-            bool useForeground = fgOkPrimary && IsWordSpecifiedColor(fgPrimary);
+            bool useBackground = backgroundColorOk && IsWordSpecifiedColor(backgroundColor);
+            bool useForeground = foregroundColorOk && IsWordSpecifiedColor(foregroundColor);
 
             // Pattern 0 shows only the background colour, so without a usable background there is
             // no colour to report.
@@ -81,7 +81,7 @@ namespace MiraDor
             {
                 if (useBackground)
                 {
-                    rgb = WordColorToRgb(cvPrimary);
+                    rgb = WordColorToRgb(backgroundColor);
                     return true;
                 }
                 return false;
@@ -93,19 +93,19 @@ namespace MiraDor
             {
                 if (useForeground)
                 {
-                    rgb = WordColorToRgb(fgPrimary);
+                    rgb = WordColorToRgb(foregroundColor);
                     return true;
                 }
                 if (useBackground)
                 {
-                    rgb = WordColorToRgb(cvPrimary);
+                    rgb = WordColorToRgb(backgroundColor);
                     return true;
                 }
             }
 
             if (useBackground)
             {
-                rgb = WordColorToRgb(cvPrimary);
+                rgb = WordColorToRgb(backgroundColor);
                 return true;
             }
             return false;

@@ -91,10 +91,9 @@ namespace MiraDor
 				dynamic characterRange = null;
 				try
 				{
-					object textRangeObject = textRange;
 					// A character that cannot be fetched is skipped without logging, so one bad
 					// position does not stop the rest.
-					characterRange = ((dynamic)textRangeObject).Characters[index, 1];
+					characterRange = ((dynamic)textRange).Characters[index, 1];
 				}
 				catch
 				{
