@@ -52,19 +52,18 @@ namespace MiraDor
                     continue;
                 }
 
-                // Copied into a local so the getter and setter closures below capture this series,
-                // not a later one.
-                dynamic targetSeries = series;
+                // The getter and setter closures below capture this iteration's series, not a later
+                // one.
                 try
                 {
                     string GetSeriesName()
                     {
-                        return Convert.ToString(targetSeries.Name) ?? string.Empty;
+                        return Convert.ToString(series.Name) ?? string.Empty;
                     }
 
                     void SetSeriesName(string translated)
                     {
-                        targetSeries.Name = translated ?? string.Empty;
+                        series.Name = translated ?? string.Empty;
                     }
 
                     nextLineNumber = AppendTranslate2ObjectTextUnit(
@@ -133,14 +132,13 @@ namespace MiraDor
                         continue;
                     }
 
-                    dynamic seriesTarget = series;
                     // Copied per iteration so each closure keeps its own index.
                     var entryIndex = xIndex;
                     string GetEntryText()
                     {
                         // XValues is read again on every get, so the text reflects earlier writes;
                         // an index no longer in range reads as empty.
-                        var arrayValue = seriesTarget.XValues as Array;
+                        var arrayValue = series.XValues as Array;
                         if (arrayValue == null ||
                             entryIndex < arrayValue.GetLowerBound(0) ||
                             entryIndex > arrayValue.GetUpperBound(0))
@@ -153,7 +151,7 @@ namespace MiraDor
 
                     void SetEntryText(string translated)
                     {
-                        Translate2SetSeriesXValue(seriesTarget, entryIndex, translated ?? string.Empty);
+                        Translate2SetSeriesXValue(series, entryIndex, translated ?? string.Empty);
                     }
 
                     nextLineNumber = AppendTranslate2ObjectTextUnit(
@@ -175,15 +173,14 @@ namespace MiraDor
                 return nextLineNumber;
             }
 
-            dynamic singleTarget = series;
             string GetSingleText()
             {
-                return Convert.ToString(singleTarget.XValues) ?? string.Empty;
+                return Convert.ToString(series.XValues) ?? string.Empty;
             }
 
             void SetSingleText(string translated)
             {
-                Translate2SetSeriesXValues(singleTarget, translated ?? string.Empty);
+                Translate2SetSeriesXValues(series, translated ?? string.Empty);
             }
 
             return AppendTranslate2ObjectTextUnit(

@@ -33,27 +33,27 @@ namespace MiraDor
             try
             {
                 // Series without data labels are skipped before Points() is called.
-                if (!(Translate2ToBool(((dynamic)series).HasDataLabels))) return nextLineNumber;
+                if (!Translate2ToBool(((dynamic)series).HasDataLabels)) return nextLineNumber;
                 dynamic points = ((dynamic)series).Points();
                 int pointCount = Translate2ToInt(points?.Count);
                 // Chart points are indexed from 1 through Count.
-                for (int p = 1; p <= pointCount; p++)
+                for (int pointIndex = 1; pointIndex <= pointCount; pointIndex++)
                 {
                     object dataLabel = null;
                     // A point whose label cannot be read is skipped, and the loop moves on to the
                     // next point.
-                    try { dataLabel = points.Item(p)?.DataLabel(); } catch { dataLabel = null; }
+                    try { dataLabel = points.Item(pointIndex)?.DataLabel(); } catch { dataLabel = null; }
                     if (dataLabel != null)
                     {
                         // The closures capture this point's label, so a later read or write
-                        // targets the same label. For p = 3 the path reads
+                        // targets the same label. For point 3 the path reads
                         // "Chart.Series.DataLabel[3]" when no path is given.
                         nextLineNumber = AppendTranslate2ObjectTextUnit(
                             units,
                             nextLineNumber,
                             () => Convert.ToString((dataLabel as dynamic).Text) ?? string.Empty,
                             (translated) => { (dataLabel as dynamic).Text = translated ?? string.Empty; },
-                            (path ?? "Chart.Series.DataLabel") + "[" + p.ToString(CultureInfo.InvariantCulture) + "]");
+                            (path ?? "Chart.Series.DataLabel") + "[" + pointIndex.ToString(CultureInfo.InvariantCulture) + "]");
                     }
                 }
             }
@@ -390,11 +390,11 @@ namespace MiraDor
                 return string.Empty;
             }
 
-            string tokenized;
             string visibleText;
+            string tokenizedText;
             // If tokenizing fails, an exception is raised instead of returning partial text, so a
             // line with broken tokens is never produced.
-            if (!TryBuildTranslate2InlineSelectionTokenizedTextFromCharacters(selectionRange, out tokenized, out visibleText))
+            if (!TryBuildTranslate2InlineSelectionTokenizedTextFromCharacters(selectionRange, out visibleText, out tokenizedText))
             {
                 throw new InvalidOperationException(string.Format(
                     "Translate inline selection semantic tokenization failed for Line-{0}.",
@@ -402,16 +402,15 @@ namespace MiraDor
                 ));
             }
 
-            string decodedVisible = DecodeTranslate2InlineSelectionText(tokenized);
-            // The out arguments above are in the callee's other order: tokenized receives the
-            // visible text and visibleText the tokenized one. So the check runs on the visible
-            // text, and the value returned keeps its SUP, SUB and LINK tokens.
+            string decodedVisible = DecodeTranslate2InlineSelectionText(visibleText);
+            // The check runs on the visible text, and the value returned keeps its SUP, SUB and
+            // LINK tokens.
             if (string.IsNullOrWhiteSpace(decodedVisible))
             {
                 return string.Empty;
             }
 
-            string result = visibleText ?? string.Empty;
+            string result = tokenizedText ?? string.Empty;
             string hyperlinkUrl;
             // The whole selection is wrapped as a link only when no link token is already there,
             // so a link is never tokenized twice.

@@ -120,16 +120,16 @@ namespace MiraDor
             // cannot be read, the loop does not run.
             for (int i = 1; i <= shapeCount; i++)
             {
-                dynamic shapeObj = null;
+                dynamic inlineShape = null;
                 try
                 {
-                    shapeObj = shapes[i];
-                    if (shapeObj != null && Translate2InlineShapeHasChart(shapeObj))
+                    inlineShape = shapes[i];
+                    if (inlineShape != null && Translate2InlineShapeHasChart(inlineShape))
                     {
                         return true;
                     }
 
-                    if (shapeObj != null && Translate2InlineShapeHasSmartArt(shapeObj))
+                    if (inlineShape != null && Translate2InlineShapeHasSmartArt(inlineShape))
                     {
                         return true;
                     }
@@ -278,21 +278,21 @@ namespace MiraDor
 
             for (int i = 1; i <= shapeCount; i++)
             {
-                dynamic shapeObj = null;
+                dynamic inlineShape = null;
                 try
                 {
-                    // A failed fetch still passes null on, so the chart collector decides how to
-                    // treat a missing shape. Each index is handled the same way, as
+                    // A failed fetch still passes null on, so the inline-shape collector decides
+                    // how to treat a missing shape. Each index is handled the same way, as
                     // Selection.InlineShape[i].
-                    shapeObj = shapes[i];
+                    inlineShape = shapes[i];
                 }
                 catch
                 {
-                    shapeObj = null;
+                    inlineShape = null;
                 }
 
                 nextLineNumber = CollectTranslate2ObjectUnitsFromInlineShape(
-                    shapeObj,
+                    inlineShape,
                     units,
                     nextLineNumber,
                     "Selection.InlineShape[" + i.ToString(CultureInfo.InvariantCulture) + "]");
@@ -334,21 +334,21 @@ namespace MiraDor
 
             for (int i = 1; i <= shapeCount; i++)
             {
-                dynamic shapeObj = null;
+                dynamic inlineShape = null;
                 try
                 {
-                    shapeObj = shapes[i];
+                    inlineShape = shapes[i];
                 }
                 catch
                 {
-                    shapeObj = null;
+                    inlineShape = null;
                 }
 
                 // When pathPrefix is null, the path falls back to "Range.InlineShape". An index of
                 // 2 then gives "Range.InlineShape[2]". The invariant culture keeps the digits
                 // stable across locales.
                 nextLineNumber = CollectTranslate2ObjectUnitsFromInlineShape(
-                    shapeObj,
+                    inlineShape,
                     units,
                     nextLineNumber,
                     (pathPrefix ?? "Range.InlineShape") + "[" + i.ToString(CultureInfo.InvariantCulture) + "]");
