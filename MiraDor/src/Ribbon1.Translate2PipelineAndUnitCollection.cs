@@ -289,16 +289,16 @@ namespace MiraDor
                     batchIndex,
                     batches.Count,
                     DescribeTranslate2PayloadForLog(batch.LineBlock)));
-                foreach (Translate2ParagraphUnit u in batch.Units)
+                foreach (Translate2ParagraphUnit unit in batch.Units)
                 {
                     LogTranslate2(string.Format(
                         CultureInfo.InvariantCulture,
                         "Pass1 batch {0}: Line-{1} send Kind={2}, SelectionSegment={3} {4}",
                         batchIndex,
-                        u.LineNumber,
-                        u.Kind,
-                        u.DebugSelectionSegment ?? "(n/a)",
-                        DescribeTranslate2PayloadForLog(u.SourceTextWithSemanticTokens)));
+                        unit.LineNumber,
+                        unit.Kind,
+                        unit.DebugSelectionSegment ?? "(n/a)",
+                        DescribeTranslate2PayloadForLog(unit.SourceTextWithSemanticTokens)));
                 }
 
                 string lineBlockResponse = await client.TranslatePass1LineBlockAsync(
@@ -393,7 +393,7 @@ namespace MiraDor
             Translate2CollectionResult result = new Translate2CollectionResult();
             // Shared across the shape, table and story collectors so that a range reached through
             // more than one path is collected only once.
-            System.Collections.Generic.HashSet<string> processedRanges = new System.Collections.Generic.HashSet<string>(System.StringComparer.Ordinal);
+            HashSet<string> processedRanges = new HashSet<string>(StringComparer.Ordinal);
             int nextLineNumber = 1;
 
             Word.Selection selection = application.Selection;
@@ -411,7 +411,7 @@ namespace MiraDor
             // shapes, table cells and the whole document are not collected in the same run.
             if (TryCollectTranslate2SelectionSegmentUnits(application, selection, result.Units, ref nextLineNumber))
             {
-                LogTranslate2(string.Format(CultureInfo.InvariantCulture, "Selection mode: using segmented selected-text translation."));
+                LogTranslate2("Selection mode: using segmented selected-text translation.");
                 return result;
             }
 
@@ -469,7 +469,7 @@ namespace MiraDor
 
             // Stories are keyed by range, so the NextStoryRange chain stops on the first story
             // already visited. This guards against a chain that loops back on itself.
-            System.Collections.Generic.HashSet<string> visitedStories = new System.Collections.Generic.HashSet<string>(System.StringComparer.Ordinal);
+            HashSet<string> visitedStories = new HashSet<string>(StringComparer.Ordinal);
             foreach (Word.Range story in document.StoryRanges)
             {
                 Word.Range storyRange = story;
