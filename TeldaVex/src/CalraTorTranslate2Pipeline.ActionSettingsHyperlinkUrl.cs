@@ -23,13 +23,13 @@ namespace TeldaVex
                 if (actionSettings == null)
                     return false;
 
-                dynamic setting = null;
+                dynamic clickAction = null;
                 // A failing indexer counts as no click action.
-                try { setting = actionSettings[PPT.PpMouseActivation.ppMouseClick]; } catch { setting = null; }
-                if (setting == null)
+                try { clickAction = actionSettings[PPT.PpMouseActivation.ppMouseClick]; } catch { clickAction = null; }
+                if (clickAction == null)
                     return false;
 
-                dynamic hyperlink = setting.Hyperlink;
+                dynamic hyperlink = clickAction.Hyperlink;
                 if (hyperlink == null)
                     return false;
 

@@ -31,25 +31,25 @@ namespace TeldaVex
                     return false;
                 }
 
-                dynamic preferredAction = null;
+                dynamic clickAction = null;
 
                 // A failed lookup of the click action is treated like a missing one, so the method
                 // returns false instead of reaching the outer handler and logging.
                 try
                 {
-                    preferredAction = actionSettings[PpMouseActivation.ppMouseClick];
+                    clickAction = actionSettings[PpMouseActivation.ppMouseClick];
                 }
                 catch
                 {
-                    preferredAction = null;
+                    clickAction = null;
                 }
 
-                if (preferredAction == null)
+                if (clickAction == null)
                 {
                     return false;
                 }
 
-                dynamic hyperlink = preferredAction.Hyperlink;
+                dynamic hyperlink = clickAction.Hyperlink;
                 if (hyperlink == null)
                 {
                     return false;

@@ -50,7 +50,7 @@ namespace TeldaVex
                         labelText = null;
                     }
 
-                    dynamic targetLabelText = dataLabel;
+                    dynamic targetLabel = dataLabel;
                     // The closure captures this iteration's label, so each unit writes back to its
                     // own point; the returned count replaces lineNumber because the ref update and
                     // the return value agree.
@@ -58,7 +58,7 @@ namespace TeldaVex
                         units,
                         ref lineNumber,
                         Convert.ToString(labelText),
-                        translated => { targetLabelText.Text = translated ?? string.Empty; },
+                        translated => { targetLabel.Text = translated ?? string.Empty; },
                         path + "[" + index.ToString(CultureInfo.InvariantCulture) + "]");
                 }
             }

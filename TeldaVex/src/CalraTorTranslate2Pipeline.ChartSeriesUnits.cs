@@ -88,13 +88,13 @@ namespace TeldaVex
 
             // XValues may come back as an array of mixed values, a single string, or something
             // else; only string entries are translated.
-            Array array = categoryValues as Array;
-            if (array != null)
+            Array categoryArray = categoryValues as Array;
+            if (categoryArray != null)
             {
                 // Bounds are read from the array because COM arrays need not start at 0.
-                for (int i = array.GetLowerBound(0); i <= array.GetUpperBound(0); i++)
+                for (int i = categoryArray.GetLowerBound(0); i <= categoryArray.GetUpperBound(0); i++)
                 {
-                    object value = array.GetValue(i);
+                    object value = categoryArray.GetValue(i);
                     if (!(value is string))
                     {
                         continue;

@@ -16,21 +16,21 @@ namespace TeldaVex
             {
                 // Any failure reading the highlight, including a missing Highlight property on the
                 // font, is caught by the outer handler and reported as no highlight.
-                dynamic raw = font.Highlight;
-                if (raw == null) return null;
+                dynamic highlight = font.Highlight;
+                if (highlight == null) return null;
                 try
                 {
-                    if (SafeToInt(raw.Type) == -2) return null;  // msoColorTypeMixed — mixed highlight within a run, treat as none
+                    if (SafeToInt(highlight.Type) == -2) return null;  // msoColorTypeMixed — mixed highlight within a run, treat as none
                 }
                 catch { }
                 // An RGB of zero is treated as no highlight, so a genuine black highlight is also
                 // dropped.
-                int rgb = (int)SafeToInt(raw.RGB);
+                int rgb = SafeToInt(highlight.RGB);
                 if (rgb == 0) return null;
                 // FromOle reads the int as an OLE colour with red in the low byte, so 0x0000FF
                 // becomes "#FF0000".
-                System.Drawing.Color c = System.Drawing.ColorTranslator.FromOle(rgb);
-                return "#" + c.R.ToString("X2") + c.G.ToString("X2") + c.B.ToString("X2");
+                System.Drawing.Color color = System.Drawing.ColorTranslator.FromOle(rgb);
+                return "#" + color.R.ToString("X2") + color.G.ToString("X2") + color.B.ToString("X2");
             }
             catch { return null; }
         }
@@ -43,11 +43,11 @@ namespace TeldaVex
             try
             {
                 dynamic font = run.Font;
-                dynamic bo = ReadDoubleProperty(font, "BaselineOffset");
+                double baselineOffset = ReadDoubleProperty(font, "BaselineOffset");
                 // Offsets within plus or minus BaselineThreshold leave both flags false; at most
                 // one flag is ever set.
-                if (bo > BaselineThreshold) { isSup = true; }
-                else if (bo < -BaselineThreshold) { isSub = true; }
+                if (baselineOffset > BaselineThreshold) { isSup = true; }
+                else if (baselineOffset < -BaselineThreshold) { isSub = true; }
             }
             catch { }
         }

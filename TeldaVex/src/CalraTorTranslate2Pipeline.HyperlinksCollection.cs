@@ -9,7 +9,7 @@ namespace TeldaVex
         /// Checks the range itself, then walks up to six Parent levels; a failing or null Parent
         /// ends the walk. Returns null when no level exposes a non-null Hyperlinks.
         /// </summary>
-        private object FindHyperlinksCollection(object range) { if (range == null) { return null; } object collection; if (TryGetHyperlinksCollection(range, out collection)) { return collection; } object value = range; for (int i = 0; i < 6; i++) { object obj = null; try { obj = ((dynamic)value).Parent; } catch { obj = null; } if (obj == null) { break; } object parentCollection; if (TryGetHyperlinksCollection(obj, out parentCollection)) { return parentCollection; } value = obj; } return null; }
+        private object FindHyperlinksCollection(object range) { if (range == null) { return null; } object collection; if (TryGetHyperlinksCollection(range, out collection)) { return collection; } object current = range; for (int i = 0; i < 6; i++) { object parent = null; try { parent = ((dynamic)current).Parent; } catch { parent = null; } if (parent == null) { break; } object parentCollection; if (TryGetHyperlinksCollection(parent, out parentCollection)) { return parentCollection; } current = parent; } return null; }
         /// <summary>
         /// Late-bound lookup: any exception, such as a missing member, counts as no collection, so
         /// callers never see a throw.

@@ -280,8 +280,8 @@ namespace TeldaVex
 
             // A failed parse still yields plain text, with tags stripped and entities decoded.
             // Only the styles are dropped, hence the empty result below.
-            var parsedHtml = TryParseHtmlFragment(finalTranslated, out var plainWithTokens, out var parsedStyles);
-            if (!parsedHtml)
+            var htmlParsed = TryParseHtmlFragment(finalTranslated, out var plainWithTokens, out var parsedStyles);
+            if (!htmlParsed)
             {
                 diagnostics.Pass3HtmlParseFallbacks++;
                 parsedStyles = new HtmlParseResult();
@@ -304,7 +304,7 @@ namespace TeldaVex
                 LogSelectionTraceUnit(
                     unit,
                     "Pass3.Parse",
-                    "HtmlParsed=" + parsedHtml.ToString(CultureInfo.InvariantCulture) +
+                    "HtmlParsed=" + htmlParsed.ToString(CultureInfo.InvariantCulture) +
                     "\r\nFinalTranslated=" + (finalTranslated ?? string.Empty) +
                     "\r\nPlainTextWithSemanticTokens=" + (plainWithTokens ?? string.Empty) +
                     "\r\nParsedStyleSpans=" + SummarizeStyleSpans(parsedStyles.StyleSpans));
@@ -851,8 +851,7 @@ namespace TeldaVex
             {
                 // A streaming parse that returns false, like one that throws, falls back to tag
                 // stripping with no style spans. The caller sees false either way.
-                var parsed = TryParseHtmlFragmentStreaming(input, out var parsedText, out var spans);
-                if (!parsed)
+                if (!TryParseHtmlFragmentStreaming(input, out var parsedText, out var spans))
                 {
                     LogDebug("Pass 3 parse failure (bad HTML): unbalanced/unsupported tags (stripping HTML tags and proceeding with semantic tokens only)");
                     plainText = StripHtmlTagsAndDecode(input);

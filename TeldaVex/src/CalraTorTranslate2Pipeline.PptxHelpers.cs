@@ -86,8 +86,8 @@ namespace TeldaVex
                 }
                 // RGB holds the value in OLE order, red in the low byte, so FromOle is used rather
                 // than FromArgb; for example 0x0000FF gives "#FF0000".
-                var ole = ColorTranslator.FromOle(raw);
-                return $"#{ole.R:X2}{ole.G:X2}{ole.B:X2}";
+                var color = ColorTranslator.FromOle(raw);
+                return $"#{color.R:X2}{color.G:X2}{color.B:X2}";
             }
             catch {
                 return null;

@@ -49,23 +49,23 @@ namespace TeldaVex
                 // The link collection is 1-based, so indexing runs from 1 to Count inclusive.
                 for (int i = 1; i <= count; i++)
                 {
-                    dynamic raw = null;
+                    dynamic hyperlink = null;
                     try
                     {
-                        raw = collection[i];
+                        hyperlink = collection[i];
                     }
                     catch
                     {
-                        raw = null;
+                        hyperlink = null;
                     }
 
-                    if (raw == null)
+                    if (hyperlink == null)
                     {
                         continue;
                     }
 
-                    var address = Convert.ToString(raw.Address) ?? string.Empty;
-                    var subAddress = Convert.ToString(raw.SubAddress) ?? string.Empty;
+                    var address = Convert.ToString(hyperlink.Address) ?? string.Empty;
+                    var subAddress = Convert.ToString(hyperlink.SubAddress) ?? string.Empty;
                     // Address is preferred; SubAddress is used only when Address is blank, so
                     // in-document links still count.
                     var candidate = !string.IsNullOrWhiteSpace(address) ? address.Trim() : subAddress.Trim();
@@ -76,7 +76,7 @@ namespace TeldaVex
 
                     try
                     {
-                        var displayText = Convert.ToString(raw.TextToDisplay) ?? string.Empty;
+                        var displayText = Convert.ToString(hyperlink.TextToDisplay) ?? string.Empty;
                         // Blank range text never matches, so empty text cannot pick up the first
                         // link whose shown text is also empty.
                         if (!string.IsNullOrWhiteSpace(rangeText)
@@ -93,7 +93,7 @@ namespace TeldaVex
 
                     try
                     {
-                        dynamic hyperlinkRange = raw.Range;
+                        dynamic hyperlinkRange = hyperlink.Range;
                         if (hyperlinkRange != null && textRange != null)
                         {
                             int hyperlinkStart = SafeToInt(hyperlinkRange.Start);

@@ -26,40 +26,32 @@ namespace TeldaVex
                 runFormattingInfo.Italic = ReadBoolLikeProperty(font, "Italic");
                 runFormattingInfo.Underline = ReadUnderline(font);
                 // Strike is set if any of the three property spellings reads true.
-                runFormattingInfo.Strike = (ReadBoolLikeProperty(font, "Strike") || ReadBoolLikeProperty(font, "Strikethrough") || ReadBoolLikeProperty(font, "StrikeThrough"));
-                runFormattingInfo.DoubleStrike = (ReadBoolLikeProperty(font, "DoubleStrike") || ReadBoolLikeProperty(font, "DoubleStrikeThrough"));
-                List<string> list = new List<string>();
-                dynamic fontColorHex = ReadFontColorHex(font);
-                object value;
+                runFormattingInfo.Strike = ReadBoolLikeProperty(font, "Strike") || ReadBoolLikeProperty(font, "Strikethrough") || ReadBoolLikeProperty(font, "StrikeThrough");
+                runFormattingInfo.DoubleStrike = ReadBoolLikeProperty(font, "DoubleStrike") || ReadBoolLikeProperty(font, "DoubleStrikeThrough");
+                List<string> styleParts = new List<string>();
+                string fontColorHex = ReadFontColorHex(font);
                 // Colour and highlight are added only when a non-blank hex string comes back, so
                 // an unreadable colour adds nothing to the style.
                 if (!string.IsNullOrWhiteSpace(fontColorHex))
                 {
-                    List<string> list2 = list;
-                    value = "color:" + fontColorHex + ";";
-                    list2.Add((string)value);
+                    styleParts.Add("color:" + fontColorHex + ";");
                 }
-                dynamic fontHighlightColorHex = ReadFontHighlightColorHex(font);
+                string fontHighlightColorHex = ReadFontHighlightColorHex(font);
                 if (!string.IsNullOrWhiteSpace(fontHighlightColorHex))
                 {
-                    List<string> list3 = list;
-                    value = "background-color:" + fontHighlightColorHex + ";";
-                    list3.Add((string)value);
+                    styleParts.Add("background-color:" + fontHighlightColorHex + ";");
                 }
-                dynamic size = ReadDoubleProperty(font, "Size");
+                double size = ReadDoubleProperty(font, "Size");
                 // A size of zero or less is left out rather than written as font-size.
-                bool num = size > 0.0;
-                if (num)
+                if (size > 0.0)
                 {
-                    List<string> list4 = list;
                     // Invariant culture keeps the decimal point a dot, so 10.5 becomes
                     // "font-size:10.5pt;" and 12.0 becomes "12pt".
-                    value = "font-size:" + size.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture) + "pt;";
-                    list4.Add((string)value);
+                    styleParts.Add("font-size:" + size.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture) + "pt;");
                 }
                 // Parts are joined with single spaces, for example "color:#FF0000;
                 // font-size:12pt;"; with no parts the style is an empty string.
-                runFormattingInfo.SpanStyle = string.Join(" ", list.ToArray());
+                runFormattingInfo.SpanStyle = string.Join(" ", styleParts.ToArray());
             }
             catch
             {

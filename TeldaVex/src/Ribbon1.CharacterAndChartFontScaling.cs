@@ -12,21 +12,21 @@ namespace TeldaVex
 			int count = SafeToInt(GetDynamicTextRangeLength(textRange));
 			for (int index = 1; index <= count; index++)
 			{
-				dynamic obj = null;
+				dynamic character = null;
 				try
 				{
 					dynamic range = textRange;
 					// Character indexes are 1-based; each character gets its own font scaling.
-					obj = range.Characters[index, 1];
+					character = range.Characters[index, 1];
 				}
 				catch
 				{
 					// An unreadable character is skipped so the rest still scale.
-					obj = null;
+					character = null;
 				}
-				if (obj != null)
+				if (character != null)
 				{
-					TryScaleDynamicFont(GetDynamicFont(obj), step);
+					TryScaleDynamicFont(GetDynamicFont(character), step);
 				}
 			}
 		}

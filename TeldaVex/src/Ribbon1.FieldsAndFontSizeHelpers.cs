@@ -123,7 +123,7 @@ namespace TeldaVex
                 return Math.Round(target, 0, MidpointRounding.AwayFromZero);
             }
 
-            // Find the closest predefined size to current current text size.
+            // Find the closest predefined size to the current text size.
             double nearestSize = StandardFontSizes
                 .OrderBy(size => Math.Abs(size - currentFontSize))
                 .First();
@@ -156,10 +156,10 @@ namespace TeldaVex
 
             try
             {
-                dynamic shape = textFrame2;
+                dynamic frame = textFrame2;
                 // A frame whose TextRange is not a TextRange2, or whose range is empty, yields
                 // null. Any binding failure yields null too, so callers only check for null.
-                TextRange2 textRange = shape.TextRange as TextRange2;
+                TextRange2 textRange = frame.TextRange as TextRange2;
                 if (textRange != null && SafeToInt(GetDynamicTextRangeLength(textRange)) > 0)
                     return textRange;
             }

@@ -11,41 +11,41 @@ namespace TeldaVex
         private void ScaleSeriesFonts(dynamic chart, int step)
         {
             // Works for dynamic SeriesCollection, with dynamic DataLabel too
-            dynamic coll = null;
-            try { coll = chart.SeriesCollection(); } catch { coll = null; }
+            dynamic seriesCollection = null;
+            try { seriesCollection = chart.SeriesCollection(); } catch { seriesCollection = null; }
             // An unreadable collection counts as zero series, leaving the chart untouched.
-            int si = SafeToInt(coll != null ? coll.Count : 0);
+            int seriesCount = SafeToInt(seriesCollection != null ? seriesCollection.Count : 0);
             // Office collections start at 1, so indexing runs from 1 through Count inclusive.
-            for (int i = 1; i <= si; i++)
+            for (int i = 1; i <= seriesCount; i++)
             {
-                dynamic s = null;
-                try { s = coll.Item(i); } catch { s = null; }
-                if (s == null) continue;
-                dynamic pts = null;
+                dynamic series = null;
+                try { series = seriesCollection.Item(i); } catch { series = null; }
+                if (series == null) continue;
+                dynamic points = null;
                 try
                 {
                     // Only proceed if the series already shows data labels
-                    if (!SafeToBool(s.HasDataLabels)) continue;
-                    pts = s.Points();
+                    if (!SafeToBool(series.HasDataLabels)) continue;
+                    points = series.Points();
                 }
-                catch { pts = null; }
-                int pc = SafeToInt(pts != null ? pts.Count : 0);
-                for (int k = 1; k <= pc; k++)
+                catch { points = null; }
+                int pointCount = SafeToInt(points != null ? points.Count : 0);
+                for (int k = 1; k <= pointCount; k++)
                 {
-                    dynamic dLbl = null;
+                    dynamic dataLabel = null;
                     try
                     {
-                        dynamic pt = pts.Item(k);
-                        if (pt != null)
+                        dynamic point = points.Item(k);
+                        if (point != null)
                         {
                             // A failed property read of DataLabel is retried as a method call; if
                             // that also throws, the outer catch skips the point.
-                            try { dLbl = pt.DataLabel; } catch { dLbl = pt.DataLabel(); }
+                            try { dataLabel = point.DataLabel; } catch { dataLabel = point.DataLabel(); }
                         }
                     }
-                    catch { dLbl = null; }
-                    if (dLbl != null)
-                        ScaleDynamicTextContainer(dLbl, step);
+                    catch { dataLabel = null; }
+                    if (dataLabel != null)
+                        ScaleDynamicTextContainer(dataLabel, step);
                 }
             }
         }

@@ -74,13 +74,13 @@ namespace TeldaVex
             {
                 if (shape.HasTable == MsoTriState.msoTrue && shape.Table != null)
                 {
-                    int r = SafeToInt(shape.Table.Rows.Count);
-                    int c = SafeToInt(shape.Table.Columns.Count);
-                    for (int rr = 1; rr <= r; rr++)
+                    int rowCount = SafeToInt(shape.Table.Rows.Count);
+                    int columnCount = SafeToInt(shape.Table.Columns.Count);
+                    for (int row = 1; row <= rowCount; row++)
                     {
-                        for (int cc = 1; cc <= c; cc++)
+                        for (int column = 1; column <= columnCount; column++)
                         {
-                            Cell cell = shape.Table.Cell(rr, cc);
+                            Cell cell = shape.Table.Cell(row, column);
                             if (cell != null && cell.Shape != null && cell.Shape.TextFrame2 != null && cell.Shape.TextFrame2.TextRange != null)
                             {
                                 ScaleTextRange2Fonts(cell.Shape.TextFrame2.TextRange, step);
@@ -97,16 +97,13 @@ namespace TeldaVex
             {
                 if (shape.HasSmartArt == MsoTriState.msoTrue && shape.SmartArt != null)
                 {
-                    int foundNodes = 0;
                     foreach (SmartArtNode node in shape.SmartArt.AllNodes)
                     {
-                        foundNodes++;
                         if (node != null && node.TextFrame2 != null && node.TextFrame2.TextRange != null)
                         {
                             ScaleTextRange2Fonts(node.TextFrame2.TextRange, step);
                         }
                     }
-
                 }
             }
             catch (Exception ex)
