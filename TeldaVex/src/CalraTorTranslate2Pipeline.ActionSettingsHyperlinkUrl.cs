@@ -1,6 +1,4 @@
 using System;
-using System.Windows.Forms;
-using CalraTor.OfficeAddins.Core;
 using PPT = Microsoft.Office.Interop.PowerPoint;
 
 namespace TeldaVex

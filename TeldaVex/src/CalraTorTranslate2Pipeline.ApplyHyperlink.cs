@@ -1,10 +1,4 @@
 using System;
-using System.Threading.Tasks;
-using System.Windows.Forms;
-using Extensibility;
-using CalraTor.OfficeAddins.Core;
-using SysTask = System.Threading.Tasks.Task;
-using ComTypes = System.Runtime.InteropServices.ComTypes;
 
 namespace TeldaVex
 {

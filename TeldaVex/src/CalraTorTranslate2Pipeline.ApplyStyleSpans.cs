@@ -1,10 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Security;
 using Core = Microsoft.Office.Core;
-using Office = Microsoft.Office.Core;
-using PPT = Microsoft.Office.Interop.PowerPoint;
 
 namespace TeldaVex
 {

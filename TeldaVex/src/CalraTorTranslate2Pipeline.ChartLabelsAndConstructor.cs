@@ -1,11 +1,8 @@
 using System;
 using System.Collections.Generic;
-using System.Collections.Concurrent;
 using System.Globalization;
-using System.Linq;
 using Microsoft.Office.Interop.PowerPoint;
 using CalraTor.OfficeAddins.Core;
-using PPTextFrame = Microsoft.Office.Interop.PowerPoint.TextFrame;
 
 namespace TeldaVex
 {

@@ -1,9 +1,3 @@
-#nullable disable
-
-using System;
-using System.Drawing;
-using System.Windows.Forms;
-using Extensibility;
 using Microsoft.Office.Core;
 
 namespace TeldaVex

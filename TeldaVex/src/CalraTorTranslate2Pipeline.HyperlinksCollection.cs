@@ -1,6 +1,3 @@
-using Extensibility;
-using System.Collections.Concurrent;
-
 namespace TeldaVex
 {
     internal sealed partial class CalraTorTranslate2Pipeline

@@ -1,21 +1,11 @@
-#nullable disable
 using Microsoft.Office.Core;
-using CalraTor.OfficeAddins.Core;
 using System;
 using System.Collections.Generic;
-using System.Collections.Concurrent;
 using System.Drawing;
 using System.Net;
 using System.Globalization;
-using System.Linq;
 using System.Reflection;
-using System.Runtime.CompilerServices;
-using System.Security.Cryptography;
-using System.Security.Principal;
-using System.Linq.Expressions;
 using System.Text;
-using System.Windows.Forms;
-using stdole;
 
 namespace TeldaVex
 {

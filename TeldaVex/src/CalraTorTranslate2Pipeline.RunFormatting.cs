@@ -1,7 +1,5 @@
 using System.Collections.Generic;
 using Microsoft.Office.Core;
-using Microsoft.Office.Interop.PowerPoint;
-using Tasks = System.Threading.Tasks;
 
 namespace TeldaVex
 {

@@ -1,10 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.Windows.Forms;
 using Microsoft.Office.Core;
-using Microsoft.Office.Interop.PowerPoint;
 using CalraTor.OfficeAddins.Core;
-using Extensibility;
 
 namespace TeldaVex
 {

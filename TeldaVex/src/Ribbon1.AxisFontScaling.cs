@@ -1,5 +1,3 @@
-using Microsoft.Office.Core;
-
 namespace TeldaVex
 {
     public partial class Ribbon1

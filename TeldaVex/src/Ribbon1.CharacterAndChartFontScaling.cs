@@ -1,7 +1,4 @@
-using System.Windows.Forms;
-using Microsoft.CSharp.RuntimeBinder;
 using Microsoft.Office.Core;
-using CalraTor.OfficeAddins.Core;
 namespace TeldaVex
 {
     public partial class Ribbon1

@@ -1,11 +1,5 @@
 using System;
-using System.Drawing.Imaging;
 using System.Globalization;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
-using System.Windows.Forms;
-using TeldaVex;
-using MsoShapeType = Microsoft.Office.Core.MsoShapeType;
 using TextRange2 = Microsoft.Office.Core.TextRange2;
 
 namespace TeldaVex

@@ -1,32 +1,14 @@
 using System;
 using System.Collections.Generic;
-using System.Drawing;
 using System.Globalization;
 using System.Linq;
-using System.Windows.Forms;
-using Extensibility;
-using System.Runtime.InteropServices.WindowsRuntime;
 using Microsoft.Office.Core;
-using Microsoft.Office.Interop.PowerPoint;
-using OfficeCustomUI = Microsoft.Office.Core;
-using OfficePowerPoint = Microsoft.Office.Interop.PowerPoint;
-using TeldaVex;
-using Forms = System.Windows.Forms;
-using Drawing = System.Drawing;
 using CalraTor.OfficeAddins.Core;
 
 namespace TeldaVex
 {
     public partial class Ribbon1
     {
-        // A set of common standard font sizes for normal presentation reading/editing.
-        // This array is used as a reliable ladder for font size decrease / increase buttons.
-        // Example:
-        // click decrease repeatedly:
-        // 28 -> 24 -> 20 -> 18 -> ...
-        //
-        // click increase repeatedly:
-        // 18 -> 20 -> 24 -> 28 -> ...
         private static readonly object Translate2TargetLanguagePromptSync = new object();
         /// <summary>
         /// Keys compare case-insensitively. Access goes through Translate2TargetLanguagePromptSync,
@@ -35,6 +17,14 @@ namespace TeldaVex
         private static readonly HashSet<string> Translate2TargetLanguagePromptedPresentations = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         private static readonly ComFileLogger Translate2UiLogger = new ComFileLogger("PPTX");
 
+        // A set of common standard font sizes for normal presentation reading/editing.
+        // This array is used as a reliable ladder for font size decrease / increase buttons.
+        // Example:
+        // click decrease repeatedly:
+        // 28 -> 24 -> 20 -> 18 -> ...
+        //
+        // click increase repeatedly:
+        // 18 -> 20 -> 24 -> 28 -> ...
         /// <summary>
         /// Ascending order is required. GetScaledFontSize moves by index, so the next entry must be
         /// the next larger size.

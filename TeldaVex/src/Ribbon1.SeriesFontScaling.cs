@@ -1,8 +1,4 @@
-using System.Windows.Forms;
 using Office = Microsoft.Office.Core;
-using PowerPoint = Microsoft.Office.Interop.PowerPoint;
-using System.Security.Cryptography;
-
 
 namespace TeldaVex
 {

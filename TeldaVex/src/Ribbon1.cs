@@ -1,14 +1,7 @@
 using System;
 using System.Globalization;
-using System.Linq;
-using System.Security.Cryptography;
-using System.Windows.Forms;
 using Microsoft.Office.Core;
 using Microsoft.Office.Interop.PowerPoint;
-using DrawingColor = System.Drawing.Color;
-using TF = System.Windows.Forms.TextFormatFlags;
-using DrawingSize = System.Drawing.Size;
-
 
 namespace TeldaVex
 {
