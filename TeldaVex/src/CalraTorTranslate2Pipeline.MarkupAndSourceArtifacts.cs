@@ -307,10 +307,10 @@ namespace TeldaVex
                 {
                     try
                     {
-                        TextRange2 item = range.get_Runs(i, 1);
-                        if (item != null)
+                        TextRange2 run = range.get_Runs(i, 1);
+                        if (run != null)
                         {
-                            result.Add(item);
+                            result.Add(run);
                         }
                     }
                     catch

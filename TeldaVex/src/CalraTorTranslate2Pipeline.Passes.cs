@@ -797,7 +797,7 @@ namespace TeldaVex
         {
             // Averaging only when samples exist avoids dividing by zero. With no samples the
             // average is reported as 0.
-            var avg = diagnostics.Pass2LatencySamples > 0
+            var averageLatencyMs = diagnostics.Pass2LatencySamples > 0
                 ? diagnostics.Pass2TotalLatencyMs / (double)diagnostics.Pass2LatencySamples
                 : 0d;
 
@@ -815,7 +815,7 @@ namespace TeldaVex
                 "/" + diagnostics.Pass2VerificationFails +
                 ", request failures=" + diagnostics.Pass2Failures);
 
-            LogDebug("Pass 2: average latency ms=" + avg.ToString("0.##", CultureInfo.InvariantCulture));
+            LogDebug("Pass 2: average latency ms=" + averageLatencyMs.ToString("0.##", CultureInfo.InvariantCulture));
 
             LogDebug("Pass 3: completion count=" + diagnostics.Pass3Completed +
                 ", html parse fallbacks=" + diagnostics.Pass3HtmlParseFallbacks +

@@ -29,7 +29,7 @@ namespace TeldaVex
         {
             _logger = new ComFileLogger("PPTX");
             _logger.Info("OnConnection called. ConnectMode=" + connectMode);
-            _logger.Info("Host process=" + Process.GetCurrentProcess().ProcessName + ", Bitness=" + (IntPtr.Size * 8) + ", AssemblyLocation=" + (this.GetType().Assembly.Location ?? string.Empty));
+            _logger.Info("Host process=" + Process.GetCurrentProcess().ProcessName + ", Bitness=" + (IntPtr.Size * 8) + ", AssemblyLocation=" + (GetType().Assembly.Location ?? string.Empty));
 
             try
             {

@@ -14,7 +14,7 @@ namespace TeldaVex
         /// calls back (IConnectRibbonCallbacks). Every button shares OnRibbonAction and GetRibbonImage,
         /// and Connect.OnRibbonAction maps each id to its Handle... method below.
         /// </summary>
-        public string GetCustomUI(string RibbonID)
+        public string GetCustomUI(string ribbonID)
         {
             return
                 @"<customUI xmlns=""http://schemas.microsoft.com/office/2009/07/customui"" onLoad=""OnRibbonLoad"">
