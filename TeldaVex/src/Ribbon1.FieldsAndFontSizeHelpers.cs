@@ -209,7 +209,7 @@ namespace TeldaVex
                 double targetFontSize = GetScaledFontSize(currentFontSize, step);
                 // If the computed size already matches, this still reports success, since the font
                 // is at the wanted size. No write is made.
-                if (Math.Abs(targetFontSize - currentFontSize) < 0.001)
+                if (Math.Abs(targetFontSize - currentFontSize) < FontSizeTolerance)
                     return true;
 
                 font.Size = targetFontSize;
