@@ -1,11 +1,8 @@
 using System;
 using System.Collections.Generic;
-using System.Collections.Concurrent;
 using System.Globalization;
-using System.Linq;
 using Microsoft.Office.Interop.PowerPoint;
 using CalraTor.OfficeAddins.Core;
-using PPTextFrame = Microsoft.Office.Interop.PowerPoint.TextFrame;
 
 namespace TeldaVex
 {
@@ -50,7 +47,7 @@ namespace TeldaVex
                         labelText = null;
                     }
 
-                    dynamic targetLabelText = dataLabel;
+                    dynamic targetLabel = dataLabel;
                     // The closure captures this iteration's label, so each unit writes back to its
                     // own point; the returned count replaces lineNumber because the ref update and
                     // the return value agree.
@@ -58,7 +55,7 @@ namespace TeldaVex
                         units,
                         ref lineNumber,
                         Convert.ToString(labelText),
-                        translated => { targetLabelText.Text = translated ?? string.Empty; },
+                        translated => { targetLabel.Text = translated ?? string.Empty; },
                         path + "[" + index.ToString(CultureInfo.InvariantCulture) + "]");
                 }
             }

@@ -1,21 +1,11 @@
-#nullable disable
 using Microsoft.Office.Core;
-using CalraTor.OfficeAddins.Core;
 using System;
 using System.Collections.Generic;
-using System.Collections.Concurrent;
 using System.Drawing;
 using System.Net;
 using System.Globalization;
-using System.Linq;
 using System.Reflection;
-using System.Runtime.CompilerServices;
-using System.Security.Cryptography;
-using System.Security.Principal;
-using System.Linq.Expressions;
 using System.Text;
-using System.Windows.Forms;
-using stdole;
 
 namespace TeldaVex
 {
@@ -317,10 +307,10 @@ namespace TeldaVex
                 {
                     try
                     {
-                        TextRange2 item = range.get_Runs(i, 1);
-                        if (item != null)
+                        TextRange2 run = range.get_Runs(i, 1);
+                        if (run != null)
                         {
-                            result.Add(item);
+                            result.Add(run);
                         }
                     }
                     catch

@@ -5,7 +5,6 @@ using System.Globalization;
 using System.Linq;
 using System.Net;
 using System.Text;
-using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using CalraTor.OfficeAddins.Core;
 
@@ -280,8 +279,8 @@ namespace TeldaVex
 
             // A failed parse still yields plain text, with tags stripped and entities decoded.
             // Only the styles are dropped, hence the empty result below.
-            var parsedHtml = TryParseHtmlFragment(finalTranslated, out var plainWithTokens, out var parsedStyles);
-            if (!parsedHtml)
+            var htmlParsed = TryParseHtmlFragment(finalTranslated, out var plainWithTokens, out var parsedStyles);
+            if (!htmlParsed)
             {
                 diagnostics.Pass3HtmlParseFallbacks++;
                 parsedStyles = new HtmlParseResult();
@@ -304,7 +303,7 @@ namespace TeldaVex
                 LogSelectionTraceUnit(
                     unit,
                     "Pass3.Parse",
-                    "HtmlParsed=" + parsedHtml.ToString(CultureInfo.InvariantCulture) +
+                    "HtmlParsed=" + htmlParsed.ToString(CultureInfo.InvariantCulture) +
                     "\r\nFinalTranslated=" + (finalTranslated ?? string.Empty) +
                     "\r\nPlainTextWithSemanticTokens=" + (plainWithTokens ?? string.Empty) +
                     "\r\nParsedStyleSpans=" + SummarizeStyleSpans(parsedStyles.StyleSpans));
@@ -798,7 +797,7 @@ namespace TeldaVex
         {
             // Averaging only when samples exist avoids dividing by zero. With no samples the
             // average is reported as 0.
-            var avg = diagnostics.Pass2LatencySamples > 0
+            var averageLatencyMs = diagnostics.Pass2LatencySamples > 0
                 ? diagnostics.Pass2TotalLatencyMs / (double)diagnostics.Pass2LatencySamples
                 : 0d;
 
@@ -816,7 +815,7 @@ namespace TeldaVex
                 "/" + diagnostics.Pass2VerificationFails +
                 ", request failures=" + diagnostics.Pass2Failures);
 
-            LogDebug("Pass 2: average latency ms=" + avg.ToString("0.##", CultureInfo.InvariantCulture));
+            LogDebug("Pass 2: average latency ms=" + averageLatencyMs.ToString("0.##", CultureInfo.InvariantCulture));
 
             LogDebug("Pass 3: completion count=" + diagnostics.Pass3Completed +
                 ", html parse fallbacks=" + diagnostics.Pass3HtmlParseFallbacks +
@@ -851,8 +850,7 @@ namespace TeldaVex
             {
                 // A streaming parse that returns false, like one that throws, falls back to tag
                 // stripping with no style spans. The caller sees false either way.
-                var parsed = TryParseHtmlFragmentStreaming(input, out var parsedText, out var spans);
-                if (!parsed)
+                if (!TryParseHtmlFragmentStreaming(input, out var parsedText, out var spans))
                 {
                     LogDebug("Pass 3 parse failure (bad HTML): unbalanced/unsupported tags (stripping HTML tags and proceeding with semantic tokens only)");
                     plainText = StripHtmlTagsAndDecode(input);
