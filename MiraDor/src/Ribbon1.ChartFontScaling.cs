@@ -1,14 +1,3 @@
-using Microsoft.CSharp.RuntimeBinder;
-using Microsoft.Office.Core;
-using Microsoft.Win32;
-using System.Net.NetworkInformation;
-using System.Runtime.CompilerServices;
-using System.Security.Cryptography;
-using System.Security.Principal;
-using System.Windows.Forms;
-using Word = Microsoft.Office.Interop.Word;
-
-
 namespace MiraDor
 {
     public partial class Ribbon1

@@ -1,7 +1,3 @@
-using stdole;
-using System;
-using System.Windows.Forms;
-
 namespace MiraDor
 {
     public partial class Ribbon1

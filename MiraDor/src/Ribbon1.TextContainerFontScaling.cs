@@ -1,14 +1,6 @@
 using System;
-using System.Drawing.Imaging;
 using System.Globalization;
-using System.IO;
-using System.Security.Cryptography;
-using System.Windows.Forms;
 using Microsoft.Office.Core;
-using Microsoft.Office.Interop.Word;
-using CalraTor.OfficeAddins.Core;
-using Win32 = Microsoft.Win32;
-using SearchOption = System.IO.SearchOption;
 
 namespace MiraDor
 {

@@ -1,24 +1,8 @@
-using Extensibility;
-using Microsoft.Office.Core;
 using Microsoft.Office.Interop.Word;
 using System;
-using System.Collections;
 using System.Collections.Generic;
-using System.Drawing.Imaging;
 using System.Globalization;
-using System.IO;
-using System.IO.Compression;
 using System.Linq;
-using System.Net.WebSockets;
-using System.Runtime.Versioning;
-using System.Security.Cryptography;
-using System.Security.Policy;
-using System.Security.Principal;
-using System.Security.Permissions;
-using System.Windows.Forms;
-using System.Windows;
-using Microsoft.Win32;
-using MessageBox = System.Windows.Forms.MessageBox;
 
 namespace MiraDor
 {

@@ -1,20 +1,6 @@
-using Microsoft.Office.Interop.Word;
 using System;
-using System.Collections;
 using System.Collections.Generic;
-using System.Drawing;
 using System.Globalization;
-using System.IO.Compression;
-using System.Linq.Expressions;
-using System.Security.AccessControl;
-using System.Windows.Forms;
-using CalraTor.OfficeAddins.Core;
-using DrawingFont = System.Drawing.Font;
-using DrawingSize = System.Drawing.Size;
-using DrawingSystemColors = System.Drawing.SystemColors;
-using DrawingColor = System.Drawing.Color;
-using DrawingFontStyle = System.Drawing.FontStyle;
-using DrawingFontFamily = System.Drawing.FontFamily;
 
 namespace MiraDor
 {

@@ -1,9 +1,5 @@
-using System;
 using System.Collections.Generic;
 using System.Globalization;
-using System.Linq;
-using System.Windows.Forms;
-using CalraTor.OfficeAddins.Core;
 using Word = Microsoft.Office.Interop.Word;
 
 namespace MiraDor

@@ -1,7 +1,3 @@
-using System.Security.Cryptography;
-using System.Windows.Forms;
-using Extensibility;
-
 namespace MiraDor
 {
     public partial class Ribbon1

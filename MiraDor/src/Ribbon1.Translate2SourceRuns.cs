@@ -1,13 +1,8 @@
 using Microsoft.Office.Interop.Word;
 using System;
 using System.Collections.Generic;
-using System.Drawing;
 using System.Globalization;
-using System.Linq;
-using System.Security.Cryptography;
 using System.Text;
-using System.Windows.Forms;
-using Forms = System.Windows.Forms;
 
 namespace MiraDor
 {

@@ -1,12 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using System.Linq;
 using System.Threading;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using CalraTor.OfficeAddins.Core;
-using Microsoft.Office.Core;
 using Microsoft.Office.Interop.Word;
 
 namespace MiraDor
