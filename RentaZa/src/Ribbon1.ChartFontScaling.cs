@@ -23,11 +23,11 @@ namespace RentaZa
             // Excel axis types 1, 2 and 3 are category, value and series; groups 1 and 2 are
             // primary and secondary. A secondary series axis does not exist, so it is never
             // requested.
-            ScaleAxisFonts(chart, 1, 1, step);
-            ScaleAxisFonts(chart, 2, 1, step);
-            ScaleAxisFonts(chart, 3, 1, step);
-            ScaleAxisFonts(chart, 1, 2, step);
-            ScaleAxisFonts(chart, 2, 2, step);
+            ScaleAxisFonts(chart, FontScalerXlCategoryAxis, FontScalerXlPrimaryAxisGroup, step);
+            ScaleAxisFonts(chart, FontScalerXlValueAxis, FontScalerXlPrimaryAxisGroup, step);
+            ScaleAxisFonts(chart, FontScalerXlSeriesAxis, FontScalerXlPrimaryAxisGroup, step);
+            ScaleAxisFonts(chart, FontScalerXlCategoryAxis, FontScalerXlSecondaryAxisGroup, step);
+            ScaleAxisFonts(chart, FontScalerXlValueAxis, FontScalerXlSecondaryAxisGroup, step);
             ScaleSeriesFonts(chart, step);
         }
 

@@ -31,15 +31,15 @@ namespace RentaZa
                 return true;
             }
 
-            dynamic targetObject2 = targetObject;
+            dynamic dynamicTarget = targetObject;
             // A late-bound member the object lacks throws, so each probe is caught and the next
             // one is tried.
             try
             {
-                dynamic format = targetObject2.Format;
+                dynamic format = dynamicTarget.Format;
                 dynamic textFrame2 = (format != null) ? format.TextFrame2 : null;
                 dynamic textRange = GetTextRange2(textFrame2);
-                if ((textRange != null))
+                if (textRange != null)
                 {
                     ScaleTextRange2Fonts(textRange, step);
                     return true;
@@ -51,9 +51,9 @@ namespace RentaZa
 
             try
             {
-                dynamic textFrame22 = targetObject2.TextFrame2;
-                dynamic textRange = GetTextRange2(textFrame22);
-                if ((textRange != null))
+                dynamic ownTextFrame2 = dynamicTarget.TextFrame2;
+                dynamic textRange = GetTextRange2(ownTextFrame2);
+                if (textRange != null)
                 {
                     ScaleTextRange2Fonts(textRange, step);
                     return true;
@@ -108,7 +108,7 @@ namespace RentaZa
                     }
                 }
 
-                if ((characterRange == null))
+                if (characterRange == null)
                     continue;
 
                 // A character whose font cannot be scaled is left as it is.

@@ -94,7 +94,7 @@ namespace RentaZa
                 GetCursorPos(out original);
 
                 SetCursorPos(xScreen, yScreen);
-                mouse_event(0x0006, 0u, 0u, 0u, UIntPtr.Zero); // LEFTDOWN | LEFTUP
+                mouse_event(MouseEventLeftDown | MouseEventLeftUp, 0u, 0u, 0u, UIntPtr.Zero);
                 // Short pause so the down/up pair is processed before the selection is moved back.
                 Thread.Sleep(20);
 
@@ -620,7 +620,7 @@ namespace RentaZa
                 buttons.Dock = DockStyle.Fill;
                 buttons.FlowDirection = FlowDirection.LeftToRight;
                 buttons.WrapContents = false;
-                buttons.Padding = new Padding(WmSetText, 0x0006, 0x000C, WmSetText);
+                buttons.Padding = new Padding(12, 6, 12, 12);
 
                 EventHandler setScope = (s, _) =>
                 {

@@ -15,14 +15,14 @@ namespace RentaZa
             dynamic series = null;
             try { series = chart.SeriesCollection(); } catch { series = null; }
 
-            int n = (int)SafeToInt(series == null ? 0 : series.Count);
+            int seriesCount = (int)SafeToInt(series == null ? 0 : series.Count);
             // Office collections are 1-based, so indexing runs from 1 to Count inclusive.
-            for (int i = 1; i <= n; i++)
+            for (int i = 1; i <= seriesCount; i++)
             {
-                dynamic s = null;
-                try { s = series.Item(i); } catch { s = null; }
+                dynamic seriesItem = null;
+                try { seriesItem = series.Item(i); } catch { seriesItem = null; }
 
-                if (s == null) continue;
+                if (seriesItem == null) continue;
 
                 // Scale individual data point labels (only for series showing labels)
                 dynamic points = null;
@@ -30,31 +30,31 @@ namespace RentaZa
                 {
                     // Series without labels are skipped here; a failure reading the flag or Points
                     // leaves points null, so the point loop runs zero times.
-                    if (!SafeToBool(s.HasDataLabels)) continue;
-                    points = s.Points();
+                    if (!SafeToBool(seriesItem.HasDataLabels)) continue;
+                    points = seriesItem.Points();
                 }
                 catch { points = null; }
 
-                int pc = (int)SafeToInt(points == null ? 0 : points.Count);
-                for (int j = 1; j <= pc; j++)
+                int pointCount = (int)SafeToInt(points == null ? 0 : points.Count);
+                for (int j = 1; j <= pointCount; j++)
                 {
-                    dynamic dlbl = null;
+                    dynamic dataLabel = null;
                     try
                     {
-                        dynamic p = points.Item(j);
-                        if (p != null)
+                        dynamic point = points.Item(j);
+                        if (point != null)
                         {
                             // Read DataLabel as a property first and fall back to calling it; if
                             // both fail, the outer catch leaves the label null and the point is
                             // skipped.
-                            try { dlbl = p.DataLabel; }
-                            catch { dlbl = p.DataLabel(); }
+                            try { dataLabel = point.DataLabel; }
+                            catch { dataLabel = point.DataLabel(); }
                         }
                     }
-                    catch { dlbl = null; }
+                    catch { dataLabel = null; }
 
-                    if (dlbl != null)
-                        ScaleDynamicTextContainer(dlbl, step);
+                    if (dataLabel != null)
+                        ScaleDynamicTextContainer(dataLabel, step);
                 }
             }
         }

@@ -5,7 +5,7 @@ using System.Globalization;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using OIExcel = Microsoft.Office.Interop.Excel;
+using Excel = Microsoft.Office.Interop.Excel;
 using CalraTor.OfficeAddins.Core;
 using static CalraTor.OfficeAddins.Core.SheenProgressBar;
 
@@ -17,7 +17,7 @@ namespace RentaZa
         /// Shows a modal scope picker and returns the chosen scope, or null when the user cancels
         /// or closes the dialog.
         /// </summary>
-        private System.Nullable<Translate2PromptChoice> Translate2PromptScope()
+        private Translate2PromptChoice? Translate2PromptScope()
         {
             using (Form form = new Form())
             using (Label label = new Label())
@@ -146,7 +146,7 @@ namespace RentaZa
             try
             {
                 Translate2Log("Run", "scope=" + scope.ToString());
-                OIExcel.Application app = HostContext.Application;
+                Excel.Application app = HostContext.Application;
                 if (app == null)
                 {
                     MessageBox.Show("Excel application is not available.", "CalraTor", MessageBoxButtons.OK, MessageBoxIcon.Error);

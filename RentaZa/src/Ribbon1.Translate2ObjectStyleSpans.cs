@@ -26,17 +26,17 @@ public partial class Ribbon1
             }
             // Adjacent spans are merged first, so fewer COM range calls are made and the logged
             // span count is the merged count.
-            List<Translate2StyleSpan> list = Translate2MergeAdjacentStyleSpans(spans);
-            bool flag = false;
+            List<Translate2StyleSpan> mergedSpans = Translate2MergeAdjacentStyleSpans(spans);
+            bool underlineCleared = false;
             try
             {
                 // Underline is cleared over the whole text first, because the translated text can
                 // keep an underline from earlier text. Only spans marked underlined get it back
                 // below. Without this reset, underline would spread to text that had none.
-                dynamic val = textRange.Characters[1, finalText.Length];
-                if (val != null)
+                dynamic wholeRange = textRange.Characters[1, finalText.Length];
+                if (wholeRange != null)
                 {
-                    dynamic font = val.Font;
+                    dynamic font = wholeRange.Font;
                     if (font != null)
                     {
                         try
@@ -44,14 +44,14 @@ public partial class Ribbon1
                             // Setting Underline can throw on some font objects, so UnderlineStyle
                             // is tried next. The flag records whether either write worked.
                             font.Underline = Microsoft.Office.Core.MsoTriState.msoFalse;
-                            flag = true;
+                            underlineCleared = true;
                         }
                         catch
                         {
                             try
                             {
                                 font.UnderlineStyle = 0;
-                                flag = true;
+                                underlineCleared = true;
                             }
                             catch
                             {
@@ -63,68 +63,68 @@ public partial class Ribbon1
             catch
             {
             }
-            Translate2LogVerbose("Pass3.ObjectStyle", "line=" + unit.LineNumber.ToString(CultureInfo.InvariantCulture) + ", target=" + Translate2DescribeUnitTarget(unit) + ", baselineUnderlineCleared=" + flag.ToString(CultureInfo.InvariantCulture) + ", styleSpanCount=" + list.Count.ToString(CultureInfo.InvariantCulture));
-            for (int i = 0; i < list.Count; i++)
+            Translate2LogVerbose("Pass3.ObjectStyle", "line=" + unit.LineNumber.ToString(CultureInfo.InvariantCulture) + ", target=" + Translate2DescribeUnitTarget(unit) + ", baselineUnderlineCleared=" + underlineCleared.ToString(CultureInfo.InvariantCulture) + ", styleSpanCount=" + mergedSpans.Count.ToString(CultureInfo.InvariantCulture));
+            for (int i = 0; i < mergedSpans.Count; i++)
             {
-                Translate2StyleSpan translate2StyleSpan = list[i];
+                Translate2StyleSpan span = mergedSpans[i];
                 // Spans that start past the end of the translated text are dropped. Translation
                 // can make the text shorter than the original.
-                if (translate2StyleSpan == null || translate2StyleSpan.Style == null || translate2StyleSpan.Length <= 0 || translate2StyleSpan.StartIndex < 0 || translate2StyleSpan.StartIndex >= finalText.Length)
+                if (span == null || span.Style == null || span.Length <= 0 || span.StartIndex < 0 || span.StartIndex >= finalText.Length)
                 {
                     continue;
                 }
                 // A span is clipped to the text end. For example, start 8 and length 10 on a
                 // 12-character text gives 4 characters.
-                int num = Math.Min(translate2StyleSpan.Length, finalText.Length - translate2StyleSpan.StartIndex);
-                if (num <= 0)
+                int spanLength = Math.Min(span.Length, finalText.Length - span.StartIndex);
+                if (spanLength <= 0)
                 {
                     continue;
                 }
                 try
                 {
-                    dynamic val2 = textRange.Characters[translate2StyleSpan.StartIndex + 1, num];
-                    if (val2 == null)
+                    dynamic spanRange = textRange.Characters[span.StartIndex + 1, spanLength];
+                    if (spanRange == null)
                     {
                         continue;
                     }
-                    dynamic font2 = val2.Font;
-                    if (font2 == null)
+                    dynamic spanFont = spanRange.Font;
+                    if (spanFont == null)
                     {
                         continue;
                     }
                     // This text is only for the log line. The range check repeats the guard above,
                     // so the empty fallback is not reached.
-                    string text = ((translate2StyleSpan.StartIndex >= 0 && translate2StyleSpan.StartIndex + num <= finalText.Length) ? finalText.Substring(translate2StyleSpan.StartIndex, num) : string.Empty);
-                    Translate2LogVerbose("Pass3.ObjectSpan", "line=" + unit.LineNumber.ToString(CultureInfo.InvariantCulture) + ", target=" + Translate2DescribeUnitTarget(unit) + ", start=" + translate2StyleSpan.StartIndex.ToString(CultureInfo.InvariantCulture) + ", length=" + num.ToString(CultureInfo.InvariantCulture) + ", underline=" + translate2StyleSpan.Style.Underline.ToString(CultureInfo.InvariantCulture) + ", spanText=" + Translate2TruncateForPayload(text));
+                    string spanText = ((span.StartIndex >= 0 && span.StartIndex + spanLength <= finalText.Length) ? finalText.Substring(span.StartIndex, spanLength) : string.Empty);
+                    Translate2LogVerbose("Pass3.ObjectSpan", "line=" + unit.LineNumber.ToString(CultureInfo.InvariantCulture) + ", target=" + Translate2DescribeUnitTarget(unit) + ", start=" + span.StartIndex.ToString(CultureInfo.InvariantCulture) + ", length=" + spanLength.ToString(CultureInfo.InvariantCulture) + ", underline=" + span.Style.Underline.ToString(CultureInfo.InvariantCulture) + ", spanText=" + Translate2TruncateForPayload(spanText));
                     // Styles are only switched on, never off. Plain text relies on the text
                     // range's existing state, and only underline has a baseline reset.
-                    if (translate2StyleSpan.Style.Bold)
+                    if (span.Style.Bold)
                     {
                         try
                         {
-                            font2.Bold = Microsoft.Office.Core.MsoTriState.msoTrue;
+                            spanFont.Bold = Microsoft.Office.Core.MsoTriState.msoTrue;
                         }
                         catch (Exception ex)
                         {
                             Translate2LogBestEffortFailure("Pass3.ObjectSpan bold-apply", ex);
                         }
                     }
-                    if (translate2StyleSpan.Style.Italic)
+                    if (span.Style.Italic)
                     {
                         try
                         {
-                            font2.Italic = Microsoft.Office.Core.MsoTriState.msoTrue;
+                            spanFont.Italic = Microsoft.Office.Core.MsoTriState.msoTrue;
                         }
                         catch (Exception ex)
                         {
                             Translate2LogBestEffortFailure("Pass3.ObjectSpan italic-apply", ex);
                         }
                     }
-                    if (translate2StyleSpan.Style.Underline)
+                    if (span.Style.Underline)
                     {
                         try
                         {
-                            font2.Underline = Microsoft.Office.Core.MsoTriState.msoTrue;
+                            spanFont.Underline = Microsoft.Office.Core.MsoTriState.msoTrue;
                         }
                         catch
                         {
@@ -132,7 +132,7 @@ public partial class Ribbon1
                             {
                                 // This is the fallback when the Underline property is rejected.
                                 // 2 is msoUnderlineSingleLine; 1 would underline the words only.
-                                font2.UnderlineStyle = 2;
+                                spanFont.UnderlineStyle = 2;
                             }
                             catch (Exception ex)
                             {
@@ -142,68 +142,66 @@ public partial class Ribbon1
                     }
                     // Double strike is written as single strike. It is then counted as a
                     // downgrade, because the object font path here sets only one strike line.
-                    if (translate2StyleSpan.Style.Strike || translate2StyleSpan.Style.DoubleStrike)
+                    if (span.Style.Strike || span.Style.DoubleStrike)
                     {
                         try
                         {
-                            font2.Strike = Microsoft.Office.Core.MsoTriState.msoTrue;
+                            spanFont.Strike = Microsoft.Office.Core.MsoTriState.msoTrue;
                         }
                         catch
                         {
                             try
                             {
-                                font2.Strikethrough = Microsoft.Office.Core.MsoTriState.msoTrue;
+                                spanFont.Strikethrough = Microsoft.Office.Core.MsoTriState.msoTrue;
                             }
                             catch (Exception ex)
                             {
                                 Translate2LogBestEffortFailure("Pass3.ObjectSpan strike-fallback-apply", ex);
                             }
                         }
-                        if (translate2StyleSpan.Style.DoubleStrike)
+                        if (span.Style.DoubleStrike)
                         {
-                            Translate2Diagnostics translate2Diagnostics = diagnostics;
-                            int pass3FormattingDowngrades = translate2Diagnostics.Pass3FormattingDowngrades;
-                            translate2Diagnostics.Pass3FormattingDowngrades = pass3FormattingDowngrades + 1;
+                            diagnostics.Pass3FormattingDowngrades++;
                             Translate2Log("Pass3", "downgrade double-strike->strike " + Translate2DescribeUnitTarget(unit));
                         }
                     }
                     // Zero or negative sizes are ignored, so the current size stays.
-                    if (translate2StyleSpan.Style.FontSizePt.HasValue && translate2StyleSpan.Style.FontSizePt.Value > 0.0)
+                    if (span.Style.FontSizePt.HasValue && span.Style.FontSizePt.Value > 0.0)
                     {
                         try
                         {
-                            font2.Size = translate2StyleSpan.Style.FontSizePt.Value;
+                            spanFont.Size = span.Style.FontSizePt.Value;
                         }
                         catch (Exception ex)
                         {
                             Translate2LogBestEffortFailure("Pass3.ObjectSpan size-apply", ex);
                         }
                     }
-                    if (!string.IsNullOrWhiteSpace(translate2StyleSpan.Style.FontColorHex))
+                    if (!string.IsNullOrWhiteSpace(span.Style.FontColorHex))
                     {
                         // A colour that does not parse returns no value and is skipped without
                         // counting a downgrade.
-                        int? num2 = Translate2HexToOleColor(translate2StyleSpan.Style.FontColorHex);
-                        if (num2.HasValue)
+                        int? fontColor = Translate2HexToOleColor(span.Style.FontColorHex);
+                        if (fontColor.HasValue)
                         {
                             try
                             {
                                 // Fill.ForeColor is tried first. When it is missing or throws, the
                                 // code falls back to the Color property.
-                                if (font2.Fill != null && font2.Fill.ForeColor != null)
+                                if (spanFont.Fill != null && spanFont.Fill.ForeColor != null)
                                 {
-                                    font2.Fill.ForeColor.RGB = num2.Value;
+                                    spanFont.Fill.ForeColor.RGB = fontColor.Value;
                                 }
                                 else
                                 {
-                                    font2.Color = num2.Value;
+                                    spanFont.Color = fontColor.Value;
                                 }
                             }
                             catch
                             {
                                 try
                                 {
-                                    font2.Color = num2.Value;
+                                    spanFont.Color = fontColor.Value;
                                 }
                                 catch (Exception ex)
                                 {
@@ -214,22 +212,18 @@ public partial class Ribbon1
                     }
                     // A background on part of the text is never applied to an object. It is only
                     // counted and logged as a downgrade.
-                    if (!string.IsNullOrWhiteSpace(translate2StyleSpan.Style.BackgroundColorHex))
+                    if (!string.IsNullOrWhiteSpace(span.Style.BackgroundColorHex))
                     {
-                        Translate2Diagnostics translate2Diagnostics2 = diagnostics;
-                        int pass3FormattingDowngrades = translate2Diagnostics2.Pass3FormattingDowngrades;
-                        translate2Diagnostics2.Pass3FormattingDowngrades = pass3FormattingDowngrades + 1;
+                        diagnostics.Pass3FormattingDowngrades++;
                         Translate2Log("Pass3", "downgrade partial-background-skip line=" + unit.LineNumber.ToString(CultureInfo.InvariantCulture) + " target=" + Translate2DescribeUnitTarget(unit));
                     }
                 }
-                catch (Exception ex2)
+                catch (Exception ex)
                 {
                     // Any other failure for this span, such as a bad Characters range, counts as a
                     // single downgrade. The loop then moves on to the next span.
-                    Translate2Diagnostics translate2Diagnostics3 = diagnostics;
-                    int pass3FormattingDowngrades = translate2Diagnostics3.Pass3FormattingDowngrades;
-                    translate2Diagnostics3.Pass3FormattingDowngrades = pass3FormattingDowngrades + 1;
-                    Translate2Log("Pass3", "style-span-apply-failed line=" + unit.LineNumber.ToString(CultureInfo.InvariantCulture) + " target=" + Translate2DescribeUnitTarget(unit) + " msg=" + ex2.Message);
+                    diagnostics.Pass3FormattingDowngrades++;
+                    Translate2Log("Pass3", "style-span-apply-failed line=" + unit.LineNumber.ToString(CultureInfo.InvariantCulture) + " target=" + Translate2DescribeUnitTarget(unit) + " msg=" + ex.Message);
                 }
             }
         }
