@@ -623,9 +623,9 @@ namespace RentaZa
             }
 
             return text
-                .Replace("\r", "__PB_CR13__")
-                .Replace("\n", "__PB_LF10__")
-                .Replace("\u000b", "__PB_VT11__");
+                .Replace("\r", InlineTokenCr13)
+                .Replace("\n", InlineTokenLf10)
+                .Replace("\u000b", InlineTokenVt11);
         }
 
         /// <summary>
@@ -640,9 +640,9 @@ namespace RentaZa
             }
 
             return text
-                .Replace("__PB_CR13__", "\r")
-                .Replace("__PB_LF10__", "\n")
-                .Replace("__PB_VT11__", "\u000b");
+                .Replace(InlineTokenCr13, "\r")
+                .Replace(InlineTokenLf10, "\n")
+                .Replace(InlineTokenVt11, "\u000b");
         }
 
         private static string AppendInlineSelectionRules(string promptSuffix, string targetLanguage)

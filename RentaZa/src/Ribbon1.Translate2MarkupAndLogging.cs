@@ -385,27 +385,27 @@ namespace RentaZa
             int idx = 0;
             while (idx < source.Length)
             {
-                if (Translate2StartsWith(source, idx, "__PB_CR13__"))
+                if (Translate2StartsWith(source, idx, Translate2InlineTokenCr13))
                 {
                     map[idx] = sb.Length;
                     sb.Append('\r');
-                    idx = Translate2MarkSkippedTokenChars(map, idx, "__PB_CR13__".Length);
+                    idx = Translate2MarkSkippedTokenChars(map, idx, Translate2InlineTokenCr13.Length);
                     continue;
                 }
 
-                if (Translate2StartsWith(source, idx, "__PB_LF10__"))
+                if (Translate2StartsWith(source, idx, Translate2InlineTokenLf10))
                 {
                     map[idx] = sb.Length;
                     sb.Append('\n');
-                    idx = Translate2MarkSkippedTokenChars(map, idx, "__PB_LF10__".Length);
+                    idx = Translate2MarkSkippedTokenChars(map, idx, Translate2InlineTokenLf10.Length);
                     continue;
                 }
 
-                if (Translate2StartsWith(source, idx, "__PB_VT11__"))
+                if (Translate2StartsWith(source, idx, Translate2InlineTokenVt11))
                 {
                     map[idx] = sb.Length;
                     sb.Append('\v');
-                    idx = Translate2MarkSkippedTokenChars(map, idx, "__PB_VT11__".Length);
+                    idx = Translate2MarkSkippedTokenChars(map, idx, Translate2InlineTokenVt11.Length);
                     continue;
                 }
 
@@ -536,9 +536,9 @@ namespace RentaZa
             string cleaned = Translate2StripHtmlTagsAndDecode(text ?? string.Empty);
             cleaned = Translate2StripSemanticTokenWrappersPreservingVisibleText(cleaned);
 
-            if (cleaned.IndexOf("__PB_CR13__", StringComparison.Ordinal) >= 0
-                || cleaned.IndexOf("__PB_LF10__", StringComparison.Ordinal) >= 0
-                || cleaned.IndexOf("__PB_VT11__", StringComparison.Ordinal) >= 0)
+            if (cleaned.IndexOf(Translate2InlineTokenCr13, StringComparison.Ordinal) >= 0
+                || cleaned.IndexOf(Translate2InlineTokenLf10, StringComparison.Ordinal) >= 0
+                || cleaned.IndexOf(Translate2InlineTokenVt11, StringComparison.Ordinal) >= 0)
             {
                 string decoded;
                 Translate2BuildBreakTokenDecodeMap(cleaned, out decoded);
@@ -704,26 +704,26 @@ namespace RentaZa
             if (string.IsNullOrEmpty(text)) return string.Empty;
 
             return text
-                .Replace("\r", "__PB_CR13__")
-                .Replace("\n", "__PB_LF10__")
-                .Replace("\v", "__PB_VT11__");
+                .Replace("\r", Translate2InlineTokenCr13)
+                .Replace("\n", Translate2InlineTokenLf10)
+                .Replace("\v", Translate2InlineTokenVt11);
         }
 
         private static string Translate2DecodeBreakTokens(string text)
         {
             if (string.IsNullOrEmpty(text)) return string.Empty;
             // If there is no token, the same string is returned without allocating.
-            if (text.IndexOf("__PB_CR13__", StringComparison.Ordinal) < 0
-                && text.IndexOf("__PB_LF10__", StringComparison.Ordinal) < 0
-                && text.IndexOf("__PB_VT11__", StringComparison.Ordinal) < 0)
+            if (text.IndexOf(Translate2InlineTokenCr13, StringComparison.Ordinal) < 0
+                && text.IndexOf(Translate2InlineTokenLf10, StringComparison.Ordinal) < 0
+                && text.IndexOf(Translate2InlineTokenVt11, StringComparison.Ordinal) < 0)
             {
                 return text;
             }
 
             return text
-                .Replace("__PB_CR13__", "\r")
-                .Replace("__PB_LF10__", "\n")
-                .Replace("__PB_VT11__", "\v");
+                .Replace(Translate2InlineTokenCr13, "\r")
+                .Replace(Translate2InlineTokenLf10, "\n")
+                .Replace(Translate2InlineTokenVt11, "\v");
         }
 
         /// <summary>

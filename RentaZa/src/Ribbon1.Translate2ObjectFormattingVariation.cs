@@ -50,7 +50,7 @@ namespace RentaZa
                 // Runs not supported or something went wrong – ignore
             }
 
-            // 2) Now check the main font properties directly.
+            // Now check the main font properties directly.
             //    Think of this as "looking at the label and ink" of the text.
             //    If bold, italic, underline, strike, size, or color are mixed(meaning inconsistent formatting), we treat it as inline formatting.
             try

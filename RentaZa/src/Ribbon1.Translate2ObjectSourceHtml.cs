@@ -39,25 +39,25 @@ namespace RentaZa {
             return false;
         }
 
-          /// <summary>
-          /// Builds HTML with one styled segment per text run. It returns the escaped fallback text
-          /// when there is no range, no runs, or every run is empty after normalizing.
-          /// </summary>
-          private string Translate2BuildSourceReferenceHtmlForObjectText(Microsoft.Office.Core.TextRange2 textRange, string fallbackVisibleText) {
-              string fallbackHtml = Translate2EscapeHtmlText(fallbackVisibleText ?? string.Empty);
-              if (textRange == null) {
-                  return fallbackHtml;
-              }
+        /// <summary>
+        /// Builds HTML with one styled segment per text run. It returns the escaped fallback text
+        /// when there is no range, no runs, or every run is empty after normalizing.
+        /// </summary>
+        private string Translate2BuildSourceReferenceHtmlForObjectText(Microsoft.Office.Core.TextRange2 textRange, string fallbackVisibleText) {
+            string fallbackHtml = Translate2EscapeHtmlText(fallbackVisibleText ?? string.Empty);
+            if (textRange == null) {
+                return fallbackHtml;
+            }
 
-              dynamic runs = null;
-              try {
-                  // Passing -1, -1 asks for all runs; the result is used only for its count.
-                  runs = textRange.get_Runs(-1, -1);
-              } catch {
-                  runs = null;
-              }
-              // If the runs cannot be read, the count is 0 and the plain fallback is used.
-              dynamic runCount = Translate2ObjectToInt(runs != null ? runs.Count : 0);
+            dynamic runs = null;
+            try {
+                // Passing -1, -1 asks for all runs; the result is used only for its count.
+                runs = textRange.get_Runs(-1, -1);
+            } catch {
+                runs = null;
+            }
+            // If the runs cannot be read, the count is 0 and the plain fallback is used.
+            dynamic runCount = Translate2ObjectToInt(runs != null ? runs.Count : 0);
             if (runCount <= 0) {
                 return fallbackHtml;
             }
@@ -86,12 +86,12 @@ namespace RentaZa {
                 // value. A failed read logs as null.
                 object underlineRaw = null;
                 try {
-	                    Microsoft.Office.Core.Font2 runFont = run.Font;
-	                    underlineRaw = runFont != null ? (object)runFont.UnderlineStyle : null;
-	                }
-	                catch {
-	                    underlineRaw = null;
-	                }
+                    Microsoft.Office.Core.Font2 runFont = run.Font;
+                    underlineRaw = runFont != null ? (object)runFont.UnderlineStyle : null;
+                }
+                catch {
+                    underlineRaw = null;
+                }
                 Translate2LogVerbose(
                     "Pass2.SourceRun.Object",
                     "runIndex=" + runIndex.ToString(System.Globalization.CultureInfo.InvariantCulture) +
@@ -106,8 +106,8 @@ namespace RentaZa {
             if (sb.Length == 0) {
                 return fallbackHtml;
             }
-	            return sb.ToString();
-	        }
+            return sb.ToString();
+        }
 
         /// <summary>
         /// Turns CR, LF, vertical tab and tab into one space each, so the HTML has no line breaks.

@@ -147,7 +147,7 @@ namespace RentaZa
             // can differ from the unit order.
             if (pass2Queue.Count > 0)
             {
-                int concurrencyLimit = Math.Max(1, Math.Min(5, pass2Queue.Count));
+                int concurrencyLimit = Math.Max(1, Math.Min(Translate2MaxConcurrentPass2Requests, pass2Queue.Count));
                 List<Task<Translate2Pass2CallResult>> inFlight = new List<Task<Translate2Pass2CallResult>>(concurrencyLimit);
 
                 while (pass2Queue.Count > 0 && inFlight.Count < concurrencyLimit)

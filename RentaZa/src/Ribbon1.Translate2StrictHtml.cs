@@ -53,8 +53,7 @@ namespace RentaZa
                 }
 
                 object colorObj = interior.Color;
-                string hex = Translate2TryFormatOleColorHex(colorObj);
-                return hex;
+                return Translate2TryFormatOleColorHex(colorObj);
             }
             catch
             {
