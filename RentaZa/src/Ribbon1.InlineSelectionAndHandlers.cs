@@ -225,8 +225,8 @@ namespace RentaZa
                 var className = new StringBuilder(64);
                 GetClassName(focused, className, className.Capacity);
 
-                var documentText = (string)null;
-                var selectedText = (string)null;
+                string documentText = null;
+                string selectedText = null;
                 var selectionStart = -1;
                 var selectionLength = 0;
                 var hasTextPattern = false;

@@ -156,9 +156,9 @@ namespace RentaZa
                 Translate2Log("Collect", "scope=" + scope.ToString() + ", totalUnits=" + units.Count.ToString(CultureInfo.InvariantCulture));
                 for (int i = 0; i < units.Count; i++)
                 {
-                    Translate2CellUnit u = units[i];
-                    if (u == null) continue;
-                    Translate2LogVerbose("Collect.Unit", "line=" + u.LineNumber.ToString(CultureInfo.InvariantCulture) + ", target=" + Translate2DescribeUnitTarget(u) + ", hasInlineVariation=" + u.HasInlineFormattingVariation.ToString(CultureInfo.InvariantCulture) + ", sourceVisibleLen=" + (u.SourceVisibleText ?? string.Empty).Length.ToString(CultureInfo.InvariantCulture) + ", sourceVisible=" + Translate2TruncateForPayload(u.SourceVisibleText) + ", sourceTokens=" + Translate2TruncateForPayload(u.SourceTextWithSemanticTokens));
+                    Translate2CellUnit unit = units[i];
+                    if (unit == null) continue;
+                    Translate2LogVerbose("Collect.Unit", "line=" + unit.LineNumber.ToString(CultureInfo.InvariantCulture) + ", target=" + Translate2DescribeUnitTarget(unit) + ", hasInlineVariation=" + unit.HasInlineFormattingVariation.ToString(CultureInfo.InvariantCulture) + ", sourceVisibleLen=" + (unit.SourceVisibleText ?? string.Empty).Length.ToString(CultureInfo.InvariantCulture) + ", sourceVisible=" + Translate2TruncateForPayload(unit.SourceVisibleText) + ", sourceTokens=" + Translate2TruncateForPayload(unit.SourceTextWithSemanticTokens));
                 }
                 // When nothing is collected, the progress dialog and the service client are never
                 // created.
@@ -175,8 +175,8 @@ namespace RentaZa
                 string tone = string.Empty;
                 int batchSize = OpenAISettingsStorage.GetBatchSize();
                 string sourceLanguage = "auto";
-                CalraTorV2Client services = new CalraTorV2Client();
-                RunTranslation2WithProgressDialog(services, units, sourceLanguage, targetLanguage, domain, tone, batchSize);
+                CalraTorV2Client client = new CalraTorV2Client();
+                RunTranslation2WithProgressDialog(client, units, sourceLanguage, targetLanguage, domain, tone, batchSize);
             }
             catch (Exception ex)
             {
