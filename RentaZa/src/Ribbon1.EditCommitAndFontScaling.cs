@@ -263,8 +263,8 @@ namespace RentaZa
                 return;
             }
 
-            uint excelThreadId;
-            var excelPid = GetWindowThreadProcessId(excelWindowHandle, out excelThreadId);
+            uint excelProcessId;
+            var excelThreadId = GetWindowThreadProcessId(excelWindowHandle, out excelProcessId);
             var callerThreadId = GetCurrentThreadId();
             var attached = false;
 
@@ -272,9 +272,9 @@ namespace RentaZa
             {
                 // Input is attached only across different threads. SetFocus only works on a window
                 // of a thread whose input is shared with the caller.
-                if (excelPid != 0 && callerThreadId != 0 && excelPid != callerThreadId)
+                if (excelThreadId != 0 && callerThreadId != 0 && excelThreadId != callerThreadId)
                 {
-                    attached = AttachThreadInput(callerThreadId, excelPid, true);
+                    attached = AttachThreadInput(callerThreadId, excelThreadId, true);
                 }
 
                 SetForegroundWindow(excelWindowHandle);
@@ -293,7 +293,7 @@ namespace RentaZa
                 // throws.
                 if (attached)
                 {
-                    AttachThreadInput(callerThreadId, excelPid, false);
+                    AttachThreadInput(callerThreadId, excelThreadId, false);
                 }
             }
         }

@@ -68,13 +68,13 @@ namespace RentaZa
             // Line breaks become the two-character escapes first so the payload stays on one log
             // line; the limit then counts escaped text, e.g. "a\nb" is four characters, not three.
             string normalized = (text ?? string.Empty).Replace("\r", "\\r").Replace("\n", "\\n");
-            bool logRequest;
-            bool logRawResponse;
-            int logLevel;
+            bool enabled;
+            bool verbose;
+            int maxHistoryChars;
             int maxPayloadChars;
             // The registry is read again on every call, so a changed maximum takes effect on the
             // next log line without restarting.
-            Translate2TryReadRegistryLoggingConfig(out logRequest, out logRawResponse, out logLevel, out maxPayloadChars);
+            Translate2TryReadRegistryLoggingConfig(out enabled, out verbose, out maxHistoryChars, out maxPayloadChars);
             // A configured limit of zero or below falls back to the default, so logging never
             // truncates to an empty payload.
             int limit = maxPayloadChars > 0 ? maxPayloadChars : Translate2RegistryDebugDefaultMaxPayloadChars;
