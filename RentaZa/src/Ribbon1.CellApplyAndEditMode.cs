@@ -18,7 +18,7 @@ namespace RentaZa
         /// for "Hello world" (11 chars), start 6 and length 50 give safeStart 6, safeLength 5, and
         /// the result is "Hello " + translated.
         /// </summary>
-        private static void ApplyCellSegmentTranslation(global::Microsoft.Office.Interop.Excel.Range targetCell, int startIndex, int length, string translated)
+        private static void ApplyCellSegmentTranslation(Excel.Range targetCell, int startIndex, int length, string translated)
         {
             if (targetCell == null)
             {
@@ -38,7 +38,7 @@ namespace RentaZa
             TrySetCellValue(targetCell, updatedText);
         }
 
-        private static void ApplyWholeCellTranslation(global::Microsoft.Office.Interop.Excel.Range targetCell, string translated)
+        private static void ApplyWholeCellTranslation(Excel.Range targetCell, string translated)
         {
             if (targetCell == null)
             {
@@ -53,7 +53,7 @@ namespace RentaZa
         /// Writes through Value2 and, if the write throws, tries to leave edit mode and writes once
         /// more. That second write is not guarded, so a failure there reaches the caller.
         /// </summary>
-        private static void TrySetCellValue(global::Microsoft.Office.Interop.Excel.Range targetCell, string value)
+        private static void TrySetCellValue(Excel.Range targetCell, string value)
         {
             var normalized = NormalizeExcelLineBreaks(value);
             try
@@ -81,7 +81,7 @@ namespace RentaZa
         /// so it replaces what is there. The cell value is written only when no edit control is
         /// found.
         /// </summary>
-        private static void ApplyInlineSelectionText(global::Microsoft.Office.Interop.Excel.Range targetCell, string value)
+        private static void ApplyInlineSelectionText(Excel.Range targetCell, string value)
         {
             if (targetCell == null)
             {
@@ -101,7 +101,7 @@ namespace RentaZa
         /// Returns true only when edit mode ended after the replace. A false return after the text
         /// was already typed in still sends the caller on to a direct cell write.
         /// </summary>
-        private static bool TryApplyToEditControl(global::Microsoft.Office.Interop.Excel.Application application, global::Microsoft.Office.Interop.Excel.Range targetCell, string value)
+        private static bool TryApplyToEditControl(Excel.Application application, Excel.Range targetCell, string value)
         {
             var targetApp = application ?? HostContext.Application;
             if (targetApp == null)
@@ -177,7 +177,7 @@ namespace RentaZa
         /// Sends Escape at most twice, 30 ms apart, and reports whether edit mode is off
         /// afterwards. Any exception counts as failure.
         /// </summary>
-        private static bool TryExitEditMode(global::Microsoft.Office.Interop.Excel.Application application)
+        private static bool TryExitEditMode(Excel.Application application)
         {
             try
             {
@@ -224,7 +224,7 @@ namespace RentaZa
             }
         }
 
-        private static bool TryCommitEditMode(global::Microsoft.Office.Interop.Excel.Application application)
+        private static bool TryCommitEditMode(Excel.Application application)
         {
             try
             {
@@ -248,7 +248,7 @@ namespace RentaZa
         /// ожидание не дольше 300 мс. Enter commits the active cell only; Ctrl+Enter would fill
         /// every selected cell with the edited text.
         /// </summary>
-        private static bool TryCommitEditStayAndReselectDeferred(global::Microsoft.Office.Interop.Excel.Application application)
+        private static bool TryCommitEditStayAndReselectDeferred(Excel.Application application)
         {
             // The two stages run on Windows Forms timers, so their Tick handlers fire only while
             // this thread pumps messages. The wait loop below does that pumping.
@@ -356,7 +356,7 @@ namespace RentaZa
             return !IsEditModeActive(app);
         }
 
-        private static void SendEscapeToExcel(global::Microsoft.Office.Interop.Excel.Application application)
+        private static void SendEscapeToExcel(Excel.Application application)
         {
             try
             {
@@ -401,7 +401,7 @@ namespace RentaZa
             }
         }
 
-        private static void SendEnterToExcel(global::Microsoft.Office.Interop.Excel.Application application)
+        private static void SendEnterToExcel(Excel.Application application)
         {
             try
             {
@@ -441,7 +441,7 @@ namespace RentaZa
             }
         }
 
-        private static void SendCtrlEnterToExcel(global::Microsoft.Office.Interop.Excel.Application application)
+        private static void SendCtrlEnterToExcel(Excel.Application application)
         {
             try
             {
