@@ -179,24 +179,24 @@ namespace RentaZa
                 return lineNumber;
             }
 
-            object valueArray = null;
-            object[,] valuePairs = null;
+            object rangeValue = null;
+            object[,] valueGrid = null;
             try
             {
-                valueArray = usedRange.Value2;
-                valuePairs = valueArray as object[,];
+                rangeValue = usedRange.Value2;
+                valueGrid = rangeValue as object[,];
             }
             catch
             {
-                valueArray = null;
-                valuePairs = null;
+                rangeValue = null;
+                valueGrid = null;
             }
 
             // Value2 returns a 1-based object[,] only for multi-cell ranges. A single cell, or a
             // failed read, yields a scalar or null instead.
-            if (valuePairs == null)
+            if (valueGrid == null)
             {
-                var singleValue = NormalizeCellSelectionText(Convert.ToString(valueArray), preserveBreakTokens);
+                var singleValue = NormalizeCellSelectionText(Convert.ToString(rangeValue), preserveBreakTokens);
                 if (singleValue.Length > 0)
                 {
                     // A formula cell is left out, as in the loop below and in CollectRangeCells.
@@ -220,14 +220,14 @@ namespace RentaZa
                 return lineNumber;
             }
 
-            var rowCount = valuePairs.GetLength(0);
-            var columnCount = valuePairs.GetLength(1);
+            var rowCount = valueGrid.GetLength(0);
+            var columnCount = valueGrid.GetLength(1);
 
             for (var row = 1; row <= rowCount; row++)
             {
                 for (var column = 1; column <= columnCount; column++)
                 {
-                    var value = valuePairs[row, column];
+                    var value = valueGrid[row, column];
                     // Only string values are collected. Numbers, dates, booleans and error codes
                     // arrive as other types and are left alone.
                     if (!(value is string))
@@ -291,13 +291,13 @@ namespace RentaZa
                     try
                     {
                         var target = (Range)usedRange.Cells[row, column];
-                        var formula = NormalizeCellSelectionText(Convert.ToString(target.Value2), preserveBreakTokens);
-                        if (formula.Length == 0)
+                        var cellText = NormalizeCellSelectionText(Convert.ToString(target.Value2), preserveBreakTokens);
+                        if (cellText.Length == 0)
                         {
                             continue;
                         }
 
-                        lineNumber = AppendMappedLine(buffer, lines, lineNumber, formula, delegate (string translated)
+                        lineNumber = AppendMappedLine(buffer, lines, lineNumber, cellText, delegate (string translated)
                         {
                             target.Value2 = preserveBreakTokens ? DecodeBreakTokens(translated ?? string.Empty) : (translated ?? string.Empty);
                         });
@@ -321,22 +321,22 @@ namespace RentaZa
                 return lineNumber;
             }
 
-            object valueArray = null;
-            object[,] valuePairs = null;
+            object rangeValue = null;
+            object[,] valueGrid = null;
             try
             {
-                valueArray = range.Value2;
-                valuePairs = valueArray as object[,];
+                rangeValue = range.Value2;
+                valueGrid = rangeValue as object[,];
             }
             catch
             {
-                valueArray = null;
-                valuePairs = null;
+                rangeValue = null;
+                valueGrid = null;
             }
 
-            if (valuePairs == null)
+            if (valueGrid == null)
             {
-                var singleCell = NormalizeCellSelectionText(Convert.ToString(valueArray), preserveBreakTokens);
+                var singleCell = NormalizeCellSelectionText(Convert.ToString(rangeValue), preserveBreakTokens);
                 if (singleCell.Length == 0)
                 {
                     return lineNumber;
@@ -349,14 +349,14 @@ namespace RentaZa
                 });
             }
 
-            var rowCount = valuePairs.GetLength(0);
-            var columnCount = valuePairs.GetLength(1);
+            var rowCount = valueGrid.GetLength(0);
+            var columnCount = valueGrid.GetLength(1);
 
             for (var row = 1; row <= rowCount; row++)
             {
                 for (var column = 1; column <= columnCount; column++)
                 {
-                    var value = valuePairs[row, column];
+                    var value = valueGrid[row, column];
                     if (!(value is string))
                     {
                         continue;
