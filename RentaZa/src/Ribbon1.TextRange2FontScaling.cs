@@ -84,26 +84,26 @@ namespace RentaZa
         private bool ScaleTextRange2Runs(Microsoft.Office.Core.TextRange2 textRange, int step)
         {
 
-            int dynamicRunCount = 0;
+            int runCount = 0;
             try
             {
-                dynamicRunCount = SafeToInt(((dynamic)textRange).Runs != null ? ((dynamic)textRange).Runs.Count : 0);
+                runCount = SafeToInt(((dynamic)textRange).Runs != null ? ((dynamic)textRange).Runs.Count : 0);
             }
             catch
             {
-                dynamicRunCount = 0;
+                runCount = 0;
             }
 
             // Zero also covers a failed or null Runs lookup.
-            if (dynamicRunCount <= 0)
+            if (runCount <= 0)
             {
                 return false;
             }
 
-            bool multiRun = false;
+            bool scaledAnyRun = false;
 
             // Office text indexes start at 1; Runs[i, 1] reads the single run i.
-            for (int runIndex = 1; runIndex <= dynamicRunCount; runIndex++)
+            for (int runIndex = 1; runIndex <= runCount; runIndex++)
             {
                 Microsoft.Office.Core.TextRange2 runRange = null;
                 try
@@ -117,7 +117,7 @@ namespace RentaZa
 
                 if (runRange != null)
                 {
-                    multiRun = true;
+                    scaledAnyRun = true;
 
                     if (!TryScaleDynamicFont(GetDynamicFont(runRange), step))
                     {
@@ -130,29 +130,29 @@ namespace RentaZa
 
             // True once any run was read, even if its resize failed; false only when no run could
             // be read.
-            return multiRun;
+            return scaledAnyRun;
         }
 
         private void ScaleTextRange2Characters(Microsoft.Office.Core.TextRange2 textRange, int step)
         {
-            int dynamicTextLength = SafeToInt(GetDynamicTextRangeLength(textRange));
+            int textLength = SafeToInt(GetDynamicTextRangeLength(textRange));
 
-            for (int characterIndex = 1; characterIndex <= dynamicTextLength; characterIndex++)
+            for (int characterIndex = 1; characterIndex <= textLength; characterIndex++)
             {
-                object dynamicCharacters = null;
+                object characterRange = null;
                 try
                 {
-                    dynamicCharacters = ((dynamic)textRange).Characters[characterIndex, 1];
+                    characterRange = ((dynamic)textRange).Characters[characterIndex, 1];
                 }
                 catch
                 {
-                    dynamicCharacters = null;
+                    characterRange = null;
                 }
 
-                if (dynamicCharacters != null)
+                if (characterRange != null)
                 {
                     // A character whose font fails to resize is skipped.
-                    TryScaleDynamicFont(GetDynamicFont(dynamicCharacters), step);
+                    TryScaleDynamicFont(GetDynamicFont(characterRange), step);
                 }
             }
         }
