@@ -77,7 +77,7 @@ namespace RentaZa
                 return;
             }
 
-            // Phase 2 safety: only apply hyperlinks when one link covers the full inserted text.
+            // Hyperlinks are applied only when one link covers the full inserted text.
             if (links.Count == 1 && cellText.Length == visibleNorm.Length && insertStart == 0 && links[0].StartIndex == 0 && links[0].Length == visibleNorm.Length)
             {
                 var targetUrl = (links[0].Url ?? string.Empty).Trim();

@@ -80,8 +80,8 @@ namespace RentaZa
                     // character startIndex+1.
                     Microsoft.Office.Interop.Excel.Characters characters = cell.Characters[startIndex + i + 1, 1];
                     Microsoft.Office.Interop.Excel.Font font = (characters != null) ? characters.Font : null;
-                    var isSuperscript = Ribbon1.Translate2GetBoolVariant(font != null ? font.Superscript : null);
-                    var isSubscript = Ribbon1.Translate2GetBoolVariant(font != null ? font.Subscript : null);
+                    var isSuperscript = Translate2GetBoolVariant(font != null ? font.Superscript : null);
+                    var isSubscript = Translate2GetBoolVariant(font != null ? font.Subscript : null);
                     // When a character reports both, superscript wins. A character whose font
                     // cannot be read stays untagged.
                     if (isSuperscript) kinds[i] = Translate2SemanticCharType.Superscript;
