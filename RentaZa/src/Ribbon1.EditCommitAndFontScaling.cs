@@ -670,8 +670,8 @@ namespace RentaZa
                 {
                     if (control is Control c && c.Visible)
                     {
-                        var cSize = c.GetPreferredSize(System.Drawing.Size.Empty);
-                        buttonsWidth += cSize.Width + c.Margin.Left + c.Margin.Right;
+                        var preferredSize = c.GetPreferredSize(System.Drawing.Size.Empty);
+                        buttonsWidth += preferredSize.Width + c.Margin.Left + c.Margin.Right;
                     }
                 }
 

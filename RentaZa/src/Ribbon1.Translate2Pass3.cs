@@ -139,8 +139,8 @@ private void Translate2ApplyPass3(Translate2CellUnit unit, Translate2Diagnostics
             {
                 // Errors while deleting hyperlinks are ignored so the cleaned value is still
                 // written.
-                var hlinks = unit.Cell.Hyperlinks;
-                if (hlinks != null && hlinks.Count > 0) { hlinks.Delete(); }
+                var hyperlinks = unit.Cell.Hyperlinks;
+                if (hyperlinks != null && hyperlinks.Count > 0) { hyperlinks.Delete(); }
             }
             catch { }
 
