@@ -5,7 +5,7 @@ using System.Globalization;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using OIExcel = Microsoft.Office.Interop.Excel;
+using Excel = Microsoft.Office.Interop.Excel;
 using CalraTor.OfficeAddins.Core;
 using static CalraTor.OfficeAddins.Core.SheenProgressBar;
 
@@ -17,7 +17,7 @@ namespace RentaZa
         /// Shows a modal scope picker and returns the chosen scope, or null when the user cancels
         /// or closes the dialog.
         /// </summary>
-        private System.Nullable<Translate2PromptChoice> Translate2PromptScope()
+        private Translate2PromptChoice? Translate2PromptScope()
         {
             using (Form form = new Form())
             using (Label label = new Label())
@@ -146,7 +146,7 @@ namespace RentaZa
             try
             {
                 Translate2Log("Run", "scope=" + scope.ToString());
-                OIExcel.Application app = HostContext.Application;
+                Excel.Application app = HostContext.Application;
                 if (app == null)
                 {
                     MessageBox.Show("Excel application is not available.", "CalraTor", MessageBoxButtons.OK, MessageBoxIcon.Error);
@@ -156,9 +156,9 @@ namespace RentaZa
                 Translate2Log("Collect", "scope=" + scope.ToString() + ", totalUnits=" + units.Count.ToString(CultureInfo.InvariantCulture));
                 for (int i = 0; i < units.Count; i++)
                 {
-                    Translate2CellUnit u = units[i];
-                    if (u == null) continue;
-                    Translate2LogVerbose("Collect.Unit", "line=" + u.LineNumber.ToString(CultureInfo.InvariantCulture) + ", target=" + Translate2DescribeUnitTarget(u) + ", hasInlineVariation=" + u.HasInlineFormattingVariation.ToString(CultureInfo.InvariantCulture) + ", sourceVisibleLen=" + (u.SourceVisibleText ?? string.Empty).Length.ToString(CultureInfo.InvariantCulture) + ", sourceVisible=" + Translate2TruncateForPayload(u.SourceVisibleText) + ", sourceTokens=" + Translate2TruncateForPayload(u.SourceTextWithSemanticTokens));
+                    Translate2CellUnit unit = units[i];
+                    if (unit == null) continue;
+                    Translate2LogVerbose("Collect.Unit", "line=" + unit.LineNumber.ToString(CultureInfo.InvariantCulture) + ", target=" + Translate2DescribeUnitTarget(unit) + ", hasInlineVariation=" + unit.HasInlineFormattingVariation.ToString(CultureInfo.InvariantCulture) + ", sourceVisibleLen=" + (unit.SourceVisibleText ?? string.Empty).Length.ToString(CultureInfo.InvariantCulture) + ", sourceVisible=" + Translate2TruncateForPayload(unit.SourceVisibleText) + ", sourceTokens=" + Translate2TruncateForPayload(unit.SourceTextWithSemanticTokens));
                 }
                 // When nothing is collected, the progress dialog and the service client are never
                 // created.
@@ -175,8 +175,8 @@ namespace RentaZa
                 string tone = string.Empty;
                 int batchSize = OpenAISettingsStorage.GetBatchSize();
                 string sourceLanguage = "auto";
-                CalraTorV2Client services = new CalraTorV2Client();
-                RunTranslation2WithProgressDialog(services, units, sourceLanguage, targetLanguage, domain, tone, batchSize);
+                CalraTorV2Client client = new CalraTorV2Client();
+                RunTranslation2WithProgressDialog(client, units, sourceLanguage, targetLanguage, domain, tone, batchSize);
             }
             catch (Exception ex)
             {

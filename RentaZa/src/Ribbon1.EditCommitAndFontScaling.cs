@@ -94,7 +94,7 @@ namespace RentaZa
                 GetCursorPos(out original);
 
                 SetCursorPos(xScreen, yScreen);
-                mouse_event(0x0006, 0u, 0u, 0u, UIntPtr.Zero); // LEFTDOWN | LEFTUP
+                mouse_event(MouseEventLeftDown | MouseEventLeftUp, 0u, 0u, 0u, UIntPtr.Zero);
                 // Short pause so the down/up pair is processed before the selection is moved back.
                 Thread.Sleep(20);
 
@@ -263,8 +263,8 @@ namespace RentaZa
                 return;
             }
 
-            uint excelThreadId;
-            var excelPid = GetWindowThreadProcessId(excelWindowHandle, out excelThreadId);
+            uint excelProcessId;
+            var excelThreadId = GetWindowThreadProcessId(excelWindowHandle, out excelProcessId);
             var callerThreadId = GetCurrentThreadId();
             var attached = false;
 
@@ -272,9 +272,9 @@ namespace RentaZa
             {
                 // Input is attached only across different threads. SetFocus only works on a window
                 // of a thread whose input is shared with the caller.
-                if (excelPid != 0 && callerThreadId != 0 && excelPid != callerThreadId)
+                if (excelThreadId != 0 && callerThreadId != 0 && excelThreadId != callerThreadId)
                 {
-                    attached = AttachThreadInput(callerThreadId, excelPid, true);
+                    attached = AttachThreadInput(callerThreadId, excelThreadId, true);
                 }
 
                 SetForegroundWindow(excelWindowHandle);
@@ -293,7 +293,7 @@ namespace RentaZa
                 // throws.
                 if (attached)
                 {
-                    AttachThreadInput(callerThreadId, excelPid, false);
+                    AttachThreadInput(callerThreadId, excelThreadId, false);
                 }
             }
         }
@@ -620,7 +620,7 @@ namespace RentaZa
                 buttons.Dock = DockStyle.Fill;
                 buttons.FlowDirection = FlowDirection.LeftToRight;
                 buttons.WrapContents = false;
-                buttons.Padding = new Padding(WmSetText, 0x0006, 0x000C, WmSetText);
+                buttons.Padding = new Padding(12, 6, 12, 12);
 
                 EventHandler setScope = (s, _) =>
                 {
@@ -670,8 +670,8 @@ namespace RentaZa
                 {
                     if (control is Control c && c.Visible)
                     {
-                        var cSize = c.GetPreferredSize(System.Drawing.Size.Empty);
-                        buttonsWidth += cSize.Width + c.Margin.Left + c.Margin.Right;
+                        var preferredSize = c.GetPreferredSize(System.Drawing.Size.Empty);
+                        buttonsWidth += preferredSize.Width + c.Margin.Left + c.Margin.Right;
                     }
                 }
 
