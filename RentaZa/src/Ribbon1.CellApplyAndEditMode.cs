@@ -2,7 +2,6 @@ using System;
 using System.Runtime.InteropServices;
 using System.Threading;
 using Excel = Microsoft.Office.Interop.Excel;
-using CalraTor.OfficeAddins.Core;
 
 namespace RentaZa
 {

@@ -1,9 +1,3 @@
-using Microsoft.Office.Core;
-using Microsoft.Office.Tools.Ribbon;
-using Microsoft.Win32;
-using CalraTor.OfficeAddins.Core;
-using System.Windows.Forms;
-
 namespace RentaZa
 {
     /// <summary>

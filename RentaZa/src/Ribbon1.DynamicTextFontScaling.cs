@@ -1,5 +1,4 @@
 using Microsoft.Office.Core;
-using System;
 using System.Globalization;
 
 namespace RentaZa

@@ -1,20 +1,12 @@
-using Microsoft.Office.Core;
-using Microsoft.Office.Interop.Excel;
 using CalraTor.OfficeAddins.Core;
 using Microsoft.Office.Tools.Ribbon;
 using System;
 using System.Collections.Generic;
-using System.Diagnostics.CodeAnalysis;
-using System.Drawing.Design;
-using System.Drawing;
 using System.Globalization;
-using System.IO.Compression;
 using System.Linq;
-using System.Security.Policy;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
-
 
 namespace RentaZa
 {

@@ -2,7 +2,6 @@ namespace RentaZa
 {
     using System;
     using System.Collections.Generic;
-    using System.Runtime.InteropServices;
     using System.Text;
     using System.Windows.Automation;
     using System.Windows.Automation.Text;

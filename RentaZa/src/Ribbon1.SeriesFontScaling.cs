@@ -1,8 +1,3 @@
-using System;
-using System.Windows.Forms;
-using System.Windows;
-using CalraTor.OfficeAddins.Core;
-
 namespace RentaZa
 {
     public partial class Ribbon1

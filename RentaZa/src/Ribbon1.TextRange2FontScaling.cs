@@ -1,8 +1,5 @@
 using Microsoft.Office.Core;
 
-using System.Windows.Forms;
-using System.Security.Cryptography;
-
 namespace RentaZa
 {
     public partial class Ribbon1

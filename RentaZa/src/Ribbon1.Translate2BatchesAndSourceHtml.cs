@@ -1,15 +1,8 @@
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.Drawing;
 using System.Globalization;
-using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
-using System.Windows.Forms;
-using Microsoft.Office.Core;
-using Microsoft.Office.Interop.Excel;
-using CalraTor.OfficeAddins.Core;
 
 namespace RentaZa
 {

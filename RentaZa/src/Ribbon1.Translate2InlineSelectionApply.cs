@@ -1,9 +1,6 @@
-using CalraTor.OfficeAddins.Core;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
-using Microsoft.Office.Core;
 using Excel = Microsoft.Office.Interop.Excel;
 
 namespace RentaZa

@@ -1,14 +1,5 @@
-using Microsoft.Office.Interop.Excel;
-using Microsoft.Office.Core;
 using System;
 using System.Text;
-using System.Drawing;
-using System.Drawing.Drawing2D;
-using System.Drawing.Imaging;
-using System.Linq;
-using System.Net.NetworkInformation;
-using System.Windows.Automation;
-using System.Windows.Forms;
 
 namespace RentaZa
 {

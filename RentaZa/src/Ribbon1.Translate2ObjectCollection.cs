@@ -1,16 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.Drawing.Drawing2D;
-using System.Drawing.Imaging;
 using System.Globalization;
-using System.IO;
-using System.Linq;
-using System.Runtime.CompilerServices;
-using System.Security.Cryptography;
-using System.Text.RegularExpressions;
-using System.Windows.Automation;
-using System.Windows.Forms;
-using IOPath = System.IO.Path;
 namespace RentaZa
 {
     public partial class Ribbon1

@@ -1,16 +1,3 @@
-using Microsoft.Office.Core;
-using Microsoft.Office.Interop.Excel;
-using CalraTor.OfficeAddins.Core;
-using System;
-using System.Drawing;
-using System.Drawing.Imaging;
-using System.Linq;
-using System.Net.NetworkInformation;
-using System.Web.Script.Serialization;
-using System.Windows.Forms;
-using System.Xml.XPath;
-using MessageBox = System.Windows.Forms.MessageBox;
-
 namespace RentaZa
 {
     public partial class Ribbon1

@@ -1,15 +1,5 @@
-using Microsoft.Office.Interop.Excel;
-using Microsoft.Office.Tools.Ribbon;
-using CalraTor.OfficeAddins.Core;
 using System;
-using System.Drawing;
-using System.Drawing.Imaging;
-using System.IO.Compression;
-using System.Net.Http;
-using System.Net.NetworkInformation;
-using System.Security.Cryptography;
 using System.Text;
-using System.Windows.Forms;
 
 namespace RentaZa {
     public partial class Ribbon1 {

@@ -1,11 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using System.Linq;
-using System.Windows.Forms;
-using Microsoft.Office.Interop.Excel;
-using Microsoft.Office.Tools.Ribbon;
-using Microsoft.Win32;
 namespace RentaZa
 {
 public partial class Ribbon1

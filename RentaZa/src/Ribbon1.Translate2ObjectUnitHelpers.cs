@@ -2,10 +2,7 @@ using Microsoft.Office.Interop.Excel;
 using Microsoft.Office.Core;
 using System;
 using System.Collections.Generic;
-using System.Linq;
-using System.Windows.Forms;
 using System.Globalization;
-using System.Reflection;
 using System.Text;
 
 namespace RentaZa

@@ -1,16 +1,6 @@
-using Extensibility;
 using System;
-using System.Windows.Forms;
 using System.Globalization;
 using System.Collections.Generic;
-using System.Linq;
-using System.Windows.Automation;
-using Excel = Microsoft.Office.Interop.Excel;
-using Microsoft.Office.Interop.Excel;
-using MSForms = System.Windows.Forms;
-using System.CodeDom.Compiler;
-using System.Security.Cryptography;
-using CalraTor.OfficeAddins.Core;
 
 namespace RentaZa
 {

@@ -2,14 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
-using System.Windows.Forms;
-using System.Runtime.InteropServices;
-using Microsoft.Office.Core;
-using Microsoft.Office.Interop.Excel;
-using AddinCore = CalraTor.OfficeAddins.Core;
 namespace RentaZa
 {
     public partial class Ribbon1

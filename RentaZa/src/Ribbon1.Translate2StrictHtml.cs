@@ -1,13 +1,6 @@
 using System;
-using System.Drawing;
-using System.Drawing.Imaging;
 using System.Globalization;
-using System.Linq;
 using System.Text;
-using System.Windows.Forms;
-using Microsoft.Office.Core;
-using Microsoft.Office.Interop.Excel;
-using RentaZa;
 
 namespace RentaZa
 {

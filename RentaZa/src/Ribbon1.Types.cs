@@ -1,16 +1,11 @@
 using System;
-using System.Diagnostics;
 using System.Collections.Generic;
 using System.Globalization;
-using System.Security.Cryptography;
 using System.Text;
 using CalraTor.OfficeAddins.Core;
 using Microsoft.Win32;
-using WinForms = System.Windows.Forms;
 using Excel = Microsoft.Office.Interop.Excel;
-using Microsoft.Office.Interop.Excel;
 using Office = Microsoft.Office.Core;
-using Microsoft.Office.Core;
 
 namespace RentaZa
 {
