@@ -4,7 +4,7 @@ namespace RentaZa
 {
     public partial class Ribbon1
     {
-        #region Заступы
+        #region TextRange2 font scaling
 
         private void ScaleTextRange2Fonts(TextRange2 textRange, int step)
         {
